@@ -1,0 +1,467 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+using System.Xml;
+using System.Windows.Controls;
+
+namespace IconCtrl
+{
+    public class ParameterEditor
+    {
+        private XmlDocument _context;
+        private XmlDocument _adsmap;
+        private Grid _field;
+        private ComboBox _modelmap;
+        private int _count;
+        private IconCtrl _parent;
+        private List<ComboBox> _adsmaps;
+
+        public ParameterEditor(Grid field, ComboBox modelmap, XmlDocument attribdoc, XmlDocument adsmap, IconCtrl parent)
+        {
+            _field = field;
+            _modelmap = modelmap;
+            _context = attribdoc;
+            _adsmap = adsmap;
+            _parent = parent;
+            if (_modelmap != null)
+            {
+                _modelmap.SelectionChanged += new SelectionChangedEventHandler(_modelmap_SelectionChanged);
+                _modelmap.DataContext = _adsmap;
+                System.Windows.Data.Binding b = new System.Windows.Data.Binding();
+                b.XPath = @"/ADSMap/Model/@name";
+                System.Windows.Data.BindingOperations.SetBinding(
+                    _modelmap,
+                    System.Windows.Controls.ComboBox.ItemsSourceProperty,
+                    b);
+                // Keeping track of variable maps
+                _adsmaps = new List<ComboBox>();    
+            }
+
+            if (attribdoc != null && field != null)
+            {
+                int k = 0;
+                foreach (XmlNode node in attribdoc.DocumentElement.ChildNodes)
+                {
+                    if (node.Attributes["type"] != null)
+                        AddItem(k++, node);
+                }
+                _count = k;
+            }
+        }
+
+        void _modelmap_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            string model = (string)((ComboBox)sender).SelectedValue;
+            foreach (ComboBox c in _adsmaps)
+            {
+                System.Windows.Data.Binding b = new System.Windows.Data.Binding();
+                b.XPath = string.Format("/ADSMap/Model[@name='{0}']/Variable/@id", model);
+                System.Windows.Data.BindingOperations.SetBinding(c, ComboBox.ItemsSourceProperty, b);
+            }
+        }
+
+        public void Reload(XmlDocument doc)
+        {
+            _field.Children.Clear();
+            _field.RowDefinitions.Clear();
+            _modelmap.SelectedIndex = -1;
+            _count = 0;
+            int k = 0;
+            foreach (XmlNode node in doc.DocumentElement.ChildNodes)
+            {
+                if (node.Attributes["type"] != null)
+                    AddItem(k++, node);
+            }
+            _count = k;
+        }
+
+        public void Add(XmlNode node)
+        {
+            AddItem(_count++, node);
+        }
+
+        // Add for Create Icon
+        // Add icon parameter for Edit Icon
+        private void AddItem(int ith, XmlNode node)
+        {
+            RowDefinition rd = new RowDefinition();
+            rd.Height = new System.Windows.GridLength(30.0);
+            _field.RowDefinitions.Add(rd);
+            
+            string[] mv = null;
+            if (node.Attributes["adsmap"] != null)
+            {
+                mv = node.Attributes["adsmap"].Value.Split('.');
+                if (_modelmap.SelectedIndex < 0)
+                    _modelmap.SelectedValue = mv[0];
+            }
+
+            bool global = true;
+            if (node.Attributes["global"] != null && node.Attributes["global"].Value == "False")
+                global = false;
+            bool run_mode = false;
+
+            TextBlock label = new TextBlock();
+            label.Text = node.Name;
+            if (global)
+                label.Foreground = System.Windows.Media.Brushes.Red;
+            Grid.SetColumn(label, 0);
+            Grid.SetRow(label, ith);
+            _field.Children.Add(label);
+
+            StackPanel attrib = new StackPanel();
+            attrib.Orientation = System.Windows.Controls.Orientation.Horizontal;
+            Grid.SetColumn(attrib, 1);
+            Grid.SetRow(attrib, ith);
+
+            string type = node.Attributes["type"].Value;
+            if (type == "string" || type == "COLOR")
+            {
+                TextBox tb = new TextBox();
+                tb.Width = 200;
+                tb.Text = node.InnerText;
+                tb.Tag = node;
+                tb.KeyUp += new System.Windows.Input.KeyEventHandler(tb_KeyUp);
+                attrib.Children.Add(tb);
+
+                if (type == "string")
+                    run_mode = true;
+            }
+            else if (type == "boolean" || type == "Visibility")
+            {
+                string choice;
+                if (type == "Visibility")
+                    choice = "Visible,Hidden";
+                else
+                {
+                    if (node.Attributes["value"] == null)
+                        choice = "On,Off";
+                    else
+                        choice = node.Attributes["value"].Value;
+                }
+
+                String[] booleanChoice = choice.Split(',');
+
+                RadioButton rb = new RadioButton();
+                rb.Margin = new System.Windows.Thickness(5);
+                rb.GroupName = "radio" + ith.ToString();
+                rb.Content = booleanChoice[0];
+                if (booleanChoice[0] == node.InnerText || string.IsNullOrEmpty(node.InnerText))
+                    rb.IsChecked = true;
+                rb.Tag = node;
+                rb.Checked += new System.Windows.RoutedEventHandler(rb_Checked);
+                attrib.Children.Add(rb);
+                RadioButton rb2 = new RadioButton();
+                rb2.Margin = new System.Windows.Thickness(5);
+                rb2.GroupName = "radio" + ith.ToString();
+                rb2.Content = booleanChoice[1];
+                if (booleanChoice[1] == node.InnerText)
+                    rb2.IsChecked = true;
+                rb2.Tag = node;
+                rb2.Checked += new System.Windows.RoutedEventHandler(rb_Checked);
+                attrib.Children.Add(rb2);
+
+                run_mode = true;
+            }
+            else if (type == "double" || type == "int")
+            {
+                double min = 0.0;
+                if (node.Attributes["min"] != null)
+                    double.TryParse(node.Attributes["min"].Value, out min);
+                double max = 1.0;
+                if (node.Attributes["max"] != null)
+                    double.TryParse(node.Attributes["max"].Value, out max);
+
+                TextBlock minLbl = new TextBlock();
+                minLbl.Width = 30;
+                minLbl.TextAlignment = System.Windows.TextAlignment.Center;
+                minLbl.Text = min.ToString();
+                attrib.Children.Add(minLbl);
+
+                Slider s = new Slider();
+                s.Width = 250;
+                s.AutoToolTipPlacement = System.Windows.Controls.Primitives.AutoToolTipPlacement.TopLeft;
+                s.Minimum = min;
+                s.Maximum = max;
+                double val = 0.0;
+                double.TryParse(node.InnerText, out val);
+                s.Value = val;
+                attrib.Children.Add(s);
+                s.Tag = node;
+                s.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(slider_ValueChanged);
+
+                TextBlock maxLbl = new TextBlock();
+                maxLbl.Width = 30;
+                maxLbl.TextAlignment = System.Windows.TextAlignment.Center;
+                maxLbl.Text = max.ToString();
+                attrib.Children.Add(maxLbl);
+                run_mode = true;
+            }
+            else if (type == "Gradient")
+            {
+                TextBlock label2 = new TextBlock();
+                label2.FontWeight = System.Windows.FontWeights.Bold;
+                label2.Width = 50;
+                label2.Text = node.Attributes["base"].Value;
+                attrib.Children.Add(label2);
+                TextBlock label3 = new TextBlock();
+                label3.Text = "Color1";
+                attrib.Children.Add(label3);
+
+                XmlAttribute attribute;
+                attribute = node.Attributes["color1"];
+
+                TextBox tb = new TextBox();
+                tb.Width = 100;
+                tb.Text = attribute.InnerText;
+                tb.Tag = attribute;
+                tb.KeyUp += new System.Windows.Input.KeyEventHandler(Gradient_KeyUp);
+                attrib.Children.Add(tb);
+
+                TextBlock label4 = new TextBlock();
+                label4.Text = "Color2";
+                attrib.Children.Add(label4);
+
+                attribute = node.Attributes["color2"];
+                TextBox tb1 = new TextBox();
+                tb1.Width = 100;
+                tb1.Text = attribute.InnerText;
+
+                tb1.Tag = attribute;
+                tb1.KeyUp += new System.Windows.Input.KeyEventHandler(Gradient_KeyUp);
+                attrib.Children.Add(tb1);
+            }
+            else if (type == "ColorAnimation" || type == "DoubleAnimation")
+            {
+                TextBlock label1 = new TextBlock();
+                attrib.Children.Add(label1);
+
+                XmlAttribute attribute;
+                attribute = node.Attributes["from"];
+
+                TextBox tb = new TextBox();
+                tb.Width = 60;
+                tb.Text = attribute.InnerText;
+                tb.Tag = attribute;
+                attrib.Children.Add(tb);
+
+                TextBlock label2 = new TextBlock();
+                attrib.Children.Add(label2);
+
+                attribute = node.Attributes["to"];
+                TextBox tb1 = new TextBox();
+                tb1.Width = 60;
+                tb1.Text = attribute.InnerText;
+                tb1.Tag = attribute;
+                attrib.Children.Add(tb1);
+
+                TextBlock label3 = new TextBlock();
+                label3.Text = "Duration\n(msec)";
+                attrib.Children.Add(label3);
+
+                attribute = node.Attributes["duration"];
+                TextBox tb2 = new TextBox();
+                tb2.Width = 40;
+                tb2.Text = attribute.InnerText;
+                tb2.Tag = attribute;
+                attrib.Children.Add(tb2);
+
+                attribute = node.Attributes["autoreverse"];
+                CheckBox cb3 = new CheckBox();
+                cb3.Content = "Auto\nReverse";
+                cb3.IsChecked = bool.Parse(attribute.Value);
+                cb3.Tag = attribute;
+                attrib.Children.Add(cb3);
+
+                CheckBox cb2 = new CheckBox();
+                cb2.Content = "Run";
+                cb2.Tag = node;
+                attrib.Children.Add(cb2);
+
+                if (type == "ColorAnimation")
+                {
+                    label1.Text = "Color1";
+                    label2.Text = "Color2";
+                    tb.KeyUp += new System.Windows.Input.KeyEventHandler(ColorAnim_KeyUp);
+                    tb1.KeyUp += new System.Windows.Input.KeyEventHandler(ColorAnim_KeyUp);
+                    tb2.KeyUp += new System.Windows.Input.KeyEventHandler(ColorAnim_KeyUp);
+                    cb2.Click += new System.Windows.RoutedEventHandler(ColorAnim_Click);
+                    cb3.Click += new System.Windows.RoutedEventHandler(ColorAnim_Click2);
+                }
+                else
+                {
+                    label1.Text = "From";
+                    label2.Text = "To";
+                    tb.KeyUp += new System.Windows.Input.KeyEventHandler(DoubleAnim_KeyUp);
+                    tb1.KeyUp += new System.Windows.Input.KeyEventHandler(DoubleAnim_KeyUp);
+                    tb2.KeyUp += new System.Windows.Input.KeyEventHandler(DoubleAnim_KeyUp);
+                    cb2.Click += new System.Windows.RoutedEventHandler(DoubleAnim_Click);
+                    cb3.Click += new System.Windows.RoutedEventHandler(DoubleAnim_Click2);
+                }
+            }
+
+            if (!global && run_mode)
+            {
+                ComboBox tmp = new ComboBox();
+                tmp.Width = 75;
+                tmp.Height = 25;
+                tmp.DataContext = _adsmap;
+                if (mv != null)
+                {
+                    System.Windows.Data.Binding b = new System.Windows.Data.Binding();
+                    b.XPath = string.Format("/ADSMap/Model[@name='{0}']/Variable/@id", mv[0]);
+                    System.Windows.Data.BindingOperations.SetBinding(
+                        tmp,
+                        System.Windows.Controls.ComboBox.ItemsSourceProperty,
+                        b);
+                    tmp.SelectedValue = mv[1];
+                }
+                tmp.ToolTip = "ADS vaiable map";
+                Grid.SetColumn(tmp, 2);
+                Grid.SetRow(tmp, ith);
+                _field.Children.Add(tmp);
+                _adsmaps.Add(tmp); // Keeping track of variable maps
+                tmp.Tag = node;
+                tmp.SelectionChanged += new SelectionChangedEventHandler(adsmap_SelectionChanged);
+            }
+            else
+            {
+                Grid.SetColumnSpan(attrib, 2);
+            }
+
+            if (!global)
+            {
+                Button deletebutton = new Button();
+                deletebutton.Template = _parent.Resources["DeleteButton"] as ControlTemplate;
+                deletebutton.Width = 16;
+                deletebutton.Height = 16;
+                deletebutton.DataContext = node;
+                deletebutton.Click += new System.Windows.RoutedEventHandler(deletebutton_Click);
+
+                Grid.SetColumn(deletebutton, 3);
+                Grid.SetRow(deletebutton, ith);
+                _field.Children.Add(deletebutton);
+            }
+
+            _field.Children.Add(attrib);
+        }
+
+        private void adsmap_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ComboBox adsmap = (ComboBox)sender;
+            XmlNode node = (XmlNode)adsmap.Tag;
+
+            XmlAttribute attr = node.Attributes["adsmap"];
+            if (attr == null)
+            {
+                attr = _context.CreateAttribute("adsmap");
+                node.Attributes.Append(attr);
+            }
+            attr.Value = (string)_modelmap.SelectedValue + "." + adsmap.SelectedValue;
+        }
+
+        void ColorAnim_Click(object sender, System.Windows.RoutedEventArgs e)
+        {
+            CheckBox tmp = (CheckBox)sender;
+            XmlNode node = (XmlNode)tmp.Tag;
+            AnimatedBrush ab = _parent.AnimatedBrush(node.Name);
+            ab.Run(tmp.IsChecked.Value);
+            _parent.UpdateAnimatedGradient(ab,true);
+        }
+        void ColorAnim_Click2(object sender, System.Windows.RoutedEventArgs e)
+        {
+            CheckBox tmp = (CheckBox)sender;
+            XmlAttribute attr = (XmlAttribute)tmp.Tag;
+            attr.InnerText = tmp.IsChecked.ToString();
+            AnimatedBrush ab = _parent.AnimatedBrush(attr.OwnerElement.Name);
+            ab.Update(attr.OwnerElement);
+            _parent.UpdateAnimatedGradient(ab, false);
+        }
+        void ColorAnim_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
+        {
+            if (e.Key == System.Windows.Input.Key.Return)
+            {
+                TextBox tmp = (TextBox)sender;
+                XmlAttribute attr = (XmlAttribute)tmp.Tag;
+                attr.InnerText = tmp.Text;
+                AnimatedBrush ab = _parent.AnimatedBrush(attr.OwnerElement.Name);
+                ab.Update(attr.OwnerElement);
+                _parent.UpdateAnimatedGradient(ab, false);
+            }
+        }
+        void DoubleAnim_Click(object sender, System.Windows.RoutedEventArgs e)
+        {
+            CheckBox tmp = (CheckBox)sender;
+            XmlNode node = (XmlNode)tmp.Tag;
+            _parent.ToggleAnimation(tmp.IsChecked.Value, node.Name);
+        }
+        void DoubleAnim_Click2(object sender, System.Windows.RoutedEventArgs e)
+        {
+            CheckBox tmp = (CheckBox)sender;
+            XmlAttribute attr = (XmlAttribute)tmp.Tag;
+            attr.InnerText = tmp.IsChecked.ToString();
+            _parent.UpdateAnimation(attr.OwnerElement);
+        }
+        void DoubleAnim_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
+        {
+            if (e.Key == System.Windows.Input.Key.Return)
+            {
+                TextBox tmp = (TextBox)sender;
+                XmlAttribute attr = (XmlAttribute)tmp.Tag;
+                attr.InnerText = tmp.Text;
+                _parent.UpdateAnimation(attr.OwnerElement);
+            }
+        }
+	
+	    private void deletebutton_Click(object sender, System.Windows.RoutedEventArgs e)
+        {
+            Button b = sender as Button;
+            XmlNode node = b.DataContext as XmlNode;
+            _context.DocumentElement.RemoveChild(node);
+            Reload(_context);
+        }
+
+        void tb_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
+        {
+            if (e.Key == System.Windows.Input.Key.Return)
+            {
+                TextBox tmp = (TextBox)sender;
+                XmlNode node = (XmlNode)tmp.Tag;
+                node.InnerText = tmp.Text;
+            }
+        }
+
+        void Gradient_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
+        {
+            if (e.Key == System.Windows.Input.Key.Return)
+            {
+                TextBox tmp = (TextBox)sender;
+                XmlAttribute attri = (XmlAttribute)tmp.Tag;
+                attri.InnerText = tmp.Text;
+                XmlNode node = attri.OwnerElement;
+                _parent.UpdateDerivedGradient(node);
+            }
+        }
+
+        void slider_ValueChanged(object sender, System.Windows.RoutedPropertyChangedEventArgs<double> e)
+        {
+            Slider tmp = (Slider)sender;
+            XmlNode node = (XmlNode)tmp.Tag;
+            if (node.Attributes["type"].Value == "int")
+            {
+                int i = (int)(tmp.Value + 0.4);
+                node.InnerText = i.ToString();
+            }
+            else
+                node.InnerText = tmp.Value.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
+        }
+
+        void rb_Checked(object sender, System.Windows.RoutedEventArgs e)
+        {
+            RadioButton tmp = sender as RadioButton;
+            XmlNode node = (XmlNode)tmp.Tag;
+            node.InnerText = (string)tmp.Content;
+        }
+    }
+}

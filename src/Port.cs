@@ -26,7 +26,7 @@ namespace IconCtrl
         private string _porttype;
         private bool _bNoRange;
         private IconCtrl _parent;
-        private Rectangle _back;
+        private System.Windows.Shapes.Rectangle _back;
         private Canvas _canvas;
         private double _anchordx;
         private double _anchordy;
@@ -580,13 +580,13 @@ namespace IconCtrl
         {
             ToolTip = _name;
             int offset = _type == "0" ? 0 : 50;
-            _back = new Rectangle();
+            _back = new System.Windows.Shapes.Rectangle();
             Canvas.SetTop(_back, -10);
             Canvas.SetLeft(_back, 0 - offset);
             _back.Width = 50;
             _back.Height = 20;
             _back.Fill = Brushes.Transparent;
-            Rectangle rect = new Rectangle();
+            System.Windows.Shapes.Rectangle rect = new System.Windows.Shapes.Rectangle();
             Canvas.SetTop(rect, -3);
             Canvas.SetLeft(rect, 20 - offset);
             if (_type == "-1")
@@ -594,7 +594,7 @@ namespace IconCtrl
             else
                 rect.Width = 30;
             rect.Height = 6;
-            Path path = new Path();
+            System.Windows.Shapes.Path path = new System.Windows.Shapes.Path();
             PathGeometry pg = new PathGeometry();
             PathFigureCollection paths = new PathFigureCollection();
             PathFigure pf = new PathFigure();

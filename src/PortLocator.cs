@@ -9,7 +9,7 @@ namespace IconCtrl
     public class PortLocator
     {
         private Canvas _panel;
-        private Path m_path;
+        private System.Windows.Shapes.Path m_path;
         private Port m_port;
         private Pen m_pen;
         private TransformGroup m_transformgroup;
@@ -113,7 +113,7 @@ namespace IconCtrl
             GeometryGroup gg = new GeometryGroup();
             gg.Transform = _panel.RenderTransform;
             GenCanvasGeometry(_panel, gg);
-            m_path = new Path();
+            m_path = new System.Windows.Shapes.Path();
             m_path.Stroke = Brushes.Red;
             m_path.StrokeThickness = 1;
             m_path.Data = gg;

@@ -70,7 +70,7 @@ namespace IconCtrl
       Children.Add(_back);
 
       // Bowtie icon.
-      Polyline poly = new Polyline();
+      System.Windows.Shapes.Polyline poly = new System.Windows.Shapes.Polyline();
       poly.Stroke = Brushes.Blue;
       poly.StrokeThickness = 0.5;
       poly.Points.Add(new Point(-6, 0));

@@ -13,7 +13,7 @@ namespace IconCtrl
 {
     public class ArrowHead : BaseObj
     {
-        Polygon         _polygon;
+        System.Windows.Shapes.Polygon         _polygon;
         bool            _start;
         string          _color;
         string          _scale;
@@ -22,7 +22,7 @@ namespace IconCtrl
         {
             _start = bStart;
             _color = color;
-            _polygon = new Polygon();
+            _polygon = new System.Windows.Shapes.Polygon();
             _polygon.Points.Add( new Point( 0, 0 ) );
             _polygon.Points.Add( new Point( 10, -5 ) );
             _polygon.Points.Add( new Point( 5, 0 ) );
@@ -52,7 +52,7 @@ namespace IconCtrl
         public ArrowHead(Canvas cv, bool bStart)
         {
             _start = bStart;
-            _polygon = (Polygon)cv.Children[0];
+            _polygon = (System.Windows.Shapes.Polygon)cv.Children[0];
             cv.Children.Remove( _polygon );
             Children.Add( _polygon );
             RenderTransform = cv.RenderTransform;

@@ -26,7 +26,7 @@ namespace IconCtrl
         public Cloud( double x, double y )
         {
             double scale = 3;
-            Polyline pl = new Polyline();
+            System.Windows.Shapes.Polyline pl = new System.Windows.Shapes.Polyline();
             for ( int i=0; i<coords.Length/2; i++ )
             {
                 pl.Points.Add( new Point( x + scale * coords[i*2], y + scale * coords[i*2+1] ) );
@@ -34,7 +34,7 @@ namespace IconCtrl
             pl.Stroke = Brushes.Black;
             base.Initialize(pl);
         }
-        public Cloud(Polyline polyline)
+        public Cloud(System.Windows.Shapes.Polyline polyline)
         {
             base.Initialize(polyline);
         }
@@ -63,7 +63,7 @@ namespace IconCtrl
         public override void ReplaceElement(UIElement element)
         {
             Children.Clear();
-            base.Initialize((Polyline)element);
+            base.Initialize((System.Windows.Shapes.Polyline)element);
             RefreshHandles();
         }
         public override string GenXmlText()
@@ -108,7 +108,7 @@ namespace IconCtrl
         }
         protected override void Refresh()
         {
-            var path = (Path)_element;
+            var path = (System.Windows.Shapes.Path)_element;
             PointsToPath( path );
             path.Stroke = new SolidColorBrush( ColorFromString( _stroke ) );                    //線色の設定
             path.StrokeThickness = double.Parse( _strokethickness, NumberFormatInfo.InvariantInfo );         //線の太さの設定

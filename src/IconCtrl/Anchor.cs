@@ -25,7 +25,7 @@ namespace IconCtrl
         private int _direction;     
         private bool _ashandle;
         private IconCtrl _parent;
-        private Ellipse _ellipse;
+        private System.Windows.Shapes.Ellipse _ellipse;
         private ScaleTransform _sform;
         private TranslateTransform _tform;
         private List<Handle> _handles;
@@ -350,7 +350,7 @@ namespace IconCtrl
             rform.Children.Add(_sform = new ScaleTransform(1.0, 1.0));
             rform.Children.Add(_tform = new TranslateTransform(_x, _y));          
             RenderTransform = rform;
-            _ellipse = new Ellipse();
+            _ellipse = new System.Windows.Shapes.Ellipse();
             _ellipse.SetValue(Canvas.LeftProperty, -4.0);
             _ellipse.SetValue(Canvas.TopProperty, -4.0);
             _ellipse.Width = 8;

@@ -38,7 +38,7 @@ namespace IconCtrl
 			get
 			{
 				string	s = "Add";
-				string	of = base.f;
+				string	of = base.m_name;
 				switch (m_subcode)
 				{
 				case HistorySubcode.Add:

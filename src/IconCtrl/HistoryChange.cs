@@ -78,17 +78,17 @@ namespace IconCtrl
 					s = "Change Arrow Size";
 					break;
 				}
-				return s + " " + base.f;
+				return s + " " + base.m_name;
 			}
 		}
 
 		public override void Commit(IconCtrl iconctrl, BaseObj obj, HistorySubcode subcode)
 		{
 			m_obj = obj;
-			base.f = obj.GetType().ToString();
-			if (base.f.StartsWith("IconCtrl."))
+			base.m_name = obj.GetType().ToString();
+			if (base.m_name.StartsWith("IconCtrl."))
 			{
-				base.f = base.f.Substring(9);
+				base.m_name = base.m_name.Substring(9);
 			}
 			if (obj is Text && subcode != HistorySubcode.Stroke)
 			{

@@ -13,7 +13,7 @@ namespace IconCtrl
 		// Fields.
 		//
 		protected int			m_class;
-		protected string		f;
+		protected string		m_name;
 		protected BaseObj		m_obj;
 		protected HistoryObj	m_supplement;
 
@@ -50,10 +50,10 @@ namespace IconCtrl
 				return;
 			}
 			m_obj = obj;
-			f = obj.GetType().ToString();
-			if (f.StartsWith("IconCtrl."))
+			m_name = obj.GetType().ToString();
+			if (m_name.StartsWith("IconCtrl."))
 			{
-				f = f.Substring(9);
+				m_name = m_name.Substring(9);
 			}
 			if (obj is Line)
 			{

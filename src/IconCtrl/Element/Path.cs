@@ -37,7 +37,7 @@ namespace IconCtrl
         private bool _circular;     // true if arc is OK to be circular
         private System.Windows.Shapes.Path _back;   // the path for highlight
         private System.Windows.Shapes.Path _path;   // the backup path if the original polyline
-        private Ellipse _shadow;    // shadow ellipse for non-standard arc
+        private System.Windows.Shapes.Ellipse _shadow;    // shadow ellipse for non-standard arc
         private double _rxSaved;
         private double _rySaved;
         private Rect _rect;
@@ -207,7 +207,7 @@ namespace IconCtrl
         {
             if (_shadow == null)
             {
-                _shadow = new Ellipse();
+                _shadow = new System.Windows.Shapes.Ellipse();
                 _shadow.Stroke = Brushes.Red;
                 DoubleCollection dc = new DoubleCollection();
                 dc.Add(3.0);

@@ -20,7 +20,7 @@ namespace IconCtrl
     XmlNamespaceManager _nsmgr;
     XmlNode _rangenode;
     
-    Path _path;
+    System.Windows.Shapes.Path _path;
     Pen _pen;
     List<Rect> _rects;
 
@@ -339,7 +339,7 @@ namespace IconCtrl
           case "Path": AddPath(shape, rootnode); break;
         }
       }
-      _path = new Path();
+      _path = new System.Windows.Shapes.Path();
       _path.Stroke = Brushes.Black;
       _path.StrokeThickness = 0.2;
       _path.Fill = Brushes.Gray;
@@ -422,7 +422,7 @@ namespace IconCtrl
       stream.Position = 0;
 
       Canvas canvas = XamlReader.Load(stream) as Canvas;
-      Path path = canvas.Children[0] as Path;
+      System.Windows.Shapes.Path path = canvas.Children[0] as System.Windows.Shapes.Path;
       Geometry geom = path.Data;
       gg.Children.Add(geom);
     }

@@ -16,14 +16,14 @@ namespace IconCtrl
     // _data berzier pathの属性　表示ではなくxmlからイコンをロードするときに使う。
     private string _data;
 
-    private Path _back;
+    private System.Windows.Shapes.Path _back;
 
-    private Path _path;
+    private System.Windows.Shapes.Path _path;
 
     public PolyCurve()
     {}
 
-    public PolyCurve(Path path)
+    public PolyCurve(System.Windows.Shapes.Path path)
       : base(path)
     {
       ExtractAnchors();
@@ -34,14 +34,14 @@ namespace IconCtrl
       AddBack();
     }
 
-    public PolyCurve(Polyline elem)
+    public PolyCurve(System.Windows.Shapes.Polyline elem)
     {
       Initialize(elem);
     }
 
-    protected void Initialize(Polyline elem)
+    protected void Initialize(System.Windows.Shapes.Polyline elem)
     {
-      _path = new Path();
+      _path = new System.Windows.Shapes.Path();
       int nn = elem.Points.Count;
 
       if ((nn % 2) == 0)
@@ -72,9 +72,9 @@ namespace IconCtrl
 
     protected override void AddBack()
     {
-      Path target = (Path)_element;
+      System.Windows.Shapes.Path target = (System.Windows.Shapes.Path)_element;
 
-      _back = new Path();
+      _back = new System.Windows.Shapes.Path();
       _back.Data = target.Data;
       
       _back.StrokeThickness = _thickness;
@@ -95,7 +95,7 @@ namespace IconCtrl
       }
     }
 
-    protected void PointsToPath(Path path)
+    protected void PointsToPath(System.Windows.Shapes.Path path)
     {
       StreamGeometry geom = new StreamGeometry();
       geom.FillRule = FillRule.EvenOdd;
@@ -125,7 +125,7 @@ namespace IconCtrl
 
     private void ExtractAnchors()
     {
-      StreamGeometry geom = (StreamGeometry)((Path)_element).Data;
+      StreamGeometry geom = (StreamGeometry)((System.Windows.Shapes.Path)_element).Data;
       _data = geom.ToString(CultureInfo.InvariantCulture.NumberFormat);
       DataToPoints(_data, false);
     }
@@ -218,7 +218,7 @@ namespace IconCtrl
 
     protected override void Refresh()
     {
-      Path path = (Path)_element;
+      System.Windows.Shapes.Path path = (System.Windows.Shapes.Path)_element;
       PointsToPath(path);
     }
 

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace IconEditor
+{
+    public partial class App : Application
+    {
+    }
+}

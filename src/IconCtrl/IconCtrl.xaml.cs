@@ -1,0 +1,974 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Markup;
+using System.Windows.Media;
+using System.Xml;
+
+namespace IconCtrl
+{
+    //
+    // Icon editor control: the canvas with its layer, ports, anchors and label
+    // position, the data model shown in the model tree, and the undo history.
+    //
+    public partial class IconCtrl : UserControl
+    {
+        private const string WpfNs = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
+        // a gradient placeholder written by Element.GradientFill
+        private const string GradientPlaceholder = @"<(\w+)\.Fill>\s*<!--\s*Gradient \([^)]*\)\s*-->\s*</\1\.Fill>";
+
+        private XmlNode _icon;
+        private Layer _layer;
+        private XmlDocument _wholelist;
+        private XmlNode _elementlist;
+        private XmlNode _portlist;
+        private XmlNode _anchorlist;
+        private readonly List<Port> _ports = new List<Port>();
+        private readonly List<Anchor> _anchors = new List<Anchor>();
+        private LabelAt _labelat;
+        private XmlNode _attribnode;
+        private XmlNode _gradientsnode;
+        private XmlNamespaceManager _nsmgr;
+        private readonly Dictionary<string, AnimatedBrush> _animatedbrushes = new Dictionary<string, AnimatedBrush>();
+        private IDictionary<string, string> _porttypes;
+        private ParameterEditor _parametereditor;
+        private PortLocator _locator;
+        private int _groupid;
+        // drawing extent
+        private double _minx, _miny, _maxx, _maxy;
+        // undo history
+        private readonly List<History> _undo = new List<History>();
+        private readonly List<History> _redo = new List<History>();
+        private History _opengroup;
+        // mouse drags
+        private Port _dragport;
+        private Element _dragelement;
+        private Anchor _draganchor;
+        private LabelAt _draglabel;
+        private Element _resizeelement;
+        private string _resizehandle;
+        private Point _start;
+        private Point _last;
+        private System.Windows.Shapes.Rectangle _band;
+        private readonly List<Element> _selection = new List<Element>();
+        // handle or port being tagged to an anchor
+        private Element _queryelement;
+        private Port _queryport;
+        private string _queryid;
+        private Popup _querypopup;
+
+        public IconCtrl()
+        {
+            InitializeComponent();
+        }
+
+        // Icon flavours and the read-only flowsheet mode, set before loading
+        public bool KBase { get; set; }
+        public bool HysysIcon { get; set; }
+        public bool ABE { get; set; }
+        public bool OnPfs { get; set; }
+
+        public Layer CurLayer
+        {
+            get { return _layer; }
+        }
+
+        public List<Element> Elements
+        {
+            get { return _layer.Elements; }
+        }
+
+        public XmlDocument WholeList
+        {
+            get { return _wholelist; }
+        }
+
+        public XmlNode ElementList
+        {
+            get { return _elementlist; }
+        }
+
+        public XmlNode PortList
+        {
+            get { return _portlist; }
+        }
+
+        public XmlNode AnchorList
+        {
+            get { return _anchorlist; }
+        }
+
+        public List<Port> Ports
+        {
+            get { return _ports; }
+        }
+
+        public List<Anchor> Anchors
+        {
+            get { return _anchors; }
+        }
+
+        public XmlNode AttribNode
+        {
+            get { return _attribnode; }
+        }
+
+        public XmlNode GradientsNode
+        {
+            get { return _gradientsnode; }
+        }
+
+        public XmlNamespaceManager NSMGR
+        {
+            get { return _nsmgr; }
+        }
+
+        public ParameterEditor ParameterEditor
+        {
+            get { return _parametereditor; }
+        }
+
+        //
+        // Loads an icon (children in the namespace of prefix y) with its parameters
+        // document, ADS map and KBase port type table, and sets its parts going.
+        //
+        public void Load(XmlNode icon, XmlNamespaceManager nsmgr, XmlDocument parameters, XmlDocument adsmap,
+            IDictionary<string, string> porttypes)
+        {
+            _icon = icon;
+            _nsmgr = nsmgr;
+            _porttypes = porttypes;
+            _attribnode = parameters.DocumentElement;
+            IconPanel.Children.Clear();
+            IconPanel.DataContext = _attribnode;
+            _ports.Clear();
+            _anchors.Clear();
+            _selection.Clear();
+            _undo.Clear();
+            _redo.Clear();
+            _labelat = null;
+            _animatedbrushes.Clear();
+            foreach (XmlNode param in Params("ColorAnimation"))
+                _animatedbrushes[param.Name] = new AnimatedBrush(param, this);
+            LoadGradients();
+            foreach (XmlNode param in Params("Gradient"))
+                UpdateDerivedGradient(param);
+            CreateWholeList();
+            _layer = new Layer(IconPanel);
+            XmlNode xaml = icon.SelectSingleNode("y:Xaml", nsmgr);
+            if (xaml != null)
+                LoadXaml(xaml.InnerText);
+            int index = 0;
+            foreach (XmlNode node in icon.SelectNodes("y:Port", nsmgr))
+            {
+                Port port = new Port(node, this, index++, KBase);
+                port.Render(OnPfs, true);
+                _portlist.AppendChild(port.GetXml(_wholelist));
+                IconPanel.Children.Add(port);
+                _ports.Add(port);
+            }
+            // anchors look up elements and ports; rendered before they bind on the canvas
+            foreach (XmlNode node in icon.SelectNodes("y:Anchor", nsmgr))
+            {
+                Anchor anchor = new Anchor(node, this, node.Attributes["name"].Value, nsmgr, 0);
+                anchor.Render(!OnPfs);
+                _anchorlist.AppendChild(anchor.GetXml(_wholelist));
+                IconPanel.Children.Add(anchor);
+                _anchors.Add(anchor);
+            }
+            XmlNode label = icon.SelectSingleNode("y:LabelAt", nsmgr);
+            if (label != null)
+            {
+                _labelat = new LabelAt(label, this);
+                _labelat.Render(!OnPfs);
+                IconPanel.Children.Add(_labelat);
+            }
+            _locator = new PortLocator(IconPanel);
+            RecalcSize();
+            _parametereditor = new ParameterEditor(ParameterField, ModelMap, parameters, adsmap, this);
+        }
+
+        //
+        // Writes the drawing, ports, anchors, label position, range and fields into the loaded icon node.
+        //
+        public void Save()
+        {
+            XmlDocument doc = _icon.OwnerDocument;
+            string ns = _nsmgr.LookupNamespace("y");
+            XmlNode xaml = _icon.SelectSingleNode("y:Xaml", _nsmgr) ?? _icon.AppendChild(doc.CreateElement("y", "Xaml", ns));
+            xaml.InnerText = ExportXaml(false, false);
+            foreach (Port port in _ports)
+                port.Save(_icon, _nsmgr);
+            foreach (XmlElement node in _icon.SelectNodes("y:Port", _nsmgr).Cast<XmlElement>().ToList())
+            {
+                if (node.GetAttribute("updated") == "true")
+                    node.RemoveAttribute("updated");
+                else
+                    _icon.RemoveChild(node);
+            }
+            foreach (XmlNode node in _icon.SelectNodes("y:Anchor", _nsmgr).Cast<XmlNode>().ToList())
+                _icon.RemoveChild(node);
+            foreach (Anchor anchor in _anchors)
+                anchor.Save(_icon, anchor.DataNode, _nsmgr);
+            XmlNode label = _icon.SelectSingleNode("y:LabelAt", _nsmgr);
+            if (_labelat != null)
+                _labelat.Save(_icon, _nsmgr);
+            else if (label != null)
+                _icon.RemoveChild(label);
+            RecalcSize();
+            XmlElement range = (XmlElement)(_icon.SelectSingleNode("y:Range", _nsmgr) ?? _icon.PrependChild(doc.CreateElement("y", "Range", ns)));
+            range.SetAttribute("MinX", _minx.ToString(CultureInfo.InvariantCulture));
+            range.SetAttribute("MinY", (-_maxy).ToString(CultureInfo.InvariantCulture));
+            range.SetAttribute("MaxX", _maxx.ToString(CultureInfo.InvariantCulture));
+            range.SetAttribute("MaxY", (-_miny).ToString(CultureInfo.InvariantCulture));
+            IconField field = new IconField(KBase, _icon, _nsmgr);
+            field.Load();
+            field.CalcFields();
+            field.SaveFields(doc, ns);
+        }
+
+        //
+        // The elements' XAML: live (bindings kept) or current (values of now), anchors resolved when asked.
+        //
+        public string ExportXaml(bool current, bool resolveanchor)
+        {
+            return string.Concat(Elements.Select(e => e.GenXaml(current, resolveanchor)));
+        }
+
+        //
+        // The SVG of the elements, ports and anchors, with the gradients their fills name.
+        //
+        public string ExportSvg()
+        {
+            RecalcSize();
+            string svg = string.Format(CultureInfo.InvariantCulture,
+                "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"{0} {1} {2} {3}\"><defs>",
+                _minx, _miny, _maxx - _minx, _maxy - _miny);
+            svg += Linear("linearx", "1", "0") + Linear("lineary", "0", "1");
+            svg += Radial("radial", "50%", "50%") + Radial("topradial", "50%", "100%") + Radial("bottomradial", "50%", "0%") +
+                Radial("leftradial", "100%", "50%") + Radial("rightradial", "0%", "50%") + "</defs>";
+            svg += string.Concat(Elements.Select(e => e.GenSvg()));
+            svg += string.Concat(_ports.Select(p => p.GenSvg()));
+            svg += string.Concat(_anchors.Select(a => a.GenSvg(a.DataNode)));
+            return svg + "</svg>";
+        }
+
+        private static string Linear(string id, string x2, string y2)
+        {
+            return "<linearGradient id=\"" + id + "\" x1=\"0\" y1=\"0\" x2=\"" + x2 + "\" y2=\"" + y2 + "\">" + Stops() + "</linearGradient>";
+        }
+
+        private static string Radial(string id, string cx, string cy)
+        {
+            return "<radialGradient id=\"" + id + "\" cx=\"" + cx + "\" cy=\"" + cy + "\" fx=\"" + cx + "\" fy=\"" + cy + "\">" + Stops() + "</radialGradient>";
+        }
+
+        private static string Stops()
+        {
+            return "<stop offset=\"0\" stop-color=\"white\"/><stop offset=\"1\" stop-color=\"black\"/>";
+        }
+
+        private IEnumerable<XmlElement> Params(params string[] types)
+        {
+            return _attribnode.ChildNodes.OfType<XmlElement>().Where(n => types.Contains(n.GetAttribute("type")));
+        }
+
+        private XmlNode Param(string name)
+        {
+            return _attribnode.ChildNodes.OfType<XmlElement>().FirstOrDefault(n => n.Name == name);
+        }
+
+        //
+        // The standard gradient fills that ship with the library, then the icon's own.
+        //
+        private void LoadGradients()
+        {
+            XmlDocument doc = new XmlDocument();
+            _gradientsnode = doc.AppendChild(doc.CreateElement("y", "Gradients", _nsmgr.LookupNamespace("y")));
+            XmlDocument standard = new XmlDocument();
+            using (var stream = typeof(IconCtrl).Assembly.GetManifestResourceStream("IconCtrl.Gradients.xml"))
+                standard.Load(stream);
+            foreach (XmlNode node in standard.DocumentElement.SelectNodes("Gradient").Cast<XmlNode>()
+                .Concat(_icon.SelectNodes("y:Gradient", _nsmgr).Cast<XmlNode>()))
+                SetGradient(node.Attributes["name"].Value, node.InnerText);
+        }
+
+        private void SetGradient(string name, string xaml)
+        {
+            XmlNode old = _gradientsnode.SelectSingleNode("y:Gradient[@name='" + name + "']", _nsmgr);
+            if (old != null)
+                _gradientsnode.RemoveChild(old);
+            XmlDocument doc = _gradientsnode.OwnerDocument;
+            XmlElement gradient = doc.CreateElement("y", "Gradient", _gradientsnode.NamespaceURI);
+            gradient.SetAttribute("name", name);
+            gradient.AppendChild(doc.CreateCDataSection(xaml));
+            _gradientsnode.AppendChild(gradient);
+        }
+
+        //
+        // WholeList: the choice lists and the element, port and anchor lists.
+        //
+        private void CreateWholeList()
+        {
+            _wholelist = new XmlDocument();
+            XmlNode root = _wholelist.AppendChild(_wholelist.CreateElement("IconModel"));
+            XmlNode attributes = AddItem(root, "Attributes", null);
+            foreach (string color in new[] { "None", "Default" }.Concat(Params("COLOR", "ColorAnimation").Select(p => "@" + p.Name)))
+            {
+                AddItem(attributes, "Stroke", color);
+                AddItem(attributes, "Fill", color);
+            }
+            foreach (XmlNode gradient in _gradientsnode.ChildNodes)
+                AddItem(attributes, "Fill", gradient.Attributes["name"].Value);
+            AddItem(root, "Visibility", "----");
+            foreach (XmlNode param in Params("Visibility"))
+                AddItem(root, "Visibility", param.Name);
+            AddItem(root, "Parameter", "----");
+            foreach (XmlNode param in Params("double", "int", "DoubleAnimation"))
+                AddItem(root, "Parameter", param.Name);
+            _elementlist = AddItem(root, "Elements", null);
+            _portlist = AddItem(root, "Ports", null);
+            _anchorlist = AddItem(root, "Anchors", null);
+        }
+
+        private XmlNode AddItem(XmlNode parent, string name, string text)
+        {
+            XmlNode node = parent.AppendChild(parent.OwnerDocument.CreateElement(name));
+            if (text != null)
+                node.InnerText = text;
+            return node;
+        }
+
+        //
+        // Reads y:Xaml as XML (for each element's XmlNode) and as WPF shapes.
+        //
+        private void LoadXaml(string xaml)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<Canvas>" + xaml + "</Canvas>");
+            string wrap = "<Canvas xmlns=\"" + WpfNs + "\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\"" +
+                " xmlns:local=\"clr-namespace:IconCtrl;assembly=IconCtrl\">" +
+                "<Canvas.Resources><local:Calc x:Key=\"Calc\"/><local:MCalc x:Key=\"MCalc\"/></Canvas.Resources>";
+            Canvas root = (Canvas)XamlReader.Parse(wrap + Regex.Replace(xaml, GradientPlaceholder, "") + "</Canvas>");
+            LoadChildren(root, doc.DocumentElement, null);
+        }
+
+        private void LoadChildren(Canvas canvas, XmlNode xml, Group group)
+        {
+            List<UIElement> shapes = canvas.Children.Cast<UIElement>().ToList();
+            List<XmlNode> nodes = xml.ChildNodes.OfType<XmlElement>().Where(n => !n.Name.Contains(".")).Cast<XmlNode>().ToList();
+            canvas.Children.Clear();
+            Element last = null;
+            for (int i = 0; i < shapes.Count; i++)
+            {
+                string tag = (shapes[i] as Canvas)?.Tag as string;
+                if (tag == "ArrowAtStart" || tag == "ArrowAtEnd")
+                {
+                    // an arrow head belongs to the line or polyline before it
+                    if (last != null && (last.ArrowAttached & (tag == "ArrowAtStart" ? 1 : 2)) != 0)
+                        last.SetArrow((Canvas)shapes[i]);
+                    else if (last is Line)
+                        ((Line)last).AddArrow((Canvas)shapes[i], false);
+                    continue;
+                }
+                Element element = Wrap(shapes[i], nodes[i], group);
+                if (element == null)
+                    continue;
+                last = element;
+                if (group != null)
+                {
+                    group.Add(element);
+                    continue;
+                }
+                _layer.Children.Add(element);
+                _layer.Elements.Add(element);
+                _elementlist.AppendChild(element.GetXml(_wholelist));
+                foreach (Element el in AllOf(element))
+                {
+                    if (el.Fill != null && _gradientsnode.SelectSingleNode("y:Gradient[@name='" + el.Fill + "']", _nsmgr) != null)
+                        el.ChangeProperty("Fill", el.Fill, null, null);
+                    if (el.Stroke != null && el.Stroke.StartsWith("@") && AnimatedBrush(el.Stroke.Substring(1)) != null)
+                        el.ChangeProperty("Stroke", el.Stroke, null, null);
+                }
+            }
+        }
+
+        private Element Wrap(UIElement shape, XmlNode node, Group group)
+        {
+            Element element = null;
+            if (shape is Canvas)
+            {
+                Group g = new Group((Canvas)shape, this, ++_groupid);
+                g.Parent = group;
+                LoadChildren((Canvas)shape, node, g);
+                g.CalcSize(false);
+                return g;
+            }
+            if (shape is System.Windows.Shapes.Line)
+                element = new Line(shape);
+            else if (shape is System.Windows.Shapes.Rectangle)
+                element = new Rectangle((System.Windows.Shapes.Rectangle)shape);
+            else if (shape is System.Windows.Shapes.Ellipse)
+                element = new Ellipse((System.Windows.Shapes.Ellipse)shape);
+            else if (shape is System.Windows.Shapes.Polygon)
+                element = new Polygon((System.Windows.Shapes.Polygon)shape);
+            else if (shape is System.Windows.Shapes.Polyline)
+                element = new Polyline((System.Windows.Shapes.Polyline)shape);
+            else if (shape is System.Windows.Shapes.Path)
+            {
+                var path = (System.Windows.Shapes.Path)shape;
+                if (path.Data.ToString().Contains("Q"))
+                    element = new PolyCurve(path);
+                else
+                    element = new Path(path);
+            }
+            else if (shape is TextBlock)
+                element = new Text((TextBlock)shape);
+            if (element == null)
+                return null;
+            element.Control = this;
+            element.XmlNode(node);
+            return element;
+        }
+
+        // An element and, for a group, all its members
+        private IEnumerable<Element> AllOf(Element element)
+        {
+            yield return element;
+            if (element is Group)
+                foreach (Element member in ((Group)element).Members)
+                    foreach (Element el in AllOf(member))
+                        yield return el;
+        }
+
+        private IEnumerable<Element> AllElements()
+        {
+            return _layer.Elements.SelectMany(AllOf).ToList();
+        }
+
+        //
+        // Undo history.
+        //
+        public void AddToHistory(HistoryCode code, HistorySubcode subcode, BaseObj obj, string description, bool append = false)
+        {
+            HistoryGroup open = _opengroup == null ? null : (HistoryGroup)_opengroup.Item;
+            if (code == HistoryCode.Group)
+            {
+                if (subcode == HistorySubcode.GroupBegin)
+                {
+                    _opengroup = new History();
+                    _opengroup.Commit(code, subcode, obj, description, this);
+                }
+                else if (open != null)
+                {
+                    History group = _opengroup;
+                    _opengroup = null;
+                    if (!open.Empty)
+                        PushHistory(group);
+                }
+                return;
+            }
+            if (append)
+            {
+                History last = open != null ? open.GetLast : _undo.LastOrDefault();
+                if (last != null)
+                    last.Commit(code, subcode, obj, description, this, true);
+                return;
+            }
+            History history = new History();
+            if (!history.Commit(code, subcode, obj, description, this))
+                return;
+            if (open != null)
+                open.Add(history);
+            else
+                PushHistory(history);
+        }
+
+        private void PushHistory(History history)
+        {
+            _undo.Add(history);
+            _redo.Clear();
+        }
+
+        //
+        // Undoes the last entry; answers its description, or null when there is none.
+        //
+        public string Undo()
+        {
+            return MoveHistory(_undo, _redo, true);
+        }
+
+        public string Redo()
+        {
+            return MoveHistory(_redo, _undo, false);
+        }
+
+        private string MoveHistory(List<History> from, List<History> to, bool undo)
+        {
+            if (from.Count == 0)
+                return null;
+            History history = from[from.Count - 1];
+            from.RemoveAt(from.Count - 1);
+            List<string> modified = new List<string>();
+            if (undo)
+                history.Undo(this, ref modified);
+            else
+                history.Redo(this, ref modified);
+            to.Add(history);
+            RecalcSize();
+            return history.Description;
+        }
+
+        //
+        // Brushes and gradients.
+        //
+        public AnimatedBrush AnimatedBrush(string name)
+        {
+            AnimatedBrush brush;
+            return name != null && _animatedbrushes.TryGetValue(name, out brush) ? brush : null;
+        }
+
+        //
+        // Parses a gradient definition; stops naming a ColorAnimation parameter make it animated.
+        //
+        public Brush CreateGradientBrush(string name, XmlNode brush)
+        {
+            AnimatedBrush existing = AnimatedBrush(name);
+            if (existing != null && !(existing.Brush is SolidColorBrush))
+                return existing.Brush;
+            XmlNode copy = brush.Clone();
+            XmlNodeList stopnodes = copy.SelectNodes(".//*[local-name()='GradientStop']");
+            AnimatedBrush[] stops = new AnimatedBrush[stopnodes.Count];
+            bool animated = false;
+            for (int i = 0; i < stopnodes.Count; i++)
+            {
+                XmlAttribute color = stopnodes[i].Attributes["Color"];
+                if (color == null)
+                    continue;
+                string pname = color.Value.TrimStart('@');
+                AnimatedBrush ab = AnimatedBrush(pname);
+                XmlNode param = Param(pname);
+                if (ab != null && ab.Brush is SolidColorBrush)
+                {
+                    stops[i] = ab;
+                    animated = true;
+                    color.Value = "Black";
+                }
+                else if (param != null)
+                    color.Value = param.InnerText;
+            }
+            string xaml = copy.OuterXml;
+            if (copy.NamespaceURI == "")
+                xaml = xaml.Insert(copy.Name.Length + 1, " xmlns=\"" + WpfNs + "\"");
+            GradientBrush gb = (GradientBrush)XamlReader.Parse(xaml);
+            if (animated)
+                _animatedbrushes[name] = new AnimatedBrush(name, gb, stops, this);
+            return gb;
+        }
+
+        public void UpdateAnimatedGradient(AnimatedBrush brush, bool run)
+        {
+            foreach (AnimatedBrush ab in _animatedbrushes.Values.ToList())
+                ab.UpdateFromChild(brush, run);
+        }
+
+        //
+        // A Gradient parameter (base, color1, color2) changed: rebuild its definition and refill.
+        //
+        public void UpdateDerivedGradient(XmlNode param)
+        {
+            XmlNode basenode = _gradientsnode.SelectSingleNode("y:Gradient[@name='" + param.Attributes["base"].Value + "']", _nsmgr);
+            if (basenode == null)
+                return;
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(basenode.FirstChild.InnerText);
+            XmlNodeList stops = doc.SelectNodes("//*[local-name()='GradientStop']");
+            stops[0].Attributes["Color"].Value = param.Attributes["color1"].Value;
+            stops[stops.Count - 1].Attributes["Color"].Value = param.Attributes["color2"].Value;
+            SetGradient(param.Name, doc.DocumentElement.OuterXml);
+            _animatedbrushes.Remove(param.Name);
+            if (_layer != null)
+                foreach (Element element in AllElements())
+                    element.UpdateGradientBrush(param.Name, _gradientsnode, _nsmgr);
+        }
+
+        //
+        // Double animations reach the groups' angle maps and the anchors' parameters.
+        //
+        public void ToggleAnimation(bool run, string name)
+        {
+            foreach (Group group in Elements.OfType<Group>())
+                group.Run(run, name);
+            foreach (Anchor anchor in _anchors)
+                anchor.Run(run, name);
+        }
+
+        public void UpdateAnimation(XmlNode node)
+        {
+            foreach (Group group in Elements.OfType<Group>())
+                group.UpdateAnimation(node);
+            foreach (Anchor anchor in _anchors)
+                anchor.UpdateAnimation(node);
+        }
+
+        public void AddLocalColor(string color)
+        {
+            XmlNode attributes = _wholelist.DocumentElement.SelectSingleNode("Attributes");
+            foreach (string list in new[] { "Stroke", "Fill" })
+                if (!attributes.SelectNodes(list).Cast<XmlNode>().Any(n => n.InnerText == color))
+                    AddItem(attributes, list, color);
+        }
+
+        //
+        // The text between 'from' and the next 'to'.
+        //
+        public string ExtractSubstring(string s, char from, char to)
+        {
+            int start = s.IndexOf(from) + 1;
+            int end = s.IndexOf(to, start);
+            return s.Substring(start, end - start);
+        }
+
+        public string GetAttribValue(string name, string conversion)
+        {
+            XmlNode param = Param(name);
+            string value = param == null ? "0" : param.InnerText;
+            if (!string.IsNullOrEmpty(conversion))
+                value = (string)new Calc().Convert(value, null, conversion, null);
+            return value;
+        }
+
+        //
+        // Element id: the top-level index (plus offset), then member indexes inside groups.
+        //
+        public Element FindElement(string id, int offset)
+        {
+            int dot = id.IndexOf('.');
+            Element element = Elements[int.Parse(dot < 0 ? id : id.Substring(0, dot)) + offset];
+            return dot < 0 ? element : ((Group)element).FindMember(id.Substring(dot + 1));
+        }
+
+        public string GetElementIndex(Element element)
+        {
+            for (int i = 0; i < Elements.Count; i++)
+            {
+                if (Elements[i] == element)
+                    return i.ToString();
+                string ids = Elements[i] is Group ? ((Group)Elements[i]).GetMemberIndex(element) : "";
+                if (!string.IsNullOrEmpty(ids))
+                    return i + "." + ids;
+            }
+            return "";
+        }
+
+        public Port FindPort(string name)
+        {
+            return _ports.FirstOrDefault(p => p.Name == name);
+        }
+
+        public string PortTypeDisplayName(string type)
+        {
+            string name;
+            if (type != null && _porttypes != null && _porttypes.TryGetValue(type, out name))
+                return name;
+            return type;
+        }
+
+        //
+        // Recomputes group bounds and the drawing's extent; the port outline is made anew.
+        //
+        public void RecalcSize()
+        {
+            foreach (Element element in AllElements())
+                if (element is Group)
+                    ((Group)element).CalcSize(false);
+            _minx = _miny = 1e10;
+            _maxx = _maxy = -1e10;
+            _layer.GetField(ref _minx, ref _miny, ref _maxx, ref _maxy);
+            if (_minx > _maxx)
+                _minx = _miny = _maxx = _maxy = 0;
+            IconPanel.Margin = new Thickness(Math.Max(0, 50 - _minx), Math.Max(0, 50 - _miny), 0, 0);
+            if (_locator != null)
+                _locator.Reset();
+        }
+
+        public void RefreshElements()
+        {
+            foreach (Element element in Elements)
+                _layer.Children.Remove(element);
+            for (int i = 0; i < Elements.Count; i++)
+                _layer.Children.Insert(i, Elements[i]);
+        }
+
+        public XmlNode NextElementNode(XmlNode node)
+        {
+            return node.NextSibling;
+        }
+
+        public XmlNode PreviousElementNode(XmlNode node)
+        {
+            return node.PreviousSibling;
+        }
+
+        public void RemoveLabel()
+        {
+            IconPanel.Children.Remove(_labelat);
+            _labelat = null;
+        }
+
+        public void RestoreLabel(LabelAt labelat)
+        {
+            _labelat = labelat;
+            IconPanel.Children.Add(labelat);
+        }
+
+        //
+        // Tagging a handle or a port to an anchor.
+        //
+        public void HandleQuery(Element element, string id)
+        {
+            _queryelement = element;
+            _queryport = null;
+            _queryid = id;
+            ShowAnchorSelector();
+        }
+
+        public void HandleQuery(Port port, string id)
+        {
+            _queryelement = null;
+            _queryport = port;
+            _queryid = id;
+            ShowAnchorSelector();
+        }
+
+        private void ShowAnchorSelector()
+        {
+            if (OnPfs || _anchors.Count == 0)
+                return;
+            AnchorSelector selector = new AnchorSelector(this);
+            foreach (Anchor anchor in _anchors)
+                selector.AnchorList.Items.Add(anchor.Name);
+            _querypopup = new Popup();
+            _querypopup.Child = selector;
+            _querypopup.Placement = PlacementMode.MousePoint;
+            _querypopup.StaysOpen = false;
+            _querypopup.IsOpen = true;
+        }
+
+        public void AnchorSelected(int index)
+        {
+            _querypopup.IsOpen = false;
+            if (_queryelement != null)
+                _queryelement.TagAnchor(_queryid, _anchors[index]);
+            else if (_queryport != null)
+                _queryport.TagAnchor(_queryid, _anchors[index]);
+        }
+
+        //
+        // Drags: the mouse-down handlers start them, the mouse handlers below carry them.
+        //
+        public Port DragPort
+        {
+            get { return _dragport; }
+            set
+            {
+                _dragport = null;
+                if (OnPfs || value == null)
+                    return;
+                AddToHistory(HistoryCode.Port, HistorySubcode.Move, value, null);
+                _locator.Selected(value);
+                _dragport = value;
+            }
+        }
+
+        public bool DragElement(Element element)
+        {
+            if (OnPfs)
+                return false;
+            _dragelement = element;         // a group's handler comes after its member's
+            return true;
+        }
+
+        public bool DragAnchor(Anchor anchor)
+        {
+            if (OnPfs)
+                return false;
+            AddToHistory(HistoryCode.Anchor, HistorySubcode.Move, anchor, null);
+            _draganchor = anchor;
+            return true;
+        }
+
+        public bool DragLabelAt(LabelAt labelat)
+        {
+            if (OnPfs)
+                return false;
+            AddToHistory(HistoryCode.Label, HistorySubcode.Move, labelat, null);
+            _draglabel = labelat;
+            return true;
+        }
+
+        public void ResizeElement(Element element, string handle)
+        {
+            if (OnPfs)
+                return;
+            AddToHistory(HistoryCode.Move, handle == "scale" ? HistorySubcode.Scale : HistorySubcode.Resize, element, null);
+            element.StartResize(handle);
+            _resizeelement = element;
+            _resizehandle = handle;
+        }
+
+        private void Viewport_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (_layer == null || OnPfs)
+                return;
+            _start = _last = e.GetPosition(IconPanel);
+            if (_dragelement != null)
+            {
+                if (!_selection.Contains(_dragelement))
+                {
+                    if ((Keyboard.Modifiers & ModifierKeys.Control) == 0)
+                        ClearSelection();
+                    Select(_dragelement);
+                }
+            }
+            else if (_resizeelement == null && _dragport == null && _draganchor == null && _draglabel == null)
+            {
+                ClearSelection();
+                _band = new System.Windows.Shapes.Rectangle();
+                _band.Stroke = Brushes.Blue;
+                _band.StrokeDashArray = new DoubleCollection(new double[] { 2, 2 });
+                Canvas.SetLeft(_band, _start.X);
+                Canvas.SetTop(_band, _start.Y);
+                IconPanel.Children.Add(_band);
+            }
+            Viewport.CaptureMouse();
+        }
+
+        private void Viewport_MouseMove(object sender, MouseEventArgs e)
+        {
+            if (!Viewport.IsMouseCaptured)
+                return;
+            Point p = e.GetPosition(IconPanel);
+            double dx = p.X - _start.X;
+            double dy = p.Y - _start.Y;
+            if (_dragport != null)
+                _locator.MovePort(p);
+            else if (_resizeelement != null)
+                _resizeelement.HandleMove(_resizehandle, p.X, p.Y);
+            else if (_draganchor != null)
+            {
+                _draganchor.Move(p.X - _last.X, p.Y - _last.Y);
+                _draganchor.Drag(dx, dy);
+            }
+            else if (_draglabel != null)
+                _draglabel.Move(p.X - _last.X, p.Y - _last.Y);
+            else if (_dragelement != null)
+            {
+                foreach (Element element in _selection)
+                {
+                    // the element's own offset, the one BaseObj.Move resets
+                    var offset = (TranslateTransform)((TransformGroup)element.RenderTransform).Children[element is Group ? 2 : 0];
+                    offset.X = dx;
+                    offset.Y = dy;
+                }
+            }
+            else if (_band != null)
+            {
+                Canvas.SetLeft(_band, Math.Min(p.X, _start.X));
+                Canvas.SetTop(_band, Math.Min(p.Y, _start.Y));
+                _band.Width = Math.Abs(dx);
+                _band.Height = Math.Abs(dy);
+            }
+            _last = p;
+        }
+
+        private void Viewport_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            Point p = e.GetPosition(IconPanel);
+            double dx = p.X - _start.X;
+            double dy = p.Y - _start.Y;
+            if (_dragport != null)
+            {
+                _dragport.Highlight(false, false);
+                _dragport = null;
+            }
+            else if (_resizeelement != null)
+            {
+                _resizeelement.HandleMoveEnd(_resizehandle);
+                _resizeelement.EndResize(_resizehandle);
+                _resizeelement.RefreshHandles();
+                _resizeelement = null;
+                RecalcSize();
+            }
+            else if (_draganchor != null)
+            {
+                _draganchor.EndMove();
+                _draganchor = null;
+            }
+            else if (_draglabel != null)
+            {
+                _draglabel.EndMove();
+                _draglabel = null;
+            }
+            else if (_dragelement != null)
+            {
+                if (dx != 0 || dy != 0)
+                    MoveSelection(dx, dy);
+                _dragelement = null;
+            }
+            else if (_band != null)
+            {
+                var rect = new System.Drawing.Rectangle((int)Canvas.GetLeft(_band), (int)Canvas.GetTop(_band),
+                    (int)Math.Ceiling(_band.Width), (int)Math.Ceiling(_band.Height));
+                IconPanel.Children.Remove(_band);
+                _band = null;
+                foreach (Element element in Elements)
+                    if (element.Contained(rect))
+                        Select(element);
+            }
+            Viewport.ReleaseMouseCapture();
+        }
+
+        // A selection of several moves as one history group
+        private void MoveSelection(double dx, double dy)
+        {
+            bool several = _selection.Count > 1;
+            if (several)
+                AddToHistory(HistoryCode.Group, HistorySubcode.GroupBegin, null, "Move");
+            foreach (Element element in _selection)
+            {
+                AddToHistory(HistoryCode.Move, HistorySubcode.Move, element, null);
+                element.Move(dx, dy);
+            }
+            if (several)
+                AddToHistory(HistoryCode.Group, HistorySubcode.GroupEnd, null, null);
+            RecalcSize();
+        }
+
+        private void Select(Element element)
+        {
+            element.Highlight(true, null);
+            element.ShowHandles(true);
+            element.SetSelected(true);
+            _selection.Add(element);
+        }
+
+        private void ClearSelection()
+        {
+            foreach (Element element in _selection)
+            {
+                element.Highlight(false, null);
+                element.SetSelected(false);
+            }
+            foreach (Element element in AllElements())
+                element.ShowHandles(false);
+            _selection.Clear();
+        }
+    }
+}

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows;
+using System.Windows.Controls;
+using HistorySubcode = IconCtrl.HistorySubcode;
 using System.Xml;
 
 namespace IconEditor
@@ -26,6 +28,51 @@ namespace IconEditor
             adsmap.Load(Path.Combine(_folder, "adsmap.xml"));
             var porttypes = new Dictionary<string, string> { { "PIP_L_PR", "Liquid Pipe" } };
             Editor.Load(_icon.DocumentElement, nsmgr, parameters, adsmap, porttypes);
+        }
+
+        private void Tool_Click(object sender, RoutedEventArgs e)
+        {
+            Editor.Tool = (string)((FrameworkElement)e.OriginalSource).Tag;
+        }
+
+        private void Undo_Click(object sender, RoutedEventArgs e)
+        {
+            Title = "Icon Editor - Undo " + Editor.Undo();
+        }
+
+        private void Redo_Click(object sender, RoutedEventArgs e)
+        {
+            Title = "Icon Editor - Redo " + Editor.Redo();
+        }
+
+        private void Delete_Click(object sender, RoutedEventArgs e)
+        {
+            Editor.Delete();
+        }
+
+        private void Raise_Click(object sender, RoutedEventArgs e)
+        {
+            Editor.Raise(true);
+        }
+
+        private void Lower_Click(object sender, RoutedEventArgs e)
+        {
+            Editor.Raise(false);
+        }
+
+        private void RotateFlip_Click(object sender, RoutedEventArgs e)
+        {
+            Editor.RotateFlip((HistorySubcode)Enum.Parse(typeof(HistorySubcode), (string)((Button)sender).Tag));
+        }
+
+        private void Group_Click(object sender, RoutedEventArgs e)
+        {
+            Editor.GroupSelection();
+        }
+
+        private void Ungroup_Click(object sender, RoutedEventArgs e)
+        {
+            Editor.Ungroup();
         }
 
         private void Save_Click(object sender, RoutedEventArgs e)

@@ -730,6 +730,8 @@ namespace IconCtrl
                 _tform.X = x - _bx;
                 _tform.Y = y - _by;
             }
+            else
+                Resize(ref handle, x, y);
         }
         public override void HandleMoveEnd(string handle)
         {

@@ -524,12 +524,12 @@ namespace IconCtrl
         {           
             if (yvalue == true)
             {
-                _y = value;
+                _y0 = _y = value;
                 _tform.Y = _y;
             }
             else
             {
-                _x = value;
+                _x0 = _x = value;
                 _tform.X = _x;
             }
             foreach (Handle handle in _handles)
@@ -594,7 +594,7 @@ namespace IconCtrl
                 _handles[i].UntagAnchor();
 
             // Disconnect from the port
-            foreach (Port port in _ports)
+            foreach (Port port in _ports.ToArray())
                 port.UntagAnchor(this);
         }
 

@@ -62,6 +62,12 @@ namespace IconCtrl
         private Port _queryport;
         private string _queryid;
         private Popup _querypopup;
+        // drawing tools
+        private static readonly string[] _polygonal = { "Polygon", "Polyline", "Curve" };
+        private string _tool = "Select";
+        private System.Windows.Shapes.Polyline _jig;
+        private Port _selectedport;
+        private Anchor _selectedanchor;
 
         public IconCtrl()
         {
@@ -771,6 +777,22 @@ namespace IconCtrl
         }
 
         //
+        // The tool for the caller's toolbar: Select, Line, Arrow, Rectangle, Ellipse, Arc,
+        // Polygon, Polyline, Curve, Cloud, Text, Port, Anchor or Label.
+        //
+        public string Tool
+        {
+            get { return _tool; }
+            set
+            {
+                if (_jig != null)
+                    _layer.Children.Remove(_jig);
+                _jig = null;
+                _tool = value;
+            }
+        }
+
+        //
         // Drags: the mouse-down handlers start them, the mouse handlers below carry them.
         //
         public Port DragPort
@@ -779,17 +801,17 @@ namespace IconCtrl
             set
             {
                 _dragport = null;
-                if (OnPfs || value == null)
+                if (OnPfs || _tool != "Select" || value == null)
                     return;
                 AddToHistory(HistoryCode.Port, HistorySubcode.Move, value, null);
                 _locator.Selected(value);
-                _dragport = value;
+                _dragport = _selectedport = value;
             }
         }
 
         public bool DragElement(Element element)
         {
-            if (OnPfs)
+            if (OnPfs || _tool != "Select")
                 return false;
             _dragelement = element;         // a group's handler comes after its member's
             return true;
@@ -797,16 +819,16 @@ namespace IconCtrl
 
         public bool DragAnchor(Anchor anchor)
         {
-            if (OnPfs)
+            if (OnPfs || _tool != "Select")
                 return false;
             AddToHistory(HistoryCode.Anchor, HistorySubcode.Move, anchor, null);
-            _draganchor = anchor;
+            _draganchor = _selectedanchor = anchor;
             return true;
         }
 
         public bool DragLabelAt(LabelAt labelat)
         {
-            if (OnPfs)
+            if (OnPfs || _tool != "Select")
                 return false;
             AddToHistory(HistoryCode.Label, HistorySubcode.Move, labelat, null);
             _draglabel = labelat;
@@ -815,7 +837,7 @@ namespace IconCtrl
 
         public void ResizeElement(Element element, string handle)
         {
-            if (OnPfs)
+            if (OnPfs || _tool != "Select")
                 return;
             AddToHistory(HistoryCode.Move, handle == "scale" ? HistorySubcode.Scale : HistorySubcode.Resize, element, null);
             element.StartResize(handle);
@@ -828,39 +850,54 @@ namespace IconCtrl
             if (_layer == null || OnPfs)
                 return;
             _start = _last = e.GetPosition(IconPanel);
-            if (_dragelement != null)
+            Viewport.CaptureMouse();
+            if (_tool != "Select")
+                Draw(_start, e.ClickCount);
+            else if (_dragport != null || _draganchor != null)
+                ClearSelection();
+            else
             {
-                if (!_selection.Contains(_dragelement))
+                _selectedport = null;
+                _selectedanchor = null;
+                if (_dragelement != null)
                 {
-                    if ((Keyboard.Modifiers & ModifierKeys.Control) == 0)
-                        ClearSelection();
-                    Select(_dragelement);
+                    if (!_selection.Contains(_dragelement))
+                    {
+                        if ((Keyboard.Modifiers & ModifierKeys.Control) == 0)
+                            ClearSelection();
+                        Select(_dragelement);
+                    }
+                }
+                else if (_resizeelement == null && _draglabel == null)
+                {
+                    ClearSelection();
+                    _band = new System.Windows.Shapes.Rectangle();
+                    _band.Stroke = Brushes.Blue;
+                    _band.StrokeDashArray = new DoubleCollection(new double[] { 2, 2 });
+                    Canvas.SetLeft(_band, _start.X);
+                    Canvas.SetTop(_band, _start.Y);
+                    IconPanel.Children.Add(_band);
                 }
             }
-            else if (_resizeelement == null && _dragport == null && _draganchor == null && _draglabel == null)
-            {
-                ClearSelection();
-                _band = new System.Windows.Shapes.Rectangle();
-                _band.Stroke = Brushes.Blue;
-                _band.StrokeDashArray = new DoubleCollection(new double[] { 2, 2 });
-                Canvas.SetLeft(_band, _start.X);
-                Canvas.SetTop(_band, _start.Y);
-                IconPanel.Children.Add(_band);
-            }
-            Viewport.CaptureMouse();
         }
 
         private void Viewport_MouseMove(object sender, MouseEventArgs e)
         {
-            if (!Viewport.IsMouseCaptured)
-                return;
             Point p = e.GetPosition(IconPanel);
             double dx = p.X - _start.X;
             double dy = p.Y - _start.Y;
-            if (_dragport != null)
+            if (_jig != null)
+                MoveJig(p);
+            else if (!Viewport.IsMouseCaptured)
+                return;
+            else if (_dragport != null)
                 _locator.MovePort(p);
             else if (_resizeelement != null)
+            {
                 _resizeelement.HandleMove(_resizehandle, p.X, p.Y);
+                if (_resizehandle.StartsWith("i"))
+                    _resizehandle = _resizehandle.Substring(1);     // the inserted point goes on as its own handle
+            }
             else if (_draganchor != null)
             {
                 _draganchor.Move(p.X - _last.X, p.Y - _last.Y);
@@ -893,7 +930,16 @@ namespace IconCtrl
             Point p = e.GetPosition(IconPanel);
             double dx = p.X - _start.X;
             double dy = p.Y - _start.Y;
-            if (_dragport != null)
+            if (_jig != null)
+            {
+                if (_polygonal.Contains(_tool))
+                    return;                 // clicked points go on until a double-click
+                if (_jig.Points.Count == 2 ? dx != 0 || dy != 0 : dx != 0 && dy != 0)
+                    EndDraw(_jig.Points);
+                else
+                    Tool = _tool;           // a click without a drag draws nothing
+            }
+            else if (_dragport != null)
             {
                 _dragport.Highlight(false, false);
                 _dragport = null;
@@ -919,7 +965,7 @@ namespace IconCtrl
             else if (_dragelement != null)
             {
                 if (dx != 0 || dy != 0)
-                    MoveSelection(dx, dy);
+                    Each(_selection, "Move", el => { AddToHistory(HistoryCode.Move, HistorySubcode.Move, el, null); el.Move(dx, dy); });
                 _dragelement = null;
             }
             else if (_band != null)
@@ -935,18 +981,294 @@ namespace IconCtrl
             Viewport.ReleaseMouseCapture();
         }
 
-        // A selection of several moves as one history group
-        private void MoveSelection(double dx, double dy)
+        //
+        // Drawing with a tool: a rubber line or rectangle, or clicked points ended by a double-click.
+        //
+        private void Draw(Point p, int clicks)
         {
-            bool several = _selection.Count > 1;
-            if (several)
-                AddToHistory(HistoryCode.Group, HistorySubcode.GroupBegin, null, "Move");
-            foreach (Element element in _selection)
+            if (_polygonal.Contains(_tool))
             {
-                AddToHistory(HistoryCode.Move, HistorySubcode.Move, element, null);
-                element.Move(dx, dy);
+                if (_jig == null)
+                    StartJig(p, 2);
+                else if (clicks == 2)
+                {
+                    _jig.Points.RemoveAt(_jig.Points.Count - 1);        // the point that follows the mouse
+                    if (_jig.Points.Count >= (_tool == "Polyline" ? 2 : 3))
+                        EndDraw(_jig.Points);
+                    Viewport.ReleaseMouseCapture();
+                }
+                else
+                    _jig.Points.Add(p);
             }
-            if (several)
+            else if (_tool == "Line" || _tool == "Arrow")
+                StartJig(p, 2);
+            else if (_tool == "Rectangle" || _tool == "Ellipse" || _tool == "Arc")
+                StartJig(p, 5);
+            else
+                AddAt(p);
+        }
+
+        private void StartJig(Point p, int count)
+        {
+            _jig = new System.Windows.Shapes.Polyline();
+            _jig.Stroke = Brushes.Gray;
+            _jig.StrokeDashArray = new DoubleCollection(new double[] { 2, 2 });
+            for (int i = 0; i < count; i++)
+                _jig.Points.Add(p);
+            _layer.Children.Add(_jig);
+        }
+
+        private void MoveJig(Point p)
+        {
+            PointCollection points = _jig.Points;
+            if (points.Count == 5 && !_polygonal.Contains(_tool))
+            {
+                points[1] = new Point(p.X, points[0].Y);
+                points[2] = p;
+                points[3] = new Point(points[0].X, p.Y);
+            }
+            else
+                points[points.Count - 1] = p;
+        }
+
+        private void EndDraw(PointCollection points)
+        {
+            Element element = null;
+            if (_tool == "Line" || _tool == "Arrow")
+            {
+                var line = new System.Windows.Shapes.Line();
+                line.X1 = points[0].X;
+                line.Y1 = points[0].Y;
+                line.X2 = points[1].X;
+                line.Y2 = points[1].Y;
+                if (_tool == "Line")
+                    element = new Line(line, true);
+                else
+                {
+                    line.Stroke = Brushes.Black;
+                    line.Tag = "EndArrow";
+                    element = new Arrow(line);
+                    element.ExtractProperty();          // the property strings that Line.Refresh parses
+                    element.ChangeProperty("Stroke", element.Stroke, null, null);
+                }
+            }
+            else if (_tool == "Rectangle")
+                element = new Rectangle(_jig);
+            else if (_tool == "Ellipse")
+                element = new Ellipse(_jig);
+            else if (_tool == "Arc")
+                element = new Path(_jig, false);
+            else if (_tool == "Polygon")
+                element = new Polygon(new System.Windows.Shapes.Polygon { Points = points.Clone() }, true);
+            else if (_tool == "Polyline")
+                element = new Polyline(new System.Windows.Shapes.Polyline { Points = points.Clone() }, true);
+            else if (_tool == "Curve")
+                element = new PolyCurve(new System.Windows.Shapes.Polyline { Points = points.Clone() });
+            Tool = "Select";
+            AddNew(element);
+            if (element is PolyCurve)
+                element.ChangeProperty("Stroke", element.Stroke, null, null);     // the stroke GetXml chose
+        }
+
+        // One click adds a cloud, a text, a port, an anchor or the label position
+        private void AddAt(Point p)
+        {
+            string tool = _tool;
+            Tool = "Select";
+            if (tool == "Cloud")
+            {
+                Cloud cloud = new Cloud(p.X, p.Y);
+                cloud.ExtractProperty();                // the property strings that Cloud.Refresh parses
+                Text text = new Text(p.X - 12, p.Y - 8, "Text");
+                cloud.AddText(text);
+                AddToHistory(HistoryCode.Group, HistorySubcode.GroupBegin, null, "Add Cloud");
+                AddNew(cloud);
+                AddNew(text);
+                AddToHistory(HistoryCode.Group, HistorySubcode.GroupEnd, null, null);
+            }
+            else if (tool == "Text")
+                AddNew(new Text(p.X, p.Y, "Text"));
+            else if (tool == "Port")
+            {
+                int n = _ports.Count + 1;
+                while (FindPort("P" + n) != null)
+                    n++;
+                Port port = new Port(p.X, p.Y, this, "P" + n, _ports.Count);
+                port.Render(OnPfs, true);
+                _portlist.AppendChild(port.GetXml(_wholelist));
+                _ports.Add(port);
+                IconPanel.Children.Add(port);
+                AddToHistory(HistoryCode.Port, HistorySubcode.Add, port, null);
+            }
+            else if (tool == "Anchor")
+            {
+                int n = _anchors.Count + 1;
+                while (_anchors.Any(a => a.Name == "A" + n))
+                    n++;
+                Anchor anchor = new Anchor(p.X, p.Y, this, "A" + n);
+                anchor.Render(true);
+                _anchorlist.AppendChild(anchor.GetXml(_wholelist));
+                _anchors.Add(anchor);
+                IconPanel.Children.Add(anchor);
+                AddToHistory(HistoryCode.Anchor, HistorySubcode.Add, anchor, null);
+            }
+            else if (tool == "Label" && _labelat == null)
+            {
+                LabelAt labelat = new LabelAt(p.X, p.Y, this);
+                labelat.Render(true);
+                RestoreLabel(labelat);
+                AddToHistory(HistoryCode.Label, HistorySubcode.Add, labelat, null);
+            }
+            Viewport.ReleaseMouseCapture();
+        }
+
+        private void AddNew(Element element)
+        {
+            element.Control = this;
+            _layer.Children.Add(element);
+            _layer.Elements.Add(element);
+            _elementlist.AppendChild(element.GetXml(_wholelist));
+            AddToHistory(HistoryCode.Add, HistorySubcode.Add, element, null);
+            RecalcSize();
+        }
+
+        //
+        // Commands on the selection, for the caller's buttons.
+        //
+        public void Delete()
+        {
+            List<BaseObj> objects = _selection.Cast<BaseObj>().ToList();
+            if (_selectedport != null)
+                objects.Add(_selectedport);
+            if (_selectedanchor != null)
+                objects.Add(_selectedanchor);
+            ClearSelection();
+            _selectedport = null;
+            _selectedanchor = null;
+            Each(objects, "Delete", obj =>
+            {
+                if (obj is Port)
+                {
+                    Port port = (Port)obj;
+                    AddToHistory(HistoryCode.Port, HistorySubcode.Delete, port, null);
+                    _ports.Remove(port);
+                    _portlist.RemoveChild(port.DataNode);
+                    IconPanel.Children.Remove(port);
+                }
+                else if (obj is Anchor)
+                {
+                    Anchor anchor = (Anchor)obj;
+                    AddToHistory(HistoryCode.Anchor, HistorySubcode.Delete, anchor, null);
+                    anchor.Delete();
+                    _anchors.Remove(anchor);
+                    _anchorlist.RemoveChild(anchor.DataNode);
+                    IconPanel.Children.Remove(anchor);
+                }
+                else
+                {
+                    Element element = (Element)obj;
+                    AddToHistory(HistoryCode.Delete, HistorySubcode.Delete, element, null);
+                    _layer.Children.Remove(element);
+                    Elements.Remove(element);
+                    _elementlist.RemoveChild(element.DataNode);
+                    element.Delete();
+                }
+            });
+        }
+
+        //
+        // One place up (raise) or down in z-order; the recorded subcode is the one whose undo puts it back.
+        //
+        public void Raise(bool raise)
+        {
+            if (_selection.Count != 1)
+                return;
+            Element element = _selection[0];
+            int index = Elements.IndexOf(element);
+            if (index < 0 || (raise ? index == Elements.Count - 1 : index == 0))
+                return;
+            AddToHistory(HistoryCode.ZIndex, raise ? HistorySubcode.Lower : HistorySubcode.Raise, element, null);
+            Elements.RemoveAt(index);
+            Elements.Insert(raise ? index + 1 : index - 1, element);
+            XmlNode sibling = raise ? NextElementNode(element.DataNode) : PreviousElementNode(element.DataNode);
+            _elementlist.RemoveChild(element.DataNode);
+            if (raise)
+                _elementlist.InsertAfter(element.DataNode, sibling);
+            else
+                _elementlist.InsertBefore(element.DataNode, sibling);
+            RefreshElements();
+        }
+
+        //
+        // RotateLeft, RotateRight, Rotate180, FlipX or FlipY about each element's centre.
+        //
+        public void RotateFlip(HistorySubcode subcode)
+        {
+            string command = subcode == HistorySubcode.RotateRight ? "RotRight" :
+                subcode == HistorySubcode.FlipX ? "FlipX" : subcode == HistorySubcode.FlipY ? "FlipY" : "RotLeft";
+            int times = subcode == HistorySubcode.Rotate180 ? 2 : 1;
+            double cx, cy;
+            Each(_selection.Where(el => el is Group || el.GetCenterPoint(out cx, out cy)).ToList(), "Rotate", element =>
+            {
+                AddToHistory(HistoryCode.Move, subcode, element, null);
+                for (int i = 0; i < times; i++)
+                {
+                    if (element is Group && command.StartsWith("Rot"))
+                        ((Group)element).Rotate(command == "RotLeft");
+                    else if (element is Group)
+                        ((Group)element).Flip(command == "FlipY");
+                    else if (element.GetCenterPoint(out cx, out cy))
+                        element.Modify(command, cx, cy);
+                }
+            });
+        }
+
+        public void GroupSelection()
+        {
+            List<Element> members = Elements.Where(_selection.Contains).ToList();
+            if (members.Count < 2)
+                return;
+            ClearSelection();
+            int index = Elements.IndexOf(members[0]);
+            XmlNode next = members[0].DataNode;
+            Group group = new Group(++_groupid);
+            group.Control = this;
+            foreach (Element element in members)
+            {
+                _layer.Children.Remove(element);
+                Elements.Remove(element);
+                if (next == element.DataNode)
+                    next = next.NextSibling;
+                _elementlist.RemoveChild(element.DataNode);
+                group.Add(element);
+            }
+            group.CalcSize(true);
+            _layer.Children.Add(group);
+            Elements.Insert(index, group);
+            _elementlist.InsertBefore(group.GetXml(_wholelist), next);
+            AddToHistory(HistoryCode.Grouping, HistorySubcode.Group, group, null);
+            Select(group);
+        }
+
+        public void Ungroup()
+        {
+            List<Group> groups = _selection.OfType<Group>().Where(Elements.Contains).ToList();
+            ClearSelection();
+            Each(groups, "Ungroup", group =>
+            {
+                AddToHistory(HistoryCode.Grouping, HistorySubcode.Ungroup, group, null);
+                group.Ungroup(_layer, Elements, group.DataNode);
+            });
+        }
+
+        // An action on several objects is one history group
+        private void Each<T>(IList<T> objects, string description, Action<T> action) where T : BaseObj
+        {
+            if (objects.Count > 1)
+                AddToHistory(HistoryCode.Group, HistorySubcode.GroupBegin, null, description);
+            foreach (T obj in objects)
+                action(obj);
+            if (objects.Count > 1)
                 AddToHistory(HistoryCode.Group, HistorySubcode.GroupEnd, null, null);
             RecalcSize();
         }

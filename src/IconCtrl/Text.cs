@@ -188,13 +188,6 @@ namespace IconCtrl
             }
         }
 
-        public override bool GetCenterPoint(out double x, out double y)
-        {
-            x = _x + _width / 2;
-            y = _y + _height / 2;
-            return true;
-        }
-
         public override void Highlight(bool bOn, Handle handle)
         {
             _back.Stroke = bOn ? Brushes.Gold : Brushes.Transparent;

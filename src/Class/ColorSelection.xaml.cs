@@ -92,7 +92,7 @@ namespace IconCtrl
 
             if ( _curcolor != null ) AddAttribute( _curcolor, "border", "Transparent" );
             ScanColor(color);
-            if ( _curcolor.Name == "FillColor" )
+            if ( _curcolor?.Name == "FillColor" )
             {
                 ShowGradientDef();
             }

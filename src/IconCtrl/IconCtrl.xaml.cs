@@ -68,10 +68,18 @@ namespace IconCtrl
         private System.Windows.Shapes.Polyline _jig;
         private Port _selectedport;
         private Anchor _selectedanchor;
+        private readonly ColorSelection _strokeselection = new ColorSelection();
+        private readonly ColorSelection _fillselection = new ColorSelection();
 
         public IconCtrl()
         {
             InitializeComponent();
+            _fillselection.Fill = true;
+            foreach (ColorSelection selection in new[] { _strokeselection, _fillselection })
+            {
+                selection.ColorSelected += Color_Selected;
+                ColorPanel.Children.Add(selection);
+            }
         }
 
         // Icon flavours and the read-only flowsheet mode, set before loading
@@ -166,6 +174,7 @@ namespace IconCtrl
             foreach (XmlNode param in Params("Gradient"))
                 UpdateDerivedGradient(param);
             CreateWholeList();
+            SidePanel.DataContext = _wholelist.DocumentElement;
             _layer = new Layer(IconPanel);
             XmlNode xaml = icon.SelectSingleNode("y:Xaml", nsmgr);
             if (xaml != null)
@@ -1273,12 +1282,205 @@ namespace IconCtrl
             RecalcSize();
         }
 
+        //
+        // The model tree: an edit in a tree control goes to its object, its history entry first.
+        //
+        private void Edit_KeyUp(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Return)
+                Edit((FrameworkElement)sender, ((TextBox)sender).Text, -1);
+        }
+
+        private void Edit_Closed(object sender, EventArgs e)
+        {
+            ComboBox combo = (ComboBox)sender;
+            object item = combo.SelectedItem;
+            if (item is XmlNode)
+                Edit(combo, ((XmlNode)item).InnerText, combo.SelectedIndex);
+            else if (item is ComboBoxItem)
+                Edit(combo, (string)((ComboBoxItem)item).Content, combo.SelectedIndex);
+        }
+
+        private void Edit_Click(object sender, RoutedEventArgs e)
+        {
+            ToggleButton toggle = sender as ToggleButton;
+            Edit((FrameworkElement)sender, toggle == null ? "" : toggle.IsChecked.ToString(), -1);
+        }
+
+        private void Edit(FrameworkElement control, string value, int index)
+        {
+            XmlNode node = (XmlNode)control.DataContext;
+            string attr = (string)control.Tag;
+            XmlNode owner = node.Name == "position" || node.Name == "point" ? node.ParentNode : node;
+            Port port = _ports.FirstOrDefault(p => p.DataNode == owner);
+            Anchor anchor = _anchors.FirstOrDefault(a => a.DataNode == owner);
+            Element element = AllElements().FirstOrDefault(el => el.DataNode == owner);
+            if (port != null)
+                EditPort(port, attr, value, index);
+            else if (anchor != null)
+                EditAnchor(anchor, attr, value, index);
+            else if (element != null)
+                EditElement(element, node, attr, value, index);
+            RecalcSize();
+        }
+
+        private void EditElement(Element element, XmlNode node, string attr, string value, int index)
+        {
+            string message = "";
+            int property = Array.IndexOf(new[] { "stroke", "fill", "thickness", "dash" }, attr);
+            if (property >= 0)
+            {
+                string name = new[] { "Stroke", "Fill", "StrokeThickness", "StrokeDash" }[property];
+                if (element.GetProperty(name) == value)
+                    return;
+                AddToHistory(HistoryCode.Change, new[] { HistorySubcode.Stroke, HistorySubcode.Fill, HistorySubcode.Thickness, HistorySubcode.Dash }[property], element, null);
+                element.ChangeProperty(name, value, _gradientsnode, _nsmgr);
+            }
+            else if (attr == "atstart" || attr == "atend")
+            {
+                string location = attr == "atstart" ? "ArrowAtStart" : "ArrowAtEnd";
+                AddToHistory(HistoryCode.Change, value == "True" ? HistorySubcode.ArrowAdd : HistorySubcode.ArrowRemove, element, location);
+                element.AddArrow(location, value == "True");
+            }
+            else if (attr.EndsWith("arrowsize"))
+                element.ChangeArrowSize(attr == "startarrowsize", (index + 1).ToString(), false);
+            else if (attr.StartsWith("value") || attr == "x" || attr == "y")
+            {
+                AddToHistory(HistoryCode.Move, HistorySubcode.Resize, element, null);
+                if (attr.StartsWith("value"))
+                    message = element.ChangeValue("Value" + attr.Substring(5), value);
+                else
+                    message = element.ChangeValue((attr == "x" ? "PointX." : "PointY.") + node.ParentNode.SelectNodes("point").Cast<XmlNode>().ToList().IndexOf(node), value);
+            }
+            else if (attr == "delete")
+            {
+                AddToHistory(HistoryCode.Move, HistorySubcode.Resize, element, null);
+                element.DeletePoint(node);
+            }
+            else if (element is Text && attr != "visibility")
+            {
+                Text text = (Text)element;
+                HistorySubcode subcode = attr == "text" ? HistorySubcode.TextContents : attr == "size" ? HistorySubcode.TextSize :
+                    attr == "alignment" ? HistorySubcode.Align : HistorySubcode.TextType;
+                AddToHistory(HistoryCode.Change, subcode, text, null);
+                if (attr == "text")
+                    text.TextContent(value);
+                else if (attr == "size")
+                    text.TextSize(value);
+                else if (attr == "alignment")
+                    text.ChangeProperty("Alignment", value, null, null);
+                else
+                    text.TextStyle(attr == "bold" ? "BoldText" : attr == "italic" ? "ItalicText" : "UnderText", value == "True");
+            }
+            else if (attr == "visibility")
+                element.ChangeVisibility(index == 0 ? "----" : value);
+            else if (attr == "anglemapindex")
+                element.ChangeProperty("AngleMap", index == 0 ? "----" : value, null, null);
+            else if (attr == "angleconverter")
+                ((Group)element).SetAngleConverter(value);
+            if (message != "")
+            {
+                // the entry recorded for a refused value goes, and the old value stands
+                _undo.RemoveAt(_undo.Count - 1);
+                element.UpdateValues(0, 0);
+                MessageBox.Show(message);
+            }
+        }
+
+        private void EditPort(Port port, string attr, string value, int index)
+        {
+            if (attr == "name" && value != port.Name)
+                port.ChangeName(value, true);
+            else if (attr == "porttype")
+                port.ChangePortType(_porttypes?.FirstOrDefault(t => t.Value == value).Key ?? value, true);
+            else if (attr.EndsWith("port"))
+            {
+                string type = attr == "inport" ? "0" : attr == "outport" ? "1" : "-1";
+                if (type == port.IOtype)
+                    return;
+                AddToHistory(HistoryCode.Port, HistorySubcode.IOtype, port, null);
+                port.ChangeIOType(type);
+            }
+            else if (attr == "direction")
+            {
+                AddToHistory(HistoryCode.Port, HistorySubcode.AutoStream, port, null);
+                port.StreamDirection = index;
+            }
+            else if (attr == "visibility")
+                port.ChangeVisibility(index == 0 ? "----" : value);
+        }
+
+        private void EditAnchor(Anchor anchor, string attr, string value, int index)
+        {
+            if (attr == "direction")
+            {
+                AddToHistory(HistoryCode.Anchor, HistorySubcode.Motion, anchor, null);
+                anchor.Direction = index;
+            }
+            else if (attr == "handle")
+            {
+                AddToHistory(HistoryCode.Anchor, HistorySubcode.Handle, anchor, null);
+                anchor.AsHandle = value == "True";
+            }
+            else if (anchor.GetParam(attr) != value)
+            {
+                // xparam, xconv, yparam or yconv
+                AddToHistory(HistoryCode.Anchor, HistorySubcode.Param, anchor, attr);
+                string side = attr[0] + "param";
+                string param = attr == side ? value : anchor.GetParam(side);
+                string conv = attr == side ? anchor.GetParam(attr[0] + "conv") : value;
+                if (string.IsNullOrEmpty(param))
+                    anchor.SetParam(attr, value);
+                else
+                    anchor.SetValue(side, param, conv);
+            }
+        }
+
+        // Delete, Up and Down on a group member
+        private void Member_Click(object sender, RoutedEventArgs e)
+        {
+            XmlNode node = (XmlNode)((FrameworkElement)sender).DataContext;
+            Group group = AllElements().OfType<Group>().FirstOrDefault(g => g.DataNode == node.ParentNode);
+            if (group == null)
+                return;
+            ClearSelection();
+            group.ButtonCommand((string)((FrameworkElement)sender).Tag, node);
+            RecalcSize();
+        }
+
+        private void ElementTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            XmlNode node = e.NewValue as XmlNode;
+            Element element = node == null ? null : AllElements().FirstOrDefault(el => el.DataNode == node);
+            if (element == null || _selection.Contains(element))
+                return;
+            ClearSelection();
+            Select(element);
+        }
+
+        // A pick in a ColorSelection went through its own history call: the data node follows
+        private void Color_Selected(object sender, EventArgs e)
+        {
+            foreach (Element element in _selection)
+            {
+                XmlNode old = element.DataNode;
+                old.ParentNode.ReplaceChild(element.GetXml(_wholelist), old);
+                element.SetSelected(true);
+            }
+        }
+
         private void Select(Element element)
         {
             element.Highlight(true, null);
             element.ShowHandles(true);
             element.SetSelected(true);
             _selection.Add(element);
+            if (_selection.Count == 1 && !(element is Group) && _strokeselection.IsLoaded)
+            {
+                _strokeselection.SetColor(element.Stroke ?? "None", element);
+                if (element.Fill != null)
+                    _fillselection.SetColor(element.Fill, element);
+            }
         }
 
         private void ClearSelection()

@@ -206,6 +206,8 @@ namespace IconCtrl
             }
             _locator = new PortLocator(IconPanel);
             RecalcSize();
+            ParameterField.Children.Clear();
+            ParameterField.RowDefinitions.Clear();
             _parametereditor = new ParameterEditor(ParameterField, ModelMap, parameters, adsmap, this);
         }
 
@@ -528,6 +530,7 @@ namespace IconCtrl
         {
             if (from.Count == 0)
                 return null;
+            ClearSelection();
             History history = from[from.Count - 1];
             from.RemoveAt(from.Count - 1);
             List<string> modified = new List<string>();

@@ -909,7 +909,7 @@ namespace IconCtrl
             pg.Freeze();
             path.Data = pg;
             _back.Data = pg;
-            for (int ii = 0; ii < 3; ii++) 
+            for (int ii = 0; ii < 4; ii++) 
             {
                 _points[ii].X += dx;
                 _points[ii].Y += dy;

@@ -199,6 +199,15 @@ namespace IconCtrl
       return xaml;
     }
 
+    // SVG path of the same quadratic Bezier data
+    public override string GenSvg()
+    {
+      string svg = "<path d=\"" + GetData() + "\" ";
+      if (_stroke != null && _stroke != "----" && _stroke != "None")
+        svg += "stroke=\"" + ConvBinding(_stroke) + "\" ";
+      return svg + "fill=\"none\"/>";
+    }
+
     private string GetData()
     {
       string gdat = "M " + _points[0].X.ToString(CultureInfo.InvariantCulture.NumberFormat)

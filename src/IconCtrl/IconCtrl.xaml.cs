@@ -886,6 +886,7 @@ namespace IconCtrl
                     _band = new System.Windows.Shapes.Rectangle();
                     _band.Stroke = Brushes.Blue;
                     _band.StrokeDashArray = new DoubleCollection(new double[] { 2, 2 });
+                    _band.Width = _band.Height = 0;      // not NaN: a click without a move selects nothing
                     Canvas.SetLeft(_band, _start.X);
                     Canvas.SetTop(_band, _start.Y);
                     IconPanel.Children.Add(_band);

@@ -886,6 +886,7 @@ namespace IconCtrl
         public override void GetField(ref double minx, ref double maxx,
             ref double miny, ref double maxy)
         {
+            _rect = ((System.Windows.Shapes.Path)_element).Data.GetOutlinedPathGeometry().Bounds;     // the arc where Move/Resize put it
             if (_rect.Left < minx)
                 minx = _rect.Left;
             if (_rect.Right > maxx)

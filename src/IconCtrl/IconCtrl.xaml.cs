@@ -825,7 +825,10 @@ namespace IconCtrl
         {
             if (OnPfs || _tool != "Select")
                 return false;
-            _dragelement = element;         // a group's handler comes after its member's
+            // a group hooks no handler: a press on a member drags its top-level group
+            while (element.Parent is Group)
+                element = (Group)element.Parent;
+            _dragelement = element;
             return true;
         }
 
@@ -1177,7 +1180,7 @@ namespace IconCtrl
                     _anchorlist.RemoveChild(anchor.DataNode);
                     IconPanel.Children.Remove(anchor);
                 }
-                else
+                else if (!MemberCommand((Element)obj, "Delete"))
                 {
                     Element element = (Element)obj;
                     AddToHistory(HistoryCode.Delete, HistorySubcode.Delete, element, null);
@@ -1189,6 +1192,15 @@ namespace IconCtrl
             });
         }
 
+        // A member picked in the tree: Delete, Up or Down through its group, which records its own history
+        private bool MemberCommand(Element element, string command)
+        {
+            Group group = element.Parent as Group;
+            if (group != null)
+                group.ButtonCommand(command, element.DataNode);
+            return group != null;
+        }
+
         //
         // One place up (raise) or down in z-order; the recorded subcode is the one whose undo puts it back.
         //
@@ -1197,6 +1209,8 @@ namespace IconCtrl
             if (_selection.Count != 1)
                 return;
             Element element = _selection[0];
+            if (MemberCommand(element, raise ? "Down" : "Up"))        // a member's later place is its upper one
+                return;
             int index = Elements.IndexOf(element);
             if (index < 0 || (raise ? index == Elements.Count - 1 : index == 0))
                 return;

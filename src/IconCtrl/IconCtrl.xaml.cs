@@ -1491,8 +1491,8 @@ namespace IconCtrl
         {
             element.Highlight(true, null);
             element.ShowHandles(true);
+            _selection.Add(element);        // before SetSelected: the tree handler it raises must find it
             element.SetSelected(true);
-            _selection.Add(element);
             if (_selection.Count == 1 && !(element is Group) && _strokeselection.IsLoaded)
             {
                 _strokeselection.SetColor(element.Stroke ?? "None", element);

@@ -965,6 +965,7 @@ namespace IconCtrl
                 _resizeelement.HandleMoveEnd(_resizehandle);
                 _resizeelement.EndResize(_resizehandle);
                 _resizeelement.RefreshHandles();
+                _resizeelement.ShowHandles(true);
                 _resizeelement = null;
                 RecalcSize();
             }
@@ -994,6 +995,9 @@ namespace IconCtrl
                     if (element.Contained(rect))
                         Select(element);
             }
+            // Move, EndResize and RecalcSize (a group's CalcSize) refresh handles, which hides them
+            foreach (Element element in _selection)
+                element.ShowHandles(true);
             Viewport.ReleaseMouseCapture();
         }
 
@@ -1490,6 +1494,7 @@ namespace IconCtrl
         private void Select(Element element)
         {
             element.Highlight(true, null);
+            element.RefreshHandles();
             element.ShowHandles(true);
             _selection.Add(element);        // before SetSelected: the tree handler it raises must find it
             element.SetSelected(true);

@@ -849,7 +849,7 @@ namespace IconCtrl
             if (_angle != 180.0)
                 data += " 0 " + _large+ " " + _direction + " ";
             else
-                data += " 0 0 0 ";
+                data += " 180 0 0 ";
             data += _points[1].X.ToString(CultureInfo.InvariantCulture.NumberFormat) + "," 
                 + _points[1].Y.ToString(CultureInfo.InvariantCulture.NumberFormat);
             if (_data.EndsWith("Z") || _closed)

@@ -91,8 +91,8 @@ namespace IconCtrl
                     tt2 = (TranslateTransform)tg.Children[2];
                     _bx = tt2.X;
                     _by = tt2.Y;
-                    _cx = _rform.CenterX - _bx;
-                    _cy = _rform.CenterY - _by;
+                    _cx = _rform.CenterX;
+                    _cy = _rform.CenterY;
                 }
                 else
                 {

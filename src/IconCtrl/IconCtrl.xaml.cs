@@ -657,6 +657,9 @@ namespace IconCtrl
         {
             XmlNode param = Param(name);
             string value = param == null ? "0" : param.InnerText;
+            // an animation parameter's current value is its 'from' value
+            if (param != null && param.Attributes["type"].Value.EndsWith("Animation"))
+                value = param.Attributes["from"].Value;
             if (!string.IsNullOrEmpty(conversion))
                 value = (string)new Calc().Convert(value, null, conversion, null);
             return value;

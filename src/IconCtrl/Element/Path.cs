@@ -94,13 +94,16 @@ namespace IconCtrl
             for (int ii = 0; ii < 4; ii++)
                 _points[ii] = new Point();
 
+            // the jig's corners: the chord is the edge at the far corner (2 and 3), drawn
+            // counterclockwise from the end that bulges the arc over the corner it began at (0)
+            int first = (poly.Points[0].X > poly.Points[2].X) == (poly.Points[0].Y > poly.Points[2].Y) ? 2 : 3;
             _points[2].X = poly.Points[0].X;
             _points[2].Y = poly.Points[0].Y;
-            _points[0].X = poly.Points[2].X;
-            _points[0].Y = poly.Points[2].Y;
-            _points[1].X = poly.Points[3].X;
-            _points[1].Y = poly.Points[3].Y;
-            _rx = Math.Abs(_points[0].X - _points[2].X);
+            _points[0].X = poly.Points[first].X;
+            _points[0].Y = poly.Points[first].Y;
+            _points[1].X = poly.Points[5 - first].X;
+            _points[1].Y = poly.Points[5 - first].Y;
+            _rx = Math.Abs(_points[0].X - _points[1].X) / 2.0;
             _ry = Math.Abs(_points[0].Y - _points[2].Y);
             _angle = 180.0;
 
@@ -123,6 +126,7 @@ namespace IconCtrl
 
             SetElement(path);
             InitializeAnchored(5);
+            ExtractAnchors();       // _data, the apex and the centre, as a loaded standard arc has them
             AddBack();
             PathGeometry g = path.Data.GetOutlinedPathGeometry();
             _rect = g.Bounds;

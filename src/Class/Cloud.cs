@@ -58,7 +58,7 @@ namespace IconCtrl
         public override void Move(double dx, double dy)
         {
             base.Move(dx, dy);
-            if ( _text != null ) _text.EndMove(dx, dy, 0, 0);       //Textにもオフセンットを与える
+            // the text is an element of its own: IconCtrl moves it with a dragged cloud, once
         }
         public override void ReplaceElement(UIElement element)
         {

@@ -977,7 +977,7 @@ namespace IconCtrl
             else if (_dragelement != null)
             {
                 if (dx != 0 || dy != 0)
-                    Each(_selection, "Move", el => { AddToHistory(HistoryCode.Move, HistorySubcode.Move, el, null); el.Move(dx, dy); });
+                    Each(MovedElements(), "Move", el => { AddToHistory(HistoryCode.Move, HistorySubcode.Move, el, null); el.Move(dx, dy); });
                 _dragelement = null;
             }
             else if (_band != null)
@@ -991,6 +991,23 @@ namespace IconCtrl
                         Select(element);
             }
             Viewport.ReleaseMouseCapture();
+        }
+
+        // The selection, and the text of each cloud in it (also inside a selected group) that is
+        // a top-level element and not selected itself: the text follows its cloud once
+        private List<Element> MovedElements()
+        {
+            List<Element> moved = new List<Element>(_selection);
+            foreach (Element element in _selection)
+            {
+                foreach (Element el in AllOf(element))
+                {
+                    Text text = el is Cloud ? ((Cloud)el).Text : null;
+                    if (text != null && Elements.Contains(text) && !moved.Contains(text))
+                        moved.Add(text);
+                }
+            }
+            return moved;
         }
 
         //

@@ -643,6 +643,13 @@ namespace IconCtrl
                     AddItem(attributes, list, color);
         }
 
+        // A literal colour that arrives after loading joins the choice lists, so MatchProperty finds it
+        private void AddLiteralColor(string color)
+        {
+            if (color != null && color.StartsWith("#"))
+                AddLocalColor(color);
+        }
+
         //
         // The text between 'from' and the next 'to'.
         //
@@ -1156,6 +1163,7 @@ namespace IconCtrl
             element.Control = this;
             _layer.Children.Add(element);
             _layer.Elements.Add(element);
+            AddLiteralColor(element.Stroke);        // an Arrow's or a Cloud's #FF000000
             _elementlist.AppendChild(element.GetXml(_wholelist));
             AddToHistory(HistoryCode.Add, HistorySubcode.Add, element, null);
             RecalcSize();
@@ -1481,6 +1489,7 @@ namespace IconCtrl
         // A pick in a ColorSelection went through its own history call: the data node follows
         private void Color_Selected(object sender, EventArgs e)
         {
+            AddLiteralColor(((ColorSelection)sender).Color);
             foreach (Element element in _selection)
             {
                 XmlNode old = element.DataNode;

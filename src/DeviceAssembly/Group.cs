@@ -217,7 +217,7 @@ namespace IconCtrl
                 parentnode.InsertAfter(childnode, insertpoint);
                 insertpoint = childnode;
                 Children.Remove(childelement);
-                panel.Children.Add(childelement);
+                panel.Children.Insert(panel.Children.IndexOf(this), childelement);    // at the group's place
                 elements.Insert(index++, childelement);
                 childelement.RefreshHandles();
             }

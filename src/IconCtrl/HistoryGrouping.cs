@@ -158,8 +158,16 @@ namespace IconCtrl
 			}
 			else if (subcode == HistorySubcode.Ungroup)
 			{
+				// the group goes back to its members' place in the list, the data and the canvas
+				List<Element> elements = (m_parent == null) ? iconctrl.CurLayer.Elements : m_parent.Members;
+				int index = elements.IndexOf(m_members[0]);
+				XmlNode next = m_members[0].DataNode;
 				foreach (Element element in m_members)
 				{
+					if (next == element.DataNode)
+					{
+						next = next.NextSibling;
+					}
 					if (m_parent == null)
 					{
 						iconctrl.CurLayer.Children.Remove(element);
@@ -184,15 +192,14 @@ namespace IconCtrl
 				XmlNode	xmlvar = group.GetXml(group.DataNode.OwnerDocument);
 				if (m_parent == null)
 				{
-					iconctrl.CurLayer.Children.Add(group);
-					iconctrl.CurLayer.Elements.Insert(0, group);
-					iconctrl.ElementList.InsertBefore(xmlvar, iconctrl.ElementList.FirstChild);
+					iconctrl.CurLayer.Elements.Insert(index, group);
+					iconctrl.RefreshElements();
+					iconctrl.ElementList.InsertBefore(xmlvar, next);
 				}
 				else
 				{
-					m_parent.Children.Add(group);
-					m_parent.Members.Add(group);
-					m_parent.DataNode.InsertBefore(xmlvar, m_parent.DataNode.FirstChild);
+					m_parent.Insert(index, group);
+					m_parent.DataNode.InsertBefore(xmlvar, next);
 				}
 			}
 		}

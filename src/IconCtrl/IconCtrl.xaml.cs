@@ -1280,8 +1280,8 @@ namespace IconCtrl
                 group.Add(element);
             }
             group.CalcSize(true);
-            _layer.Children.Add(group);
             Elements.Insert(index, group);
+            RefreshElements();          // on the canvas too at its first member's place
             _elementlist.InsertBefore(group.GetXml(_wholelist), next);
             AddToHistory(HistoryCode.Grouping, HistorySubcode.Group, group, null);
             Select(group);

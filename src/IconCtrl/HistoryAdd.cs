@@ -102,7 +102,7 @@ namespace IconCtrl
 			{
 				iconctrl.CurLayer.Children.Insert(m_childindex, element);
 				iconctrl.CurLayer.Elements.Insert(m_elementindex, element);
-				element.DataNode = element.DataNode.OwnerDocument.ImportNode(m_savednode, true);
+				// the element's own node goes back: its position, point and member nodes are in it
 				int	i = 0;
 				foreach (XmlNode node in iconctrl.ElementList.ChildNodes)
 				{

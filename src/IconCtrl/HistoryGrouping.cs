@@ -98,7 +98,7 @@ namespace IconCtrl
 				m_parent.Children.Insert(m_childindex, element);
 				m_parent.Members.Insert(m_memberindex, element);
 				m_parent.CalcSize(false);
-				element.DataNode = element.DataNode.OwnerDocument.ImportNode(m_savednode, true);
+				// the member's own node goes back, the one its position and point nodes are in
 				int	i = 0;
 				foreach (XmlNode node in m_parent.DataNode.ChildNodes)
 				{

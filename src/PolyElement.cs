@@ -458,8 +458,7 @@ namespace IconCtrl
                 p.X = x; p.Y = y;
                 _points[i] = p;
             }
-            Refresh();
-            RefreshHandles();
+            Move(0, 0);         // the shape, its handles and a polyline's arrow heads
             UpdateValues(0, 0);
         }
 

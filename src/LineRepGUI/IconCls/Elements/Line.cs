@@ -169,8 +169,7 @@ namespace IconCtrl
                     _y2 = cy - (_y2 - cy);
                     break;
             }
-            Refresh();
-            RefreshHandles();
+            Move(0, 0);         // the line, its handles and its arrow heads
             UpdateValues(0, 0);
         }
 
@@ -315,8 +314,7 @@ namespace IconCtrl
             {
                 _y2 = v;
             }
-            Refresh();
-            RefreshHandles();
+            Move(0, 0);         // the line, its handles and its arrow heads
             return ret;
         }
 

@@ -643,6 +643,13 @@ namespace IconCtrl
                     AddItem(attributes, list, color);
         }
 
+        // A literal colour that arrives after loading joins the choice lists, so MatchProperty finds it
+        private void AddLiteralColor(string color)
+        {
+            if (color != null && color.StartsWith("#"))
+                AddLocalColor(color);
+        }
+
         //
         // The text between 'from' and the next 'to'.
         //
@@ -985,7 +992,7 @@ namespace IconCtrl
             else if (_dragelement != null)
             {
                 if (dx != 0 || dy != 0)
-                    Each(_selection, "Move", el => { AddToHistory(HistoryCode.Move, HistorySubcode.Move, el, null); el.Move(dx, dy); });
+                    Each(MovedElements(), "Move", el => { AddToHistory(HistoryCode.Move, HistorySubcode.Move, el, null); el.Move(dx, dy); });
                 _dragelement = null;
             }
             else if (_band != null)
@@ -1002,6 +1009,23 @@ namespace IconCtrl
             foreach (Element element in _selection)
                 element.ShowHandles(true);
             Viewport.ReleaseMouseCapture();
+        }
+
+        // The selection, and the text of each cloud in it (also inside a selected group) that is
+        // a top-level element and not selected itself: the text follows its cloud once
+        private List<Element> MovedElements()
+        {
+            List<Element> moved = new List<Element>(_selection);
+            foreach (Element element in _selection)
+            {
+                foreach (Element el in AllOf(element))
+                {
+                    Text text = el is Cloud ? ((Cloud)el).Text : null;
+                    if (text != null && Elements.Contains(text) && !moved.Contains(text))
+                        moved.Add(text);
+                }
+            }
+            return moved;
         }
 
         //
@@ -1150,6 +1174,7 @@ namespace IconCtrl
             element.Control = this;
             _layer.Children.Add(element);
             _layer.Elements.Add(element);
+            AddLiteralColor(element.Stroke);        // an Arrow's or a Cloud's #FF000000
             _elementlist.AppendChild(element.GetXml(_wholelist));
             AddToHistory(HistoryCode.Add, HistorySubcode.Add, element, null);
             RecalcSize();
@@ -1277,8 +1302,8 @@ namespace IconCtrl
                 group.Add(element);
             }
             group.CalcSize(true);
-            _layer.Children.Add(group);
             Elements.Insert(index, group);
+            RefreshElements();          // on the canvas too at its first member's place
             _elementlist.InsertBefore(group.GetXml(_wholelist), next);
             AddToHistory(HistoryCode.Grouping, HistorySubcode.Group, group, null);
             Select(group);
@@ -1486,6 +1511,7 @@ namespace IconCtrl
         // A pick in a ColorSelection went through its own history call: the data node follows
         private void Color_Selected(object sender, EventArgs e)
         {
+            AddLiteralColor(((ColorSelection)sender).Color);
             foreach (Element element in _selection)
             {
                 XmlNode old = element.DataNode;

@@ -818,6 +818,7 @@ namespace IconCtrl
                 AddToHistory(HistoryCode.Port, HistorySubcode.Move, value, null);
                 _locator.Selected(value);
                 _dragport = _selectedport = value;
+                _selectedanchor = null;         // Delete acts on the last pressed port or anchor
             }
         }
 
@@ -829,18 +830,20 @@ namespace IconCtrl
             return true;
         }
 
+        // Anchor and LabelAt hook MouseDown: only a left press starts their drag
         public bool DragAnchor(Anchor anchor)
         {
-            if (OnPfs || _tool != "Select")
+            if (OnPfs || _tool != "Select" || Mouse.LeftButton != MouseButtonState.Pressed)
                 return false;
             AddToHistory(HistoryCode.Anchor, HistorySubcode.Move, anchor, null);
             _draganchor = _selectedanchor = anchor;
+            _selectedport = null;
             return true;
         }
 
         public bool DragLabelAt(LabelAt labelat)
         {
-            if (OnPfs || _tool != "Select")
+            if (OnPfs || _tool != "Select" || Mouse.LeftButton != MouseButtonState.Pressed)
                 return false;
             AddToHistory(HistoryCode.Label, HistorySubcode.Move, labelat, null);
             _draglabel = labelat;

@@ -143,7 +143,8 @@ namespace IconCtrl
 		//
 		private void Handle_MouseRightButtonDown(object sender, MouseButtonEventArgs e)
 		{
-			if (_deletable == false)
+			// insert, scale and rotate handles stand for no point: they are not offered for tagging
+			if (_deletable == false && _insert == false && _resize == false && _rotate == false)
 				_owner.HandleQuery(_id);
 		}
 

@@ -568,11 +568,12 @@ namespace IconCtrl
             // If this is an anchor untag any other object with matching name
             if (anchor != null && !ok)
             {
-                for (int i = 0; i < _anchored.Count; i++)
+                for (int i = 0; i < _handles.Count; i++)
                 {
-                    if (_anchored[i] != null && _anchored[i] == anchor.Name)
+                    int k = PointIndex(i);
+                    if (k >= 0 && _anchored[k] != null && _anchored[k] == anchor.Name)
                     {
-                        _anchored[i] = null;
+                        _anchored[k] = null;
                         _handles[i].UntagAnchor();
                     }
                 }
@@ -581,17 +582,27 @@ namespace IconCtrl
             for (int i = 0; i < _handles.Count; i++)
             {
                 if (_handles[i].ID == id) {
+                    int k = PointIndex(i);
+                    if (k < 0) break;           // a handle that stands for no point is not tagged
                     if (anchor == null) {
-                        _anchored[i] = null;
+                        _anchored[k] = null;
                         _handles[i].UntagAnchor();
                         break;
                     }
-                    _anchored[i] = anchor.Name;
+                    _anchored[k] = anchor.Name;
                     _handles[i].TagAnchor(anchor);
                     break;
                 }
             }
             RefreshHandles();
+        }
+        // The index in _anchored of handle i: its place in _handles, but a polygon's handles are named by
+        // their point's index, with insert (i..), scale and rotate handles that stand for no point (-1) among them
+        private int PointIndex(int i)
+        {
+            int k = i;
+            if (this is PolyElement && !int.TryParse(_handles[i].ID, out k)) k = -1;
+            return k;
         }
         public Handle FindHandle(string id)
         {

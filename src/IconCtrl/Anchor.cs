@@ -36,6 +36,7 @@ namespace IconCtrl
         private Storyboard _xstoryboard;
         private Storyboard _ystoryboard;
         private XmlNode _datanode;
+        private List<BaseObj> _untagged;    // the handles and ports the last Delete untagged
 
         public Anchor(XmlNode node, IconCtrl parent, string name, XmlNamespaceManager nsmgr, int elementoffset)
         {
@@ -167,6 +168,25 @@ namespace IconCtrl
                     _yconv = value;
                     break;
             }
+            Rebind(name.Substring(0, 1));
+        }
+
+        //
+        // Makes the binding of a side ("x" or "y") the one its parameter and conversion name. A local value,
+        // where the anchor stands, replaces the old binding and animation; an empty parameter leaves it so.
+        //
+        private void Rebind(string side)
+        {
+            SetValue(side == "x" ? AnchorXProperty : AnchorYProperty, side == "x" ? _x : _y);
+            Storyboard storyboard = side == "x" ? _xstoryboard : _ystoryboard;
+            if (storyboard != null)
+                storyboard.Remove(_parent);
+            if (side == "x")
+                _xstoryboard = null;
+            else
+                _ystoryboard = null;
+            if (!string.IsNullOrEmpty(GetParam(side + "param")))
+                SetValue(side + "param", GetParam(side + "param"), GetParam(side + "conv"));
         }
 
         public void Run(bool run, string anim)
@@ -553,7 +573,9 @@ namespace IconCtrl
         private void ReverseSet(string param, string conv, double value)
         {
             Calc converter = new Calc();
-            double d = (double)converter.ConvertBack(value.ToString(CultureInfo.InvariantCulture.NumberFormat), null, conv, null); 
+            double d = value;
+            if (!string.IsNullOrEmpty(conv))        // as the binding: a converter only with a conversion
+                d = (double)converter.ConvertBack(value.ToString(CultureInfo.InvariantCulture.NumberFormat), null, conv, null); 
             XmlNode node = _parent.AttribNode.SelectSingleNode(param);
             if (node != null)
             {
@@ -584,18 +606,40 @@ namespace IconCtrl
                 handle.EndMove();
             foreach (Port port in _ports)
                 port.EndMove();
+            // a side bound to a parameter writes its new place back into it
+            if (BindingOperations.GetBinding(this, AnchorXProperty) != null)
+                SetHandles(false, _x, true);
+            if (BindingOperations.GetBinding(this, AnchorYProperty) != null)
+                SetHandles(true, _y, true);
             _parent.RecalcSize();         
         }
 
         public void Delete()
         {
             // Disconnect the handles from the anchor           
+            _untagged = new List<BaseObj>(_handles);
+            _untagged.AddRange(_ports);
             for (int i = _handles.Count - 1; i >= 0; i--)
-                _handles[i].UntagAnchor();
+                _handles[i].Owner.TagAnchor(_handles[i].ID, null);     // the owner's tag mark goes too
 
             // Disconnect from the port
             foreach (Port port in _ports.ToArray())
                 port.UntagAnchor(this);
+            _ports.Clear();         // a port tagged at load does not know its anchor to untag itself
+        }
+
+        //
+        // Undo of a delete: the handles and ports it untagged are tagged again.
+        //
+        public void RestoreTags()
+        {
+            foreach (BaseObj obj in _untagged)
+            {
+                if (obj is Handle)
+                    ((Handle)obj).Owner.TagAnchor(((Handle)obj).ID, this);
+                else
+                    ((Port)obj).TagAnchor("", this);
+            }
         }
 
         public void TagHandle(Handle handle)

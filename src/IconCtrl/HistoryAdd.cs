@@ -100,6 +100,7 @@ namespace IconCtrl
 			}
 			else if (m_subcode == HistorySubcode.Delete)
 			{
+				element.RestoreTags();		// the anchor tags that the delete took off
 				iconctrl.CurLayer.Children.Insert(m_childindex, element);
 				iconctrl.CurLayer.Elements.Insert(m_elementindex, element);
 				element.DataNode = element.DataNode.OwnerDocument.ImportNode(m_savednode, true);
@@ -134,6 +135,7 @@ namespace IconCtrl
 				iconctrl.CurLayer.Children.Remove(element);
 				iconctrl.CurLayer.Elements.Remove(element);
 				iconctrl.ElementList.RemoveChild(element.DataNode);
+				element.Delete();
 			}
 		}
 	}

@@ -1432,13 +1432,7 @@ namespace IconCtrl
             {
                 // xparam, xconv, yparam or yconv
                 AddToHistory(HistoryCode.Anchor, HistorySubcode.Param, anchor, attr);
-                string side = attr[0] + "param";
-                string param = attr == side ? value : anchor.GetParam(side);
-                string conv = attr == side ? anchor.GetParam(attr[0] + "conv") : value;
-                if (string.IsNullOrEmpty(param))
-                    anchor.SetParam(attr, value);
-                else
-                    anchor.SetValue(side, param, conv);
+                anchor.SetParam(attr, value);       // rebinds the side as its parameters name
             }
         }
 

@@ -828,6 +828,7 @@ namespace IconCtrl
                 AddToHistory(HistoryCode.Port, HistorySubcode.Move, value, null);
                 _locator.Selected(value);
                 _dragport = _selectedport = value;
+                _selectedanchor = null;         // Delete acts on the last pressed port or anchor
             }
         }
 
@@ -842,18 +843,20 @@ namespace IconCtrl
             return true;
         }
 
+        // Anchor and LabelAt hook MouseDown: only a left press starts their drag
         public bool DragAnchor(Anchor anchor)
         {
-            if (OnPfs || _tool != "Select")
+            if (OnPfs || _tool != "Select" || Mouse.LeftButton != MouseButtonState.Pressed)
                 return false;
             AddToHistory(HistoryCode.Anchor, HistorySubcode.Move, anchor, null);
             _draganchor = _selectedanchor = anchor;
+            _selectedport = null;
             return true;
         }
 
         public bool DragLabelAt(LabelAt labelat)
         {
-            if (OnPfs || _tool != "Select")
+            if (OnPfs || _tool != "Select" || Mouse.LeftButton != MouseButtonState.Pressed)
                 return false;
             AddToHistory(HistoryCode.Label, HistorySubcode.Move, labelat, null);
             _draglabel = labelat;
@@ -1476,13 +1479,7 @@ namespace IconCtrl
             {
                 // xparam, xconv, yparam or yconv
                 AddToHistory(HistoryCode.Anchor, HistorySubcode.Param, anchor, attr);
-                string side = attr[0] + "param";
-                string param = attr == side ? value : anchor.GetParam(side);
-                string conv = attr == side ? anchor.GetParam(attr[0] + "conv") : value;
-                if (string.IsNullOrEmpty(param))
-                    anchor.SetParam(attr, value);
-                else
-                    anchor.SetValue(side, param, conv);
+                anchor.SetParam(attr, value);       // rebinds the side as its parameters name
             }
         }
 

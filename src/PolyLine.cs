@@ -40,8 +40,8 @@ namespace IconCtrl
 
         public override string GenXaml(bool bCurrent, bool ResolveAnchor)
         {
-            bool bStart = (_atstart != null && _atstart.IsVisible);
-            bool bEnd = (_atend != null && _atend.IsVisible);
+            bool bStart = (_atstart != null && _atstart.Visibility == System.Windows.Visibility.Visible);
+            bool bEnd = (_atend != null && _atend.Visibility == System.Windows.Visibility.Visible);
             string xaml = "<Polyline";
             xaml += " Points=\"" + GetPoints() + "\"";
             xaml += SimpleProperty();

@@ -135,7 +135,7 @@ namespace IconCtrl
             AddAttribute(it, "fill", n1.ToString());
             if (this is Polyline)
             {
-                if (_atstart != null && _atstart.IsVisible)
+                if (_atstart != null && _atstart.Visibility == System.Windows.Visibility.Visible)
                 {
                     AddAttribute(it, "atstart", "True");
                     AddAttribute(it, "startarrowsize", (_atstart.GetSize() - 1).ToString());
@@ -145,7 +145,7 @@ namespace IconCtrl
                     AddAttribute(it, "atstart", "False");
                     AddAttribute(it, "startarrowsize", "-1");
                 }
-                if (_atend != null && _atend.IsVisible)
+                if (_atend != null && _atend.Visibility == System.Windows.Visibility.Visible)
                 {
                     AddAttribute(it, "atend", "True");
                     AddAttribute(it, "endarrowsize", (_atend.GetSize() - 1).ToString());

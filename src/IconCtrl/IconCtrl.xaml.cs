@@ -392,6 +392,9 @@ namespace IconCtrl
                         last.SetArrow((Canvas)shapes[i]);
                     else if (last is Line)
                         ((Line)last).AddArrow((Canvas)shapes[i], false);
+                    // a top-level owner's tree node, written before its heads came, is written again
+                    if (last != null && group == null)
+                        _elementlist.ReplaceChild(last.GetXml(_wholelist), _elementlist.LastChild);
                     continue;
                 }
                 Element element = Wrap(shapes[i], nodes[i], group);

@@ -163,6 +163,7 @@ namespace IconCtrl
         public virtual void XmlNode(XmlNode node)
         {
             _xmlnode = node;
+            _stroke = null;             // an arrow head added in the constructor took the stroke before the node came
             // Backward compatibility - a shape without stroke or fill attribute gets the mapped default color
             if (_element is Shape)
             {
@@ -173,6 +174,9 @@ namespace IconCtrl
                     sh.Stroke = MappedBrush("Color");
                 }
             }
+            // the heads take the node's stroke (GetStroke also reads its thickness and dash)
+            if (_atstart != null) _atstart.ChangeColor(GetStroke());
+            if (_atend != null) _atend.ChangeColor(GetStroke());
         }
         // Generate an XMLNode in a same way
         public virtual XmlNode GetXml(XmlDocument doc)

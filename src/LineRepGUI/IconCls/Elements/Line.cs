@@ -191,7 +191,7 @@ namespace IconCtrl
             AddAttribute(node, "angleactive", "Collapsed");
             AddAttribute(node, "fillactive", "Collapsed");
             AddAttribute(node, "pointactive", "Collapsed");
-            if ((_atstart != null) && _atstart.IsVisible)
+            if ((_atstart != null) && _atstart.Visibility == System.Windows.Visibility.Visible)
             {
                 AddAttribute(node, "atstart", "True");
                 AddAttribute(node, "startarrowsize", (_atstart.GetSize()-1).ToString());
@@ -201,7 +201,7 @@ namespace IconCtrl
                 AddAttribute(node, "atstart", "False");
                 AddAttribute(node, "startarrowsize", "-1");
             }
-            if ((_atend != null) && _atend.IsVisible)
+            if ((_atend != null) && _atend.Visibility == System.Windows.Visibility.Visible)
             {
                 AddAttribute(node, "atend", "True");
                 AddAttribute(node, "endarrowsize", (_atend.GetSize()-1).ToString());
@@ -322,8 +322,8 @@ namespace IconCtrl
 
         public override string GenXaml(bool bCurrent, bool ResolveAnchor)
         {
-            bool atstart = (_atstart != null) && _atstart.IsVisible;
-            bool atend = (_atend != null) && _atend.IsVisible;
+            bool atstart = (_atstart != null) && _atstart.Visibility == System.Windows.Visibility.Visible;
+            bool atend = (_atend != null) && _atend.Visibility == System.Windows.Visibility.Visible;
             string buf = "";
             if ((bCurrent) && (atstart || atend))
             {
@@ -390,11 +390,11 @@ namespace IconCtrl
             buf += " Y2=\"" + _wy2.ToString(CultureInfo.InvariantCulture.NumberFormat) + "\"";
             buf += SimpleProperty();
             buf += "/>";
-            if ((_atstart != null) && _atstart.IsVisible)
+            if ((_atstart != null) && _atstart.Visibility == System.Windows.Visibility.Visible)
             {
                buf += _atstart.GenXmlText();
             }
-            if ((_atend != null) && _atend.IsVisible)
+            if ((_atend != null) && _atend.Visibility == System.Windows.Visibility.Visible)
             {
                 buf += _atend.GenXmlText();
             }

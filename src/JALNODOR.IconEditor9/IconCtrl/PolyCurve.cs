@@ -229,6 +229,7 @@ namespace IconCtrl
     {
       System.Windows.Shapes.Path path = (System.Windows.Shapes.Path)_element;
       PointsToPath(path);
+      UpdateValues(0, 0);
     }
 
     protected override void GetDimension()

@@ -526,6 +526,7 @@ namespace IconCtrl
             {
                 _atend.Move(_x2, _y2, _x1, _y1);
             }
+            UpdateValues(0, 0);
         }
 
         public override void Resize(ref string handle, double x, double y)

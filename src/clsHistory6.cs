@@ -109,9 +109,9 @@ namespace IconCtrl
         case HistorySubcode.IOtype:
           string type = port.IOtype;
           port.ChangeIOType(m_type);
-          port.UpdateData("inport", (m_type == "0") ? "true" : "false");
-          port.UpdateData("outport", (m_type == "1") ? "true" : "false");
-          port.UpdateData("biport", (m_type == "-1") ? "true" : "false");
+          port.UpdateData("inport", (m_type == "0") ? "True" : "False");
+          port.UpdateData("outport", (m_type == "1") ? "True" : "False");
+          port.UpdateData("biport", (m_type == "-1") ? "True" : "False");
           m_type = type;
           break;
 

@@ -91,6 +91,7 @@ namespace IconCtrl
             Color = color;
 
             if ( _curcolor != null ) AddAttribute( _curcolor, "border", "Transparent" );
+            _curcolor = null;                   // a colour that is none of the boxes: no box marked, an empty swatch
             ScanColor(color);
             if ( _curcolor?.Name == "FillColor" )
             {

@@ -164,6 +164,7 @@ namespace IconCtrl
             _ports.Clear();
             _anchors.Clear();
             _selection.Clear();
+            ColorBoxes(null);
             _undo.Clear();
             _redo.Clear();
             _labelat = null;
@@ -1481,12 +1482,7 @@ namespace IconCtrl
             element.ShowHandles(true);
             element.SetSelected(true);
             _selection.Add(element);
-            if (_selection.Count == 1 && !(element is Group) && _strokeselection.IsLoaded)
-            {
-                _strokeselection.SetColor(element.Stroke ?? "None", element);
-                if (element.Fill != null)
-                    _fillselection.SetColor(element.Fill, element);
-            }
+            ColorBoxes(_selection[0] == element && !(element is Group) ? element : null);     // it alone is selected
         }
 
         private void ClearSelection()
@@ -1499,6 +1495,19 @@ namespace IconCtrl
             foreach (Element element in AllElements())
                 element.ShowHandles(false);
             _selection.Clear();
+            ColorBoxes(null);
+        }
+
+        // The colour boxes act on a lone selected element (the fill box only when it has a fill), or on none
+        private void ColorBoxes(Element element)
+        {
+            if (!_strokeselection.IsLoaded)
+                return;
+            _strokeselection.SetColor(element == null || element.Stroke == null ? "None" : element.Stroke, element);
+            if (element != null && element.Fill != null)
+                _fillselection.SetColor(element.Fill, element);
+            else
+                _fillselection.SetColor("None", null);
         }
     }
 }

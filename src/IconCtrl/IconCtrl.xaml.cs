@@ -1443,13 +1443,28 @@ namespace IconCtrl
             }
         }
 
-        // Delete, Up and Down on a group member
+        // Delete, Up and Down on a group member; on a top-level element the toolbar's Delete() and
+        // Raise() on it alone (Up one place earlier in the list, as in a group, is Raise(false))
         private void Member_Click(object sender, RoutedEventArgs e)
         {
             XmlNode node = (XmlNode)((FrameworkElement)sender).DataContext;
             Group group = AllElements().OfType<Group>().FirstOrDefault(g => g.DataNode == node.ParentNode);
             if (group == null)
+            {
+                string command = (string)((FrameworkElement)sender).Tag;
+                ClearSelection();
+                _selectedport = null;
+                _selectedanchor = null;
+                foreach (Element element in Elements)
+                    if (element.DataNode == node)
+                        _selection.Add(element);
+                if (command == "Delete")
+                    Delete();
+                else
+                    Raise(command == "Down");
+                ClearSelection();
                 return;
+            }
             ClearSelection();
             group.ButtonCommand((string)((FrameworkElement)sender).Tag, node);
             RecalcSize();

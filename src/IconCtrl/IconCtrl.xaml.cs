@@ -169,12 +169,11 @@ namespace IconCtrl
             _redo.Clear();
             _labelat = null;
             _animatedbrushes.Clear();
-            foreach (XmlNode param in Params("ColorAnimation"))
-                _animatedbrushes[param.Name] = new AnimatedBrush(param, this);
             LoadGradients();
-            foreach (XmlNode param in Params("Gradient"))
-                UpdateDerivedGradient(param);
             CreateWholeList();
+            foreach (XmlNode param in _attribnode.ChildNodes)
+                if (param is XmlElement)
+                    AddParameter((XmlElement)param);
             SidePanel.DataContext = _wholelist.DocumentElement;
             _layer = new Layer(IconPanel);
             XmlNode xaml = icon.SelectSingleNode("y:Xaml", nsmgr);
@@ -292,11 +291,6 @@ namespace IconCtrl
             return "<stop offset=\"0\" stop-color=\"white\"/><stop offset=\"1\" stop-color=\"black\"/>";
         }
 
-        private IEnumerable<XmlElement> Params(params string[] types)
-        {
-            return _attribnode.ChildNodes.OfType<XmlElement>().Where(n => types.Contains(n.GetAttribute("type")));
-        }
-
         private XmlNode Param(string name)
         {
             return _attribnode.ChildNodes.OfType<XmlElement>().FirstOrDefault(n => n.Name == name);
@@ -330,14 +324,15 @@ namespace IconCtrl
         }
 
         //
-        // WholeList: the choice lists and the element, port and anchor lists.
+        // WholeList: the choice lists (the parameters' items come from AddParameter) and the
+        // element, port and anchor lists.
         //
         private void CreateWholeList()
         {
             _wholelist = new XmlDocument();
             XmlNode root = _wholelist.AppendChild(_wholelist.CreateElement("IconModel"));
             XmlNode attributes = AddItem(root, "Attributes", null);
-            foreach (string color in new[] { "None", "Default" }.Concat(Params("COLOR", "ColorAnimation").Select(p => "@" + p.Name)))
+            foreach (string color in new[] { "None", "Default" })
             {
                 AddItem(attributes, "Stroke", color);
                 AddItem(attributes, "Fill", color);
@@ -345,14 +340,39 @@ namespace IconCtrl
             foreach (XmlNode gradient in _gradientsnode.ChildNodes)
                 AddItem(attributes, "Fill", gradient.Attributes["name"].Value);
             AddItem(root, "Visibility", "----");
-            foreach (XmlNode param in Params("Visibility"))
-                AddItem(root, "Visibility", param.Name);
             AddItem(root, "Parameter", "----");
-            foreach (XmlNode param in Params("double", "int", "DoubleAnimation"))
-                AddItem(root, "Parameter", param.Name);
             _elementlist = AddItem(root, "Elements", null);
             _portlist = AddItem(root, "Ports", null);
             _anchorlist = AddItem(root, "Anchors", null);
+        }
+
+        //
+        // A parameter's part in the control, for Load and ParameterEditor.Add: the animated brush of a
+        // ColorAnimation, the definition of a Gradient, and its item in the tree's Stroke and Fill,
+        // Visibility or Parameter list (appended, so the indexes the tree holds stand).
+        //
+        internal void AddParameter(XmlElement param)
+        {
+            string type = param.GetAttribute("type");
+            XmlNode root = _wholelist.DocumentElement;
+            XmlNode attributes = root.SelectSingleNode("Attributes");
+            if (type == "ColorAnimation")
+                _animatedbrushes[param.Name] = new AnimatedBrush(param, this);
+            if (type == "COLOR" || type == "ColorAnimation")
+            {
+                AddItem(attributes, "Stroke", "@" + param.Name);
+                AddItem(attributes, "Fill", "@" + param.Name);
+            }
+            else if (type == "Gradient")
+            {
+                UpdateDerivedGradient(param);
+                if (_gradientsnode.SelectSingleNode("y:Gradient[@name='" + param.Name + "']", _nsmgr) != null)
+                    AddItem(attributes, "Fill", param.Name);
+            }
+            else if (type == "Visibility")
+                AddItem(root, "Visibility", param.Name);
+            else if (type == "double" || type == "int" || type == "DoubleAnimation")
+                AddItem(root, "Parameter", param.Name);
         }
 
         private XmlNode AddItem(XmlNode parent, string name, string text)

@@ -76,8 +76,11 @@ namespace IconCtrl
             _count = k;
         }
 
+        // A parameter the caller appended to the parameters document: its row, and in IconCtrl
+        // what Load gives a loaded one (animated brush, gradient, tree list item)
         public void Add(XmlNode node)
         {
+            _parent.AddParameter((XmlElement)node);
             AddItem(_count++, node);
         }
 

@@ -164,16 +164,16 @@ namespace IconCtrl
             _ports.Clear();
             _anchors.Clear();
             _selection.Clear();
+            ColorBoxes(null);
             _undo.Clear();
             _redo.Clear();
             _labelat = null;
             _animatedbrushes.Clear();
-            foreach (XmlNode param in Params("ColorAnimation"))
-                _animatedbrushes[param.Name] = new AnimatedBrush(param, this);
             LoadGradients();
-            foreach (XmlNode param in Params("Gradient"))
-                UpdateDerivedGradient(param);
             CreateWholeList();
+            foreach (XmlNode param in _attribnode.ChildNodes)
+                if (param is XmlElement)
+                    AddParameter((XmlElement)param);
             SidePanel.DataContext = _wholelist.DocumentElement;
             _layer = new Layer(IconPanel);
             XmlNode xaml = icon.SelectSingleNode("y:Xaml", nsmgr);
@@ -291,11 +291,6 @@ namespace IconCtrl
             return "<stop offset=\"0\" stop-color=\"white\"/><stop offset=\"1\" stop-color=\"black\"/>";
         }
 
-        private IEnumerable<XmlElement> Params(params string[] types)
-        {
-            return _attribnode.ChildNodes.OfType<XmlElement>().Where(n => types.Contains(n.GetAttribute("type")));
-        }
-
         private XmlNode Param(string name)
         {
             return _attribnode.ChildNodes.OfType<XmlElement>().FirstOrDefault(n => n.Name == name);
@@ -329,14 +324,15 @@ namespace IconCtrl
         }
 
         //
-        // WholeList: the choice lists and the element, port and anchor lists.
+        // WholeList: the choice lists (the parameters' items come from AddParameter) and the
+        // element, port and anchor lists.
         //
         private void CreateWholeList()
         {
             _wholelist = new XmlDocument();
             XmlNode root = _wholelist.AppendChild(_wholelist.CreateElement("IconModel"));
             XmlNode attributes = AddItem(root, "Attributes", null);
-            foreach (string color in new[] { "None", "Default" }.Concat(Params("COLOR", "ColorAnimation").Select(p => "@" + p.Name)))
+            foreach (string color in new[] { "None", "Default" })
             {
                 AddItem(attributes, "Stroke", color);
                 AddItem(attributes, "Fill", color);
@@ -344,14 +340,39 @@ namespace IconCtrl
             foreach (XmlNode gradient in _gradientsnode.ChildNodes)
                 AddItem(attributes, "Fill", gradient.Attributes["name"].Value);
             AddItem(root, "Visibility", "----");
-            foreach (XmlNode param in Params("Visibility"))
-                AddItem(root, "Visibility", param.Name);
             AddItem(root, "Parameter", "----");
-            foreach (XmlNode param in Params("double", "int", "DoubleAnimation"))
-                AddItem(root, "Parameter", param.Name);
             _elementlist = AddItem(root, "Elements", null);
             _portlist = AddItem(root, "Ports", null);
             _anchorlist = AddItem(root, "Anchors", null);
+        }
+
+        //
+        // A parameter's part in the control, for Load and ParameterEditor.Add: the animated brush of a
+        // ColorAnimation, the definition of a Gradient, and its item in the tree's Stroke and Fill,
+        // Visibility or Parameter list (appended, so the indexes the tree holds stand).
+        //
+        internal void AddParameter(XmlElement param)
+        {
+            string type = param.GetAttribute("type");
+            XmlNode root = _wholelist.DocumentElement;
+            XmlNode attributes = root.SelectSingleNode("Attributes");
+            if (type == "ColorAnimation")
+                _animatedbrushes[param.Name] = new AnimatedBrush(param, this);
+            if (type == "COLOR" || type == "ColorAnimation")
+            {
+                AddItem(attributes, "Stroke", "@" + param.Name);
+                AddItem(attributes, "Fill", "@" + param.Name);
+            }
+            else if (type == "Gradient")
+            {
+                UpdateDerivedGradient(param);
+                if (_gradientsnode.SelectSingleNode("y:Gradient[@name='" + param.Name + "']", _nsmgr) != null)
+                    AddItem(attributes, "Fill", param.Name);
+            }
+            else if (type == "Visibility")
+                AddItem(root, "Visibility", param.Name);
+            else if (type == "double" || type == "int" || type == "DoubleAnimation")
+                AddItem(root, "Parameter", param.Name);
         }
 
         private XmlNode AddItem(XmlNode parent, string name, string text)
@@ -392,6 +413,9 @@ namespace IconCtrl
                         last.SetArrow((Canvas)shapes[i]);
                     else if (last is Line)
                         ((Line)last).AddArrow((Canvas)shapes[i], false);
+                    // a top-level owner's tree node, written before its heads came, is written again
+                    if (last != null && group == null)
+                        _elementlist.ReplaceChild(last.GetXml(_wholelist), _elementlist.LastChild);
                     continue;
                 }
                 Element element = Wrap(shapes[i], nodes[i], group);
@@ -1483,13 +1507,28 @@ namespace IconCtrl
             }
         }
 
-        // Delete, Up and Down on a group member
+        // Delete, Up and Down on a group member; on a top-level element the toolbar's Delete() and
+        // Raise() on it alone (Up one place earlier in the list, as in a group, is Raise(false))
         private void Member_Click(object sender, RoutedEventArgs e)
         {
             XmlNode node = (XmlNode)((FrameworkElement)sender).DataContext;
             Group group = AllElements().OfType<Group>().FirstOrDefault(g => g.DataNode == node.ParentNode);
             if (group == null)
+            {
+                string command = (string)((FrameworkElement)sender).Tag;
+                ClearSelection();
+                _selectedport = null;
+                _selectedanchor = null;
+                foreach (Element element in Elements)
+                    if (element.DataNode == node)
+                        _selection.Add(element);
+                if (command == "Delete")
+                    Delete();
+                else
+                    Raise(command == "Down");
+                ClearSelection();
                 return;
+            }
             ClearSelection();
             group.ButtonCommand((string)((FrameworkElement)sender).Tag, node);
             RecalcSize();
@@ -1524,12 +1563,7 @@ namespace IconCtrl
             element.ShowHandles(true);
             _selection.Add(element);        // before SetSelected: the tree handler it raises must find it
             element.SetSelected(true);
-            if (_selection.Count == 1 && !(element is Group) && _strokeselection.IsLoaded)
-            {
-                _strokeselection.SetColor(element.Stroke ?? "None", element);
-                if (element.Fill != null)
-                    _fillselection.SetColor(element.Fill, element);
-            }
+            ColorBoxes(_selection[0] == element && !(element is Group) ? element : null);     // it alone is selected
         }
 
         private void ClearSelection()
@@ -1542,6 +1576,19 @@ namespace IconCtrl
             foreach (Element element in AllElements())
                 element.ShowHandles(false);
             _selection.Clear();
+            ColorBoxes(null);
+        }
+
+        // The colour boxes act on a lone selected element (the fill box only when it has a fill), or on none
+        private void ColorBoxes(Element element)
+        {
+            if (!_strokeselection.IsLoaded)
+                return;
+            _strokeselection.SetColor(element == null || element.Stroke == null ? "None" : element.Stroke, element);
+            if (element != null && element.Fill != null)
+                _fillselection.SetColor(element.Fill, element);
+            else
+                _fillselection.SetColor("None", null);
         }
     }
 }

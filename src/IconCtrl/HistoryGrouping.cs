@@ -160,8 +160,8 @@ namespace IconCtrl
 			{
 				// the group goes back to its members' place in the list, the data and the canvas
 				List<Element> elements = (m_parent == null) ? iconctrl.CurLayer.Elements : m_parent.Members;
-				int index = elements.IndexOf(m_members[0]);
-				XmlNode next = m_members[0].DataNode;
+				int index = m_members.Count == 0 ? elements.Count : elements.IndexOf(m_members[0]);
+				XmlNode next = m_members.Count == 0 ? null : m_members[0].DataNode;
 				foreach (Element element in m_members)
 				{
 					if (next == element.DataNode)

@@ -919,6 +919,9 @@ namespace IconCtrl
                             ClearSelection();
                         Select(_dragelement);
                     }
+                    foreach (Element el in AllOf(_dragelement))
+                        if (el != _dragelement)
+                            el.ShowHandles(false);      // the pressed member showed its own
                 }
                 else if (_resizeelement == null && _draglabel == null)
                 {
@@ -960,7 +963,7 @@ namespace IconCtrl
                 _draglabel.Move(p.X - _last.X, p.Y - _last.Y);
             else if (_dragelement != null)
             {
-                foreach (Element element in _selection)
+                foreach (Element element in MovedElements())
                 {
                     // the element's own offset, the one BaseObj.Move resets
                     var offset = (TranslateTransform)((TransformGroup)element.RenderTransform).Children[element is Group ? 2 : 0];

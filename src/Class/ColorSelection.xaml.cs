@@ -93,7 +93,7 @@ namespace IconCtrl
             if ( _curcolor != null ) AddAttribute( _curcolor, "border", "Transparent" );
             _curcolor = null;                   // a colour that is none of the boxes: no box marked, an empty swatch
             ScanColor(color);
-            if ( _curcolor?.Name == "FillColor" )
+            if ( _curcolor != null && _curcolor.Name == "FillColor" )
             {
                 ShowGradientDef();
             }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
@@ -218,19 +217,24 @@ namespace IconCtrl
         {
             XmlDocument doc = _icon.OwnerDocument;
             string ns = _nsmgr.LookupNamespace("y");
-            XmlNode xaml = _icon.SelectSingleNode("y:Xaml", _nsmgr) ?? _icon.AppendChild(doc.CreateElement("y", "Xaml", ns));
+            XmlNode xaml = _icon.SelectSingleNode("y:Xaml", _nsmgr);
+            if (xaml == null)
+                xaml = _icon.AppendChild(doc.CreateElement("y", "Xaml", ns));
             xaml.InnerText = ExportXaml(false, false);
             foreach (Port port in _ports)
                 port.Save(_icon, _nsmgr);
-            foreach (XmlElement node in _icon.SelectNodes("y:Port", _nsmgr).Cast<XmlElement>().ToList())
+            XmlNodeList portnodes = _icon.SelectNodes("y:Port", _nsmgr);
+            for (int i = portnodes.Count - 1; i >= 0; i--)
             {
+                XmlElement node = (XmlElement)portnodes[i];
                 if (node.GetAttribute("updated") == "true")
                     node.RemoveAttribute("updated");
                 else
                     _icon.RemoveChild(node);
             }
-            foreach (XmlNode node in _icon.SelectNodes("y:Anchor", _nsmgr).Cast<XmlNode>().ToList())
-                _icon.RemoveChild(node);
+            XmlNodeList anchornodes = _icon.SelectNodes("y:Anchor", _nsmgr);
+            for (int i = anchornodes.Count - 1; i >= 0; i--)
+                _icon.RemoveChild(anchornodes[i]);
             foreach (Anchor anchor in _anchors)
                 anchor.Save(_icon, anchor.DataNode, _nsmgr);
             XmlNode label = _icon.SelectSingleNode("y:LabelAt", _nsmgr);
@@ -239,7 +243,9 @@ namespace IconCtrl
             else if (label != null)
                 _icon.RemoveChild(label);
             RecalcSize();
-            XmlElement range = (XmlElement)(_icon.SelectSingleNode("y:Range", _nsmgr) ?? _icon.PrependChild(doc.CreateElement("y", "Range", ns)));
+            XmlElement range = (XmlElement)_icon.SelectSingleNode("y:Range", _nsmgr);
+            if (range == null)
+                range = (XmlElement)_icon.PrependChild(doc.CreateElement("y", "Range", ns));
             range.SetAttribute("MinX", _minx.ToString(CultureInfo.InvariantCulture));
             range.SetAttribute("MinY", (-_maxy).ToString(CultureInfo.InvariantCulture));
             range.SetAttribute("MaxX", _maxx.ToString(CultureInfo.InvariantCulture));
@@ -255,7 +261,10 @@ namespace IconCtrl
         //
         public string ExportXaml(bool current, bool resolveanchor)
         {
-            return string.Concat(Elements.Select(e => e.GenXaml(current, resolveanchor)));
+            string xaml = "";
+            foreach (Element element in Elements)
+                xaml += element.GenXaml(current, resolveanchor);
+            return xaml;
         }
 
         //
@@ -270,9 +279,12 @@ namespace IconCtrl
             svg += Linear("linearx", "1", "0") + Linear("lineary", "0", "1");
             svg += Radial("radial", "50%", "50%") + Radial("topradial", "50%", "100%") + Radial("bottomradial", "50%", "0%") +
                 Radial("leftradial", "100%", "50%") + Radial("rightradial", "0%", "50%") + "</defs>";
-            svg += string.Concat(Elements.Select(e => e.GenSvg()));
-            svg += string.Concat(_ports.Select(p => p.GenSvg()));
-            svg += string.Concat(_anchors.Select(a => a.GenSvg(a.DataNode)));
+            foreach (Element element in Elements)
+                svg += element.GenSvg();
+            foreach (Port port in _ports)
+                svg += port.GenSvg();
+            foreach (Anchor anchor in _anchors)
+                svg += anchor.GenSvg(anchor.DataNode);
             return svg + "</svg>";
         }
 
@@ -293,7 +305,10 @@ namespace IconCtrl
 
         private XmlNode Param(string name)
         {
-            return _attribnode.ChildNodes.OfType<XmlElement>().FirstOrDefault(n => n.Name == name);
+            foreach (XmlNode node in _attribnode.ChildNodes)
+                if (node is XmlElement && node.Name == name)
+                    return node;
+            return null;
         }
 
         //
@@ -306,8 +321,9 @@ namespace IconCtrl
             XmlDocument standard = new XmlDocument();
             using (var stream = typeof(IconCtrl).Assembly.GetManifestResourceStream("IconCtrl.Gradients.xml"))
                 standard.Load(stream);
-            foreach (XmlNode node in standard.DocumentElement.SelectNodes("Gradient").Cast<XmlNode>()
-                .Concat(_icon.SelectNodes("y:Gradient", _nsmgr).Cast<XmlNode>()))
+            foreach (XmlNode node in standard.DocumentElement.SelectNodes("Gradient"))
+                SetGradient(node.Attributes["name"].Value, node.InnerText);
+            foreach (XmlNode node in _icon.SelectNodes("y:Gradient", _nsmgr))
                 SetGradient(node.Attributes["name"].Value, node.InnerText);
         }
 
@@ -399,13 +415,18 @@ namespace IconCtrl
 
         private void LoadChildren(Canvas canvas, XmlNode xml, Group group)
         {
-            List<UIElement> shapes = canvas.Children.Cast<UIElement>().ToList();
-            List<XmlNode> nodes = xml.ChildNodes.OfType<XmlElement>().Where(n => !n.Name.Contains(".")).Cast<XmlNode>().ToList();
+            List<UIElement> shapes = new List<UIElement>();
+            foreach (UIElement shape in canvas.Children)
+                shapes.Add(shape);
+            List<XmlNode> nodes = new List<XmlNode>();
+            foreach (XmlNode node in xml.ChildNodes)
+                if (node is XmlElement && !node.Name.Contains("."))
+                    nodes.Add(node);
             canvas.Children.Clear();
             Element last = null;
             for (int i = 0; i < shapes.Count; i++)
             {
-                string tag = (shapes[i] as Canvas)?.Tag as string;
+                string tag = shapes[i] is Canvas ? ((Canvas)shapes[i]).Tag as string : null;
                 if (tag == "ArrowAtStart" || tag == "ArrowAtEnd")
                 {
                     // an arrow head belongs to the line or polyline before it
@@ -479,18 +500,31 @@ namespace IconCtrl
         }
 
         // An element and, for a group, all its members
-        private IEnumerable<Element> AllOf(Element element)
+        private List<Element> AllOf(Element element)
         {
-            yield return element;
+            List<Element> all = new List<Element>();
+            all.Add(element);
             if (element is Group)
                 foreach (Element member in ((Group)element).Members)
-                    foreach (Element el in AllOf(member))
-                        yield return el;
+                    all.AddRange(AllOf(member));
+            return all;
         }
 
-        private IEnumerable<Element> AllElements()
+        private List<Element> AllElements()
         {
-            return _layer.Elements.SelectMany(AllOf).ToList();
+            List<Element> all = new List<Element>();
+            foreach (Element element in _layer.Elements)
+                all.AddRange(AllOf(element));
+            return all;
+        }
+
+        // The element, top-level or member, whose tree node this is
+        private Element ElementOfNode(XmlNode node)
+        {
+            foreach (Element element in AllElements())
+                if (element.DataNode == node)
+                    return element;
+            return null;
         }
 
         //
@@ -517,7 +551,11 @@ namespace IconCtrl
             }
             if (append)
             {
-                History last = open != null ? open.GetLast : _undo.LastOrDefault();
+                History last = null;
+                if (open != null)
+                    last = open.GetLast;
+                else if (_undo.Count > 0)
+                    last = _undo[_undo.Count - 1];
                 if (last != null)
                     last.Commit(code, subcode, obj, description, this, true);
                 return;
@@ -616,7 +654,7 @@ namespace IconCtrl
 
         public void UpdateAnimatedGradient(AnimatedBrush brush, bool run)
         {
-            foreach (AnimatedBrush ab in _animatedbrushes.Values.ToList())
+            foreach (AnimatedBrush ab in new List<AnimatedBrush>(_animatedbrushes.Values))
                 ab.UpdateFromChild(brush, run);
         }
 
@@ -645,16 +683,18 @@ namespace IconCtrl
         //
         public void ToggleAnimation(bool run, string name)
         {
-            foreach (Group group in Elements.OfType<Group>())
-                group.Run(run, name);
+            foreach (Element element in Elements)
+                if (element is Group)
+                    ((Group)element).Run(run, name);
             foreach (Anchor anchor in _anchors)
                 anchor.Run(run, name);
         }
 
         public void UpdateAnimation(XmlNode node)
         {
-            foreach (Group group in Elements.OfType<Group>())
-                group.UpdateAnimation(node);
+            foreach (Element element in Elements)
+                if (element is Group)
+                    ((Group)element).UpdateAnimation(node);
             foreach (Anchor anchor in _anchors)
                 anchor.UpdateAnimation(node);
         }
@@ -663,7 +703,7 @@ namespace IconCtrl
         {
             XmlNode attributes = _wholelist.DocumentElement.SelectSingleNode("Attributes");
             foreach (string list in new[] { "Stroke", "Fill" })
-                if (!attributes.SelectNodes(list).Cast<XmlNode>().Any(n => n.InnerText == color))
+                if (attributes.SelectSingleNode(list + "[.='" + color + "']") == null)
                     AddItem(attributes, list, color);
         }
 
@@ -721,7 +761,18 @@ namespace IconCtrl
 
         public Port FindPort(string name)
         {
-            return _ports.FirstOrDefault(p => p.Name == name);
+            foreach (Port port in _ports)
+                if (port.Name == name)
+                    return port;
+            return null;
+        }
+
+        private Anchor FindAnchor(string name)
+        {
+            foreach (Anchor anchor in _anchors)
+                if (anchor.Name == name)
+                    return anchor;
+            return null;
         }
 
         public string PortTypeDisplayName(string type)
@@ -988,7 +1039,7 @@ namespace IconCtrl
             double dy = p.Y - _start.Y;
             if (_jig != null)
             {
-                if (_polygonal.Contains(_tool))
+                if (Array.IndexOf(_polygonal, _tool) >= 0)
                     return;                 // clicked points go on until a double-click
                 if (_jig.Points.Count == 2 ? dx != 0 || dy != 0 : dx != 0 && dy != 0)
                     EndDraw(_jig.Points);
@@ -1021,8 +1072,17 @@ namespace IconCtrl
             }
             else if (_dragelement != null)
             {
+                List<Element> moved = MovedElements();
                 if (dx != 0 || dy != 0)
-                    Each(MovedElements(), "Move", el => { AddToHistory(HistoryCode.Move, HistorySubcode.Move, el, null); el.Move(dx, dy); });
+                {
+                    BeginHistoryGroup(moved.Count, "Move");
+                    foreach (Element element in moved)
+                    {
+                        AddToHistory(HistoryCode.Move, HistorySubcode.Move, element, null);
+                        element.Move(dx, dy);
+                    }
+                    EndHistoryGroup(moved.Count);
+                }
                 _dragelement = null;
             }
             else if (_band != null)
@@ -1063,7 +1123,7 @@ namespace IconCtrl
         //
         private void Draw(Point p, int clicks)
         {
-            if (_polygonal.Contains(_tool))
+            if (Array.IndexOf(_polygonal, _tool) >= 0)
             {
                 if (_jig == null)
                     StartJig(p, 2);
@@ -1098,7 +1158,7 @@ namespace IconCtrl
         private void MoveJig(Point p)
         {
             PointCollection points = _jig.Points;
-            if (points.Count == 5 && !_polygonal.Contains(_tool))
+            if (points.Count == 5 && Array.IndexOf(_polygonal, _tool) < 0)
             {
                 points[1] = new Point(p.X, points[0].Y);
                 points[2] = p;
@@ -1180,7 +1240,7 @@ namespace IconCtrl
             else if (tool == "Anchor")
             {
                 int n = _anchors.Count + 1;
-                while (_anchors.Any(a => a.Name == "A" + n))
+                while (FindAnchor("A" + n) != null)
                     n++;
                 Anchor anchor = new Anchor(p.X, p.Y, this, "A" + n);
                 anchor.Render(true);
@@ -1215,7 +1275,7 @@ namespace IconCtrl
         //
         public void Delete()
         {
-            List<BaseObj> objects = _selection.Cast<BaseObj>().ToList();
+            List<BaseObj> objects = new List<BaseObj>(_selection);
             if (_selectedport != null)
                 objects.Add(_selectedport);
             if (_selectedanchor != null)
@@ -1223,7 +1283,8 @@ namespace IconCtrl
             ClearSelection();
             _selectedport = null;
             _selectedanchor = null;
-            Each(objects, "Delete", obj =>
+            BeginHistoryGroup(objects.Count, "Delete");
+            foreach (BaseObj obj in objects)
             {
                 if (obj is Port)
                 {
@@ -1251,7 +1312,8 @@ namespace IconCtrl
                     _elementlist.RemoveChild(element.DataNode);
                     element.Delete();
                 }
-            });
+            }
+            EndHistoryGroup(objects.Count);
         }
 
         // A member picked in the tree: Delete, Up or Down through its group, which records its own history
@@ -1297,7 +1359,12 @@ namespace IconCtrl
                 subcode == HistorySubcode.FlipX ? "FlipX" : subcode == HistorySubcode.FlipY ? "FlipY" : "RotLeft";
             int times = subcode == HistorySubcode.Rotate180 ? 2 : 1;
             double cx, cy;
-            Each(_selection.Where(el => el is Group || el.GetCenterPoint(out cx, out cy)).ToList(), "Rotate", element =>
+            List<Element> elements = new List<Element>();
+            foreach (Element element in _selection)
+                if (element is Group || element.GetCenterPoint(out cx, out cy))
+                    elements.Add(element);
+            BeginHistoryGroup(elements.Count, "Rotate");
+            foreach (Element element in elements)
             {
                 AddToHistory(HistoryCode.Move, subcode, element, null);
                 for (int i = 0; i < times; i++)
@@ -1309,12 +1376,16 @@ namespace IconCtrl
                     else if (element.GetCenterPoint(out cx, out cy))
                         element.Modify(command, cx, cy);
                 }
-            });
+            }
+            EndHistoryGroup(elements.Count);
         }
 
         public void GroupSelection()
         {
-            List<Element> members = Elements.Where(_selection.Contains).ToList();
+            List<Element> members = new List<Element>();
+            foreach (Element element in Elements)
+                if (_selection.Contains(element))
+                    members.Add(element);
             if (members.Count < 2)
                 return;
             ClearSelection();
@@ -1341,23 +1412,30 @@ namespace IconCtrl
 
         public void Ungroup()
         {
-            List<Group> groups = _selection.OfType<Group>().Where(Elements.Contains).ToList();
+            List<Group> groups = new List<Group>();
+            foreach (Element element in _selection)
+                if (element is Group && Elements.Contains(element))
+                    groups.Add((Group)element);
             ClearSelection();
-            Each(groups, "Ungroup", group =>
+            BeginHistoryGroup(groups.Count, "Ungroup");
+            foreach (Group group in groups)
             {
                 AddToHistory(HistoryCode.Grouping, HistorySubcode.Ungroup, group, null);
                 group.Ungroup(_layer, Elements, group.DataNode);
-            });
+            }
+            EndHistoryGroup(groups.Count);
         }
 
         // An action on several objects is one history group
-        private void Each<T>(IList<T> objects, string description, Action<T> action) where T : BaseObj
+        private void BeginHistoryGroup(int count, string description)
         {
-            if (objects.Count > 1)
+            if (count > 1)
                 AddToHistory(HistoryCode.Group, HistorySubcode.GroupBegin, null, description);
-            foreach (T obj in objects)
-                action(obj);
-            if (objects.Count > 1)
+        }
+
+        private void EndHistoryGroup(int count)
+        {
+            if (count > 1)
                 AddToHistory(HistoryCode.Group, HistorySubcode.GroupEnd, null, null);
             RecalcSize();
         }
@@ -1392,9 +1470,15 @@ namespace IconCtrl
             XmlNode node = (XmlNode)control.DataContext;
             string attr = (string)control.Tag;
             XmlNode owner = node.Name == "position" || node.Name == "point" ? node.ParentNode : node;
-            Port port = _ports.FirstOrDefault(p => p.DataNode == owner);
-            Anchor anchor = _anchors.FirstOrDefault(a => a.DataNode == owner);
-            Element element = AllElements().FirstOrDefault(el => el.DataNode == owner);
+            Port port = null;
+            foreach (Port p in _ports)
+                if (p.DataNode == owner)
+                    port = p;
+            Anchor anchor = null;
+            foreach (Anchor a in _anchors)
+                if (a.DataNode == owner)
+                    anchor = a;
+            Element element = ElementOfNode(owner);
             if (port != null)
                 EditPort(port, attr, value, index);
             else if (anchor != null)
@@ -1430,7 +1514,13 @@ namespace IconCtrl
                 if (attr.StartsWith("value"))
                     message = element.ChangeValue("Value" + attr.Substring(5), value);
                 else
-                    message = element.ChangeValue((attr == "x" ? "PointX." : "PointY.") + node.ParentNode.SelectNodes("point").Cast<XmlNode>().ToList().IndexOf(node), value);
+                {
+                    XmlNodeList points = node.ParentNode.SelectNodes("point");
+                    int k = 0;
+                    while (points[k] != node)
+                        k++;
+                    message = element.ChangeValue((attr == "x" ? "PointX." : "PointY.") + k, value);
+                }
             }
             else if (attr == "delete")
             {
@@ -1472,7 +1562,15 @@ namespace IconCtrl
             if (attr == "name" && value != port.Name)
                 port.ChangeName(value, true);
             else if (attr == "porttype")
-                port.ChangePortType(_porttypes?.FirstOrDefault(t => t.Value == value).Key ?? value, true);
+            {
+                // the type whose display name was picked
+                string key = value;
+                if (_porttypes != null)
+                    foreach (KeyValuePair<string, string> pair in _porttypes)
+                        if (pair.Value == value)
+                            key = pair.Key;
+                port.ChangePortType(key, true);
+            }
             else if (attr.EndsWith("port"))
             {
                 string type = attr == "inport" ? "0" : attr == "outport" ? "1" : "-1";
@@ -1515,7 +1613,7 @@ namespace IconCtrl
         private void Member_Click(object sender, RoutedEventArgs e)
         {
             XmlNode node = (XmlNode)((FrameworkElement)sender).DataContext;
-            Group group = AllElements().OfType<Group>().FirstOrDefault(g => g.DataNode == node.ParentNode);
+            Group group = ElementOfNode(node.ParentNode) as Group;
             if (group == null)
             {
                 string command = (string)((FrameworkElement)sender).Tag;
@@ -1540,7 +1638,7 @@ namespace IconCtrl
         private void ElementTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
             XmlNode node = e.NewValue as XmlNode;
-            Element element = node == null ? null : AllElements().FirstOrDefault(el => el.DataNode == node);
+            Element element = node == null ? null : ElementOfNode(node);
             if (element == null || _selection.Contains(element))
                 return;
             ClearSelection();

@@ -573,6 +573,8 @@ namespace IconCtrl
 
         private void ReverseSet(string param, string conv, double value)
         {
+            if (conv != null && (conv.Contains("$") || conv.Contains("@")))
+                return;         // ConvertBack reverses a plain RPN conversion only
             Calc converter = new Calc();
             double d = value;
             if (!string.IsNullOrEmpty(conv))        // as the binding: a converter only with a conversion

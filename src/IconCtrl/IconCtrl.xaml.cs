@@ -1683,10 +1683,13 @@ namespace IconCtrl
         // The colour boxes act on a lone selected element (the fill box only when it has a fill), or on none
         private void ColorBoxes(Element element)
         {
+            bool fill = element != null && element.Fill != null && !(element is Line);
+            _strokeselection.IsEnabled = element != null;      // a pick with no element does nothing
+            _fillselection.IsEnabled = fill;
             if (!_strokeselection.IsLoaded)
                 return;
             _strokeselection.SetColor(element == null || element.Stroke == null ? "None" : element.Stroke, element);
-            if (element != null && element.Fill != null)
+            if (fill)
                 _fillselection.SetColor(element.Fill, element);
             else
                 _fillselection.SetColor("None", null);

@@ -703,8 +703,14 @@ namespace IconCtrl
         {
             XmlNode attributes = _wholelist.DocumentElement.SelectSingleNode("Attributes");
             foreach (string list in new[] { "Stroke", "Fill" })
-                if (attributes.SelectSingleNode(list + "[.='" + color + "']") == null)
+            {
+                bool found = false;
+                foreach (XmlNode item in attributes.SelectNodes(list))
+                    if (item.InnerText == color)
+                        found = true;
+                if (!found)
                     AddItem(attributes, list, color);
+            }
         }
 
         // A literal colour that arrives after loading joins the choice lists, so MatchProperty finds it
@@ -1568,7 +1574,10 @@ namespace IconCtrl
                 if (_porttypes != null)
                     foreach (KeyValuePair<string, string> pair in _porttypes)
                         if (pair.Value == value)
+                        {
                             key = pair.Key;
+                            break;
+                        }
                 port.ChangePortType(key, true);
             }
             else if (attr.EndsWith("port"))

@@ -122,6 +122,7 @@ namespace IconCtrl
             if ( _fill == "None" ) path.Fill = null;
             else path.Fill = new SolidColorBrush( ColorFromString( _fill ) );                   //塗りつぶし色の設定
             _text.Refresh();                                                                    //テキストのサイズと位置の更新
+            UpdateValues(0, 0);
         }
         public override void WcToDvc(ViewCoeff coeff)
         {

@@ -461,7 +461,7 @@ namespace IconCtrl
         /// <returns>XAML string</returns>
         public override string GenXaml(bool bCurrent, bool ResolveAnchor)
         {
-            if(bCurrent && !String.IsNullOrEmpty(_visibilitymap) && !IsVisible)
+            if(bCurrent && !String.IsNullOrEmpty(_visibilitymap) && Visibility != Visibility.Visible)
             {
                 return "";
             }

@@ -164,6 +164,8 @@ namespace IconCtrl
             _anchors.Clear();
             _selection.Clear();
             ColorBoxes(null);
+            _selectedport = null;
+            _selectedanchor = null;
             _undo.Clear();
             _redo.Clear();
             _labelat = null;
@@ -593,6 +595,8 @@ namespace IconCtrl
             if (from.Count == 0)
                 return null;
             ClearSelection();
+            _selectedport = null;           // an undone add may have taken it off
+            _selectedanchor = null;
             History history = from[from.Count - 1];
             from.RemoveAt(from.Count - 1);
             List<string> modified = new List<string>();
@@ -999,6 +1003,8 @@ namespace IconCtrl
             Point p = e.GetPosition(IconPanel);
             double dx = p.X - _start.X;
             double dy = p.Y - _start.Y;
+            if (p == _last)
+                return;         // the move WPF raises when the press captures the mouse: nothing moved
             if (_jig != null)
                 MoveJig(p);
             else if (!Viewport.IsMouseCaptured)
@@ -1339,8 +1345,14 @@ namespace IconCtrl
             if (_selection.Count != 1)
                 return;
             Element element = _selection[0];
-            if (MemberCommand(element, raise ? "Down" : "Up"))        // a member's later place is its upper one
-                return;
+            element.SetSelected(false);     // a moved selected node makes the tree select another
+            if (!MemberCommand(element, raise ? "Down" : "Up"))        // a member's later place is its upper one
+                MoveZ(element, raise);
+            element.SetSelected(true);
+        }
+
+        private void MoveZ(Element element, bool raise)
+        {
             int index = Elements.IndexOf(element);
             if (index < 0 || (raise ? index == Elements.Count - 1 : index == 0))
                 return;
@@ -1384,6 +1396,8 @@ namespace IconCtrl
                 }
             }
             EndHistoryGroup(elements.Count);
+            foreach (Element element in _selection)
+                element.ShowHandles(true);      // Modify and Rotate refresh them, which hides them
         }
 
         public void GroupSelection()
@@ -1583,6 +1597,13 @@ namespace IconCtrl
             else if (attr.EndsWith("port"))
             {
                 string type = attr == "inport" ? "0" : attr == "outport" ? "1" : "-1";
+                if (type == "-1" && port.DataNode.Attributes["biport"] == null)
+                {
+                    // bi ports are KBase's and ABE's (Port.GetXml): the radios go back to the port's type
+                    port.UpdateData("inport", port.IOtype == "0" ? "True" : "False");
+                    port.UpdateData("outport", port.IOtype == "1" ? "True" : "False");
+                    return;
+                }
                 if (type == port.IOtype)
                     return;
                 AddToHistory(HistoryCode.Port, HistorySubcode.IOtype, port, null);
@@ -1651,6 +1672,8 @@ namespace IconCtrl
             if (element == null || _selection.Contains(element))
                 return;
             ClearSelection();
+            _selectedport = null;           // Delete acts on the element picked now
+            _selectedanchor = null;
             Select(element);
         }
 
@@ -1660,6 +1683,7 @@ namespace IconCtrl
             AddLiteralColor(((ColorSelection)sender).Color);
             foreach (Element element in _selection)
             {
+                element.SetSelected(false);     // a replaced selected node makes the tree select another
                 XmlNode old = element.DataNode;
                 old.ParentNode.ReplaceChild(element.GetXml(_wholelist), old);
                 element.SetSelected(true);

@@ -79,6 +79,7 @@ namespace IconCtrl
                 selection.ColorSelected += Color_Selected;
                 ColorPanel.Children.Add(selection);
             }
+            ColorBoxes(null);
         }
 
         // Icon flavours and the read-only flowsheet mode, set before loading
@@ -1681,7 +1682,7 @@ namespace IconCtrl
         private void Color_Selected(object sender, EventArgs e)
         {
             AddLiteralColor(((ColorSelection)sender).Color);
-            foreach (Element element in _selection)
+            foreach (Element element in new List<Element>(_selection))
             {
                 element.SetSelected(false);     // a replaced selected node makes the tree select another
                 XmlNode old = element.DataNode;

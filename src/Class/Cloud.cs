@@ -110,7 +110,7 @@ namespace IconCtrl
         {
             var path = (System.Windows.Shapes.Path)_element;
             PointsToPath( path );
-            path.Stroke = new SolidColorBrush( ColorFromString( _stroke ) );                    //線色の設定
+            ChangeProperty("Stroke", _stroke, null, null);                                      //線色の設定 (a binding or a literal)
             path.StrokeThickness = double.Parse( _strokethickness, NumberFormatInfo.InvariantInfo );         //線の太さの設定
             string[] strokes = _strokedash.Split( new char[]{ ' ' } );                          //点線距離
             var dc = new DoubleCollection();                                                    //配列を定義
@@ -119,8 +119,7 @@ namespace IconCtrl
                 if ( !string.IsNullOrEmpty( s ) )  dc.Add( double.Parse( s, NumberFormatInfo.InvariantInfo ) );
             }
             path.StrokeDashArray = dc;                                                          //配列を点線表示にセット
-            if ( _fill == "None" ) path.Fill = null;
-            else path.Fill = new SolidColorBrush( ColorFromString( _fill ) );                   //塗りつぶし色の設定
+            ChangeProperty("Fill", _fill, null, null);                                          //塗りつぶし色の設定 (None, a binding, %literal or gradient)
             _text.Refresh();                                                                    //テキストのサイズと位置の更新
             UpdateValues(0, 0);
         }

@@ -97,6 +97,7 @@ namespace IconCtrl
 				iconctrl.CurLayer.Children.Remove(element);
 				iconctrl.CurLayer.Elements.Remove(element);
 				iconctrl.ElementList.RemoveChild(element.DataNode);
+				element.Delete();		// its anchor tags go with it, as with a delete
 			}
 			else if (m_subcode == HistorySubcode.Delete)
 			{
@@ -126,6 +127,7 @@ namespace IconCtrl
 			Element	element = m_obj as Element;
 			if (m_subcode == HistorySubcode.Add)
 			{
+				element.RestoreTags();
 				iconctrl.CurLayer.Children.Add(element);
 				iconctrl.CurLayer.Elements.Add(element);
 				iconctrl.ElementList.AppendChild(element.DataNode);

@@ -1053,7 +1053,10 @@ namespace IconCtrl
             if (_jig != null)
             {
                 if (Array.IndexOf(_polygonal, _tool) >= 0)
-                    return;                 // clicked points go on until a double-click
+                {
+                    Viewport.ReleaseMouseCapture();     // clicked points go on until a double-click; the buttons stay reachable
+                    return;
+                }
                 if (_jig.Points.Count == 2 ? dx != 0 || dy != 0 : dx != 0 && dy != 0)
                     EndDraw(_jig.Points);
                 else

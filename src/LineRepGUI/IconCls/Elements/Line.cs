@@ -265,7 +265,7 @@ namespace IconCtrl
             // may be used in Arrow so these properties are used
             if (this is Arrow)
             {
-                ob.Stroke = new SolidColorBrush((Color)ColorFromString(_stroke));
+                ChangeProperty("Stroke", _stroke, null, null);     // a binding, Default or None as well as a literal
                 ob.StrokeThickness = double.Parse(_strokethickness, CultureInfo.InvariantCulture.NumberFormat);
                 string[] strokedash = _strokedash.Split(' ');
                 DoubleCollection values = new DoubleCollection();

@@ -676,7 +676,7 @@ namespace IconCtrl
         /// <param name="maxy">Maximum y value</param>
         public override void GetField(ref double minx, ref double maxx, ref double miny, ref double maxy)
         {
-            if (_members.Count == 0) return;        // an emptied group has no extent (CalcSize leaves it at +-1e10)
+            if (_minx > _maxx) return;      // an emptied group has no extent (CalcSize leaves it at +-1e10)
             Point p1 = new Point(_minx, _miny);
             Point p2 = new Point(_maxx, _maxy);
             Point pp1 = RenderTransform.Transform(p1);

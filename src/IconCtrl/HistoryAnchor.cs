@@ -124,10 +124,9 @@ namespace IconCtrl
 			Anchor	anchor = m_obj as Anchor;
 			if (subcode == HistorySubcode.Add)
 			{
-				// redo of a delete takes the tags off again, as IconCtrl.Delete: before the anchor leaves
-				// the canvas and its binding with it
-				if (m_subcode == HistorySubcode.Delete)
-					anchor.Delete();
+				// undo of an add or redo of a delete takes the tags off, as IconCtrl.Delete: before the
+				// anchor leaves the canvas and its binding with it
+				anchor.Delete();
 				iconctrl.Anchors.Remove(anchor);
 				iconctrl.AnchorList.RemoveChild(anchor.DataNode);
 				iconctrl.IconPanel.Children.Remove(anchor);
@@ -138,8 +137,7 @@ namespace IconCtrl
 				iconctrl.Anchors.Add(anchor);
 				iconctrl.AnchorList.AppendChild(anchor.DataNode);
 				iconctrl.IconPanel.Children.Add(anchor);
-				if (m_subcode == HistorySubcode.Delete)
-					anchor.RestoreTags();		// on the canvas, where its binding has put it back
+				anchor.RestoreTags();		// on the canvas, where its binding has put it back
 			}
 			else if (subcode == HistorySubcode.Move)
 			{

@@ -1108,7 +1108,7 @@ namespace IconCtrl
                 IconPanel.Children.Remove(_band);
                 _band = null;
                 foreach (Element element in Elements)
-                    if (element.Contained(rect))
+                    if ((rect.Width > 0 || rect.Height > 0) && element.Contained(rect))     // a click contains nothing, not even an emptied group
                         Select(element);
             }
             // Move, EndResize and RecalcSize (a group's CalcSize) refresh handles, which hides them

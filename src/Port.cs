@@ -431,6 +431,7 @@ namespace IconCtrl
         {
             if (anchor != null)
             {
+                if (_anchor != null) _anchor.UntagPort(this);       // re-tagged: the old anchor lets it go
                 anchor.TagPort(this);
                 _anchor = anchor;
                 _anchordx = _x - anchor.X;

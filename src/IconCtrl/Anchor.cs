@@ -91,7 +91,7 @@ namespace IconCtrl
             _y = y;
             _name = name;         
             _direction = 0;
-            _xconv = _yconv = "";       // as a loaded anchor without conversions: the exports read them
+            _xparam = _yparam = _xconv = _yconv = "";       // as a saved anchor without parameters: the exports read them
             _handles = new List<Handle>();
             _ports = new List<Port>();
             MouseEnter += Anchor_MouseEnter;

@@ -237,6 +237,8 @@ namespace IconCtrl
 		//
 		public void TagAnchor(Anchor anchor)
 		{
+			if (_anchor != null && _anchor != anchor)
+				_anchor.UntagHandle(this);		// re-tagged: the old anchor lets it go
 			anchor.TagHandle(this);
 			_anchor = anchor;
 			_dx = _sform.CenterX - anchor.X;

@@ -296,6 +296,12 @@ namespace IconCtrl
       base.AddHandles();
     }
 
+    // A handle drag (the mouse or an anchor) reshapes the curve as a polygon's does: PolyElement.Resize
+    public override void HandleMove(string handle, double x, double y)
+    {
+      Resize(ref handle, x, y);
+    }
+
     public override void DeletePoint(XmlNode node0)
     {
       int ith = 0;

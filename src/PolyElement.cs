@@ -87,7 +87,10 @@ namespace IconCtrl
                     x = (_points[ith - 1].X + _points[ith + 1].X) / 2;
                     y = (_points[ith - 1].Y + _points[ith + 1].Y) / 2;
                     InsertPoint(ith + 1, x, y, deletable: false);
+                    Delete();           // the old handles leave their anchors; the new ones take the tags
                     ClearHandles();
+                    AddHandles();
+                    RestoreTags();
                 }
                 handle = handle.Substring(1);
             }
@@ -259,8 +262,8 @@ namespace IconCtrl
             if (x <= _cx + 0.01 || y <= _cy + 0.01)
                 return;
             var trans = (ScaleTransform)_element.RenderTransform;
-            double sx = (x - _cx) / (_px - _cx);
-            double sy = (y - _cy) / (_py - _cy);
+            double sx = _px == _cx ? 1 : (x - _cx) / (_px - _cx);     // no extent on an axis: no scale on it
+            double sy = _py == _cy ? 1 : (y - _cy) / (_py - _cy);
             trans.ScaleX = sx;
             trans.ScaleY = sy;
         }
@@ -346,9 +349,11 @@ namespace IconCtrl
         {
             _points.RemoveAt(ith);
             _anchored.RemoveAt(ith);
+            Delete();           // the old handles leave their anchors; the new ones take the tags
             ClearHandles();
             Refresh();
             RefreshHandles();
+            RestoreTags();
             return;
         }
 
@@ -374,6 +379,7 @@ namespace IconCtrl
             _pointnodes.Remove(elemPt);
             _datanode.RemoveChild(elemPt);
             RefreshPointNodes();
+            Delete();           // the old handles leave their anchors
             ClearHandles();
         }
 

@@ -71,8 +71,8 @@ namespace IconCtrl
                 Port port = parent.FindPort(ownerid);
                 if (port != null)
                 {
+                    port.TagAnchor("", this);       // the port knows its anchor, as one tagged on the canvas
                     port.SetOffset(dx, dy);
-                    _ports.Add(port);
                 }              
             }
             if (!string.IsNullOrEmpty(_xparam))

@@ -347,9 +347,11 @@ namespace IconCtrl
       _points.RemoveAt(ith);
       _anchored.RemoveAt(ith);
 
+      Delete();           // the old handles leave their anchors; the new ones take the tags
       ClearHandles();
       Refresh();
       RefreshHandles();
+      RestoreTags();
     }
 
     public override void WcToDvc(ViewCoeff coeff)

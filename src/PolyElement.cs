@@ -15,6 +15,12 @@ namespace IconCtrl
     public class PolyElement : Element
     {
         internal List<Point> _points;
+        // the tag marks, which HistoryPolygon keeps with the points
+        internal List<string> Anchored
+        {
+            get { return _anchored; }
+            set { _anchored = value; }
+        }
         internal List<Point> _wpoints;
         protected List<XmlNode> _pointnodes;
         protected double _minx;
@@ -259,7 +265,7 @@ namespace IconCtrl
 
         void Scale(double x, double y)
         {
-            if (x <= _cx + 0.01 || y <= _cy + 0.01)
+            if ((_px != _cx && x <= _cx + 0.01) || (_py != _cy && y <= _cy + 0.01))
                 return;
             var trans = (ScaleTransform)_element.RenderTransform;
             double sx = _px == _cx ? 1 : (x - _cx) / (_px - _cx);     // no extent on an axis: no scale on it

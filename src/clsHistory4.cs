@@ -80,6 +80,7 @@ namespace IconCtrl
         ((HistoryPolygon)m_supplement).Restore((PolyElement)m_obj);
         m_supplement = temp;
         ((PolyElement)m_obj).Move(0, 0);
+        ((PolyElement)m_obj).RestoreTags();
         }
       else if (m_obj is Path)
         {
@@ -204,9 +205,11 @@ namespace IconCtrl
   public class HistoryPolygon : HistoryObj
     {
     private List<Point> _points;
+    private List<string> _anchored;
 
     public void Save( PolyElement polygon )
       {
+      _anchored = new List<string>(polygon.Anchored);
       _points = new List<Point>();
       for (int cnt = 0; cnt < polygon._points.Count; cnt++)
         _points.Add(new Point(polygon._points[cnt].X, polygon._points[cnt].Y));
@@ -215,6 +218,8 @@ namespace IconCtrl
     public void Restore( PolyElement polygon )
       {
       int saved = polygon._points.Count;
+      if (_points.Count != saved)
+        polygon.Delete();         // other points, other handles: they leave their anchors, the marks retag them
       for (int cnt = _points.Count; cnt < saved; cnt++)
         polygon.DeletePoint(polygon._points[polygon._points.Count - 1]);
       for (int cnt = 0; cnt < _points.Count; cnt++)
@@ -234,6 +239,7 @@ namespace IconCtrl
         }
       else
         polygon.RefreshPointNodes();
+      polygon.Anchored = new List<string>(_anchored);
       }
     }
 

@@ -614,7 +614,7 @@ namespace IconCtrl
             for (int i = 0; i < _handles.Count; i++)
             {
                 int k = PointIndex(i);
-                if (k < 0 || _anchored[k] == null) continue;
+                if (k < 0 || _anchored[k] == null || _handles[i].Anchor != null) continue;
                 foreach (Anchor anchor in Control.Anchors)
                     if (anchor.Name == _anchored[k]) _handles[i].TagAnchor(anchor);
             }

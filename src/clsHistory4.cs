@@ -239,7 +239,8 @@ namespace IconCtrl
         }
       else
         polygon.RefreshPointNodes();
-      polygon.Anchored = new List<string>(_anchored);
+      if (_points.Count != saved)
+        polygon.Anchored = new List<string>(_anchored);     // the same count keeps the live marks (a tag is no history)
       }
     }
 

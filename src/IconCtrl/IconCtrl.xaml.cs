@@ -778,7 +778,7 @@ namespace IconCtrl
             return null;
         }
 
-        private Anchor FindAnchor(string name)
+        public Anchor FindAnchor(string name)
         {
             foreach (Anchor anchor in _anchors)
                 if (anchor.Name == name)

@@ -608,15 +608,15 @@ namespace IconCtrl
             if (this is PolyElement && !int.TryParse(_handles[i].ID, out k)) k = -1;
             return k;
         }
-        // Undo of a delete: the handles whose tag marks stayed (Delete untags them only) are tagged again
+        // Undo of a delete, or handles made anew: untagged handles whose tag marks stayed (Delete untags them only) are tagged again
         public void RestoreTags()
         {
             for (int i = 0; i < _handles.Count; i++)
             {
                 int k = PointIndex(i);
                 if (k < 0 || _anchored[k] == null || _handles[i].Anchor != null) continue;
-                foreach (Anchor anchor in Control.Anchors)
-                    if (anchor.Name == _anchored[k]) _handles[i].TagAnchor(anchor);
+                Anchor anchor = Control.FindAnchor(_anchored[k]);
+                if (anchor != null) _handles[i].TagAnchor(anchor);
             }
         }
         public Handle FindHandle(string id)

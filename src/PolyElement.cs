@@ -418,6 +418,8 @@ namespace IconCtrl
                         del = "Collapsed";
                     elemPnt.Attributes["delete"].Value = del;
                 }
+                else
+                    AddAttribute(elemPnt, "delete", _points.Count <= 2 ? "Collapsed" : "Visible");
             }
         }
 

@@ -411,6 +411,7 @@ namespace IconCtrl
             this.Children.Remove(_back);
             this.Children.Remove(_canvas);
             Draw(false);
+            SetVisibility();
         }
 
         public void ChangeAttrib(int modifier)

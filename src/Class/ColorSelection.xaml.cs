@@ -110,7 +110,7 @@ namespace IconCtrl
             if ( color[0] == '%' ) color = color.Substring(1);
             foreach ( XmlNode node in _doc.DocumentElement.ChildNodes )
             {
-                if ( ((color[0] == '#') && (node.Attributes["color"].Value == color)) || node.Attributes["tooltip"].Value == color )
+                if ( ((color[0] == '#') && node.Attributes["color"] != null && (node.Attributes["color"].Value == color)) || node.Attributes["tooltip"].Value == color )
                 {
                     _curcolor = node;
                     AddAttribute( node, "border", "Red" );

@@ -88,6 +88,8 @@ namespace IconCtrl
 			else if (subcode == HistorySubcode.Param)
 			{
 				m_value = anchor.GetParam(m_param);
+				m_x = anchor.X;
+				m_y = anchor.Y;
 			}
 		}
 
@@ -167,9 +169,25 @@ namespace IconCtrl
 			else if (subcode == HistorySubcode.Param)
 			{
 				string	tmpstring = anchor.GetParam(m_param);
+				double	tmpx = anchor.X;
+				double	tmpy = anchor.Y;
 				anchor.SetParam(m_param, m_value);
 				anchor.UpdateData(m_param, m_value);
+				// a side left without a parameter goes back to where it stood
+				if (string.IsNullOrEmpty(anchor.GetParam(m_param.Substring(0, 1) + "param")))
+				{
+					if (m_param.StartsWith("x"))
+					{
+						anchor.AnchorX = m_x;
+					}
+					else
+					{
+						anchor.AnchorY = m_y;
+					}
+				}
 				m_value = tmpstring;
+				m_x = tmpx;
+				m_y = tmpy;
 			}
 		}
 	}

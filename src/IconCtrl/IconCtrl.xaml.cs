@@ -67,6 +67,7 @@ namespace IconCtrl
         private System.Windows.Shapes.Polyline _jig;
         private Port _selectedport;
         private Anchor _selectedanchor;
+        private string _edittext;       // a tree box's text when it got focus or was applied
         private readonly ColorSelection _strokeselection = new ColorSelection();
         private readonly ColorSelection _fillselection = new ColorSelection();
 
@@ -1470,7 +1471,23 @@ namespace IconCtrl
         private void Edit_KeyUp(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Return)
+            {
                 Edit((FrameworkElement)sender, ((TextBox)sender).Text, -1);
+                _edittext = ((TextBox)sender).Text;
+            }
+        }
+
+        private void Edit_GotFocus(object sender, RoutedEventArgs e)
+        {
+            _edittext = ((TextBox)sender).Text;
+        }
+
+        // leaving a tree box applies a changed text as Enter does
+        private void Edit_LostFocus(object sender, RoutedEventArgs e)
+        {
+            TextBox box = (TextBox)sender;
+            if (box.Text != _edittext && box.DataContext is XmlNode)
+                Edit(box, box.Text, -1);
         }
 
         private void Edit_Closed(object sender, EventArgs e)

@@ -45,13 +45,13 @@ namespace IconCtrl
             string xaml = "<Polyline";
             xaml += " Points=\"" + GetPoints() + "\"";
             xaml += SimpleProperty();
-            xaml += GradientFill("Polyline");
 
             if (bStart && bEnd) xaml += " Tag=\"BothArrows\"";
             else if (bStart) xaml += " Tag=\"StartArrow\"";
             else if (bEnd) xaml += " Tag=\"EndArrow\"";
 
             xaml += ">";
+            xaml += GradientFill("Polyline");
             xaml += "</Polyline>";
             if (bStart) xaml += _atstart.GenXaml(bCurrent, _stroke);
             if (bEnd) xaml += _atend.GenXaml(bCurrent, _stroke);

@@ -204,6 +204,7 @@ namespace IconCtrl
                 if (value != _side)
                 {
                     Rotate(value);
+                    SetAttrib();
                 }
                 _side = value;
             }
@@ -315,6 +316,8 @@ namespace IconCtrl
                 node.Attributes.Remove(node.Attributes["def"]);
             if (!string.IsNullOrEmpty(_visibilitymap))
                 AddAttribute(node, "visibility", _visibilitymap);
+            else if (node.Attributes["visibility"] != null)
+                node.Attributes.Remove(node.Attributes["visibility"]);
         }
 
         public string GenSvg()

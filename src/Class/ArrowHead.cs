@@ -128,7 +128,9 @@ namespace IconCtrl
                     "\" Y=\"" + ((TranslateTransform)tg.Children[2]).Y.ToString(NumberFormatInfo.InvariantInfo) +"\"/>";
             ret += "</TransformGroup>";
             ret += "</Canvas.RenderTransform>";
-            ret += "<Polygon Fill=\"" + PropertyXaml(color) + "\" Points=\"0,0 10,-5 5,0 10,5\" />";
+            string fill = "";
+            if ( color != "None" && color != "----" ) fill = " Fill=\"" + PropertyXaml(color) + "\"";
+            ret += "<Polygon" + fill + " Points=\"0,0 10,-5 5,0 10,5\" />";
             ret += "</Canvas>";
             return ret;
         }

@@ -335,7 +335,8 @@ namespace IconCtrl
             foreach (Handle handle in _handles)
             {
                 string index = _parent.GetElementIndex(handle.Owner);
-                handle.Save(anode, index, nsmgr);
+                if (index != "")        // the owner is in the drawing
+                    handle.Save(anode, index, nsmgr);
             }
             foreach (Port port in _ports)
             {
@@ -358,7 +359,8 @@ namespace IconCtrl
             foreach (Handle handle in _handles)
             {
                 string index = _parent.GetElementIndex(handle.Owner);
-                str += handle.GenSvg(index);
+                if (index != "")
+                    str += handle.GenSvg(index);
             }
             str += "</anchor>";
             return str;

@@ -254,7 +254,8 @@ namespace IconCtrl
             range.SetAttribute("MinY", (-_maxy).ToString(CultureInfo.InvariantCulture));
             range.SetAttribute("MaxX", _maxx.ToString(CultureInfo.InvariantCulture));
             range.SetAttribute("MaxY", (-_miny).ToString(CultureInfo.InvariantCulture));
-            IconField field = new IconField(KBase, _icon, _nsmgr);
+            // the range above is y-up for both flavours: the field scan reads it as for KBase
+            IconField field = new IconField(true, _icon, _nsmgr);
             field.Load();
             field.CalcFields();
             field.SaveFields(doc, ns);

@@ -101,8 +101,8 @@ namespace IconCtrl
             tb.Width = double.NaN;
             tb.Height = double.NaN;
             tb.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-            if (double.IsNaN(_width) || _width < tb.DesiredSize.Width) _width = tb.DesiredSize.Width;
-            if (double.IsNaN(_height) || _height < tb.DesiredSize.Height) _height = tb.DesiredSize.Height;
+            if (double.IsNaN(_width)) _width = tb.DesiredSize.Width;
+            if (double.IsNaN(_height)) _height = tb.DesiredSize.Height;
             ResetPosition();
         }
 
@@ -168,6 +168,15 @@ namespace IconCtrl
             _y += dy;
             base.Move(dx, dy);
             ResetPosition();
+        }
+
+        //
+        // A loaded text without a Foreground is shown as its tree says: None.
+        //
+        public override void XmlNode(XmlNode node)
+        {
+            base.XmlNode(node);
+            if (GetStroke() == "None") ChangeProperty("Stroke", "None", null, null);
         }
 
         public override void ChangeProperty(string property, string value, XmlNode gradientsnode, XmlNamespaceManager nsmgr)
@@ -283,7 +292,8 @@ namespace IconCtrl
         {
             string xaml = "<TextBlock Canvas.Left=\"" + _x.ToString(CultureInfo.InvariantCulture) + "\"" +
                 " Canvas.Top=\"" + _y.ToString(CultureInfo.InvariantCulture) + "\"" +
-                " Width=\"" + _width.ToString(CultureInfo.InvariantCulture) + "\"" + StyleXaml();
+                " Width=\"" + _width.ToString(CultureInfo.InvariantCulture) + "\"" +
+                " Height=\"" + _height.ToString(CultureInfo.InvariantCulture) + "\"" + StyleXaml();
             if (_stroke != null && _stroke != "----" && _stroke != "None")
                 xaml += " Foreground=\"" + PropertyXaml(_stroke) + "\"";
             return xaml + ">" + SecurityElement.Escape(_text) + "</TextBlock>";

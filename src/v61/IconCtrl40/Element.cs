@@ -168,7 +168,8 @@ namespace IconCtrl
             if (_element is Shape)
             {
                 Shape sh = (Shape)_element;
-                if (sh.Fill == null && node.Attributes["Stroke"] == null && node.Attributes["Fill"] == null)
+                if (sh.Fill == null && node.Attributes["Stroke"] == null && node.Attributes["Fill"] == null &&
+                    node.SelectSingleNode(node.Name + ".Fill") == null)
                 {
                     _stroke = "@Color";
                     sh.Stroke = MappedBrush("Color");

@@ -317,7 +317,7 @@ namespace IconCtrl
             if (pair[0] == "PointX") pt.X = d;
             else pt.Y = d;
             _points[ith] = pt;
-            Refresh();
+            Move(0, 0);         // also the arrow heads
             RefreshHandles();
             return "";
         }

@@ -329,6 +329,7 @@ namespace IconCtrl
 
         public override void EndResize(string handle)
         {
+            base.EndResize(handle);         // the points scaled or rotated first, then the heads
             if (this is Polyline)
             {
                 if (_atstart != null) _atstart.Move(_points[0].X, _points[0].Y, _points[1].X, _points[1].Y);
@@ -338,7 +339,6 @@ namespace IconCtrl
                     _atend.Move(_points[i].X, _points[i].Y, _points[i - 1].X, _points[i - 1].Y);
                 }
             }
-            base.EndResize(handle);
         }
 
         public override void HandleMove(string handle, double x, double y)

@@ -916,6 +916,7 @@ namespace IconCtrl
                 tform.Children.Insert(0, _rform);
                 tform.Children.Insert(1, _sform);
                 tform.Children.Add(_tform);
+                _tform = (TranslateTransform)tform.Children[2];     // the drag offset, as in a loaded group
                 _minx -= _bx;
                 _maxx -= _bx;
                 _miny -= _by;

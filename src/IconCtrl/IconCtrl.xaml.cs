@@ -1394,7 +1394,11 @@ namespace IconCtrl
                 for (int i = 0; i < times; i++)
                 {
                     if (element is Group && command.StartsWith("Rot"))
-                        ((Group)element).Rotate(command == "RotLeft");
+                    {
+                        // a group flipped on one axis turns the other way: its transform rotates before it scales
+                        ScaleTransform scale = ((Group)element)._sform;
+                        ((Group)element).Rotate((command == "RotLeft") == (scale.ScaleX * scale.ScaleY > 0));
+                    }
                     else if (element is Group)
                         ((Group)element).Flip(command == "FlipY");
                     else if (element.GetCenterPoint(out cx, out cy))

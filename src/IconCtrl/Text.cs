@@ -111,6 +111,15 @@ namespace IconCtrl
         //
         public void ResetPosition()
         {
+            Place();
+            if (Control != null) RefreshHandles();
+        }
+
+        //
+        // Places the text block; the handles stay where they are.
+        //
+        private void Place()
+        {
             TextBlock tb = Block;
             Canvas.SetLeft(tb, _x);
             Canvas.SetTop(tb, _y);
@@ -121,7 +130,6 @@ namespace IconCtrl
             _back.Width = _width + _thickness;
             _back.Height = _height + _thickness;
             UpdateValues(0, 0);
-            if (Control != null) RefreshHandles();
         }
 
         public void TextContent(string text)
@@ -224,7 +232,7 @@ namespace IconCtrl
                 if (x - _x > 0) _width = x - _x;
                 if (y - _y > 0) _height = y - _y;
             }
-            ResetPosition();
+            Place();
         }
 
         public override void HandleMove(string handle, double x, double y)

@@ -549,6 +549,10 @@ namespace IconCtrl
             _back.X2 = ob.X2;
             _back.Y1 = ob.Y1;
             _back.Y2 = ob.Y2;
+            if (_atstart != null)
+                _atstart.Move(_x1, _y1, _x2, _y2);
+            if (_atend != null)
+                _atend.Move(_x2, _y2, _x1, _y1);
             UpdateValues(0, 0);
         }
 

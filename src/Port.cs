@@ -179,7 +179,7 @@ namespace IconCtrl
             _parent.DragPort = this;
             Highlight(true, false);
             if (_parent.DragPort != this)
-                Highlight(false, false);        // a refused press (OnPfs, a drawing tool) leaves no drag to end it
+                Highlight(false, false);        // a refused press: no highlight
         }
 
         private void Port_MouseRightButtonDown(object sender, MouseButtonEventArgs e)

@@ -240,7 +240,7 @@ namespace IconCtrl
       else
         polygon.RefreshPointNodes();
       if (_points.Count != saved)
-        polygon.Anchored = new List<string>(_anchored);     // the same count keeps the live marks (a tag is no history)
+        polygon.Anchored = new List<string>(_anchored);     // the marks of the other point count
       }
     }
 

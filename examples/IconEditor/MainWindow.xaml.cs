@@ -26,7 +26,8 @@ namespace IconEditor
             parameters.Load(Path.Combine(_folder, "parameters.xml"));
             XmlDocument adsmap = new XmlDocument();
             adsmap.Load(Path.Combine(_folder, "adsmap.xml"));
-            var porttypes = new Dictionary<string, string> { { "PIP_L_PR", "Liquid Pipe" } };
+            Dictionary<string, string> porttypes = new Dictionary<string, string>();
+            porttypes.Add("PIP_L_PR", "Liquid Pipe");
             Editor.Load(_icon.DocumentElement, nsmgr, parameters, adsmap, porttypes);
         }
 

@@ -178,14 +178,21 @@ namespace IconCtrl
         //
         private void Rebind(string side)
         {
-            SetValue(side == "x" ? AnchorXProperty : AnchorYProperty, side == "x" ? _x : _y);
-            Storyboard storyboard = side == "x" ? _xstoryboard : _ystoryboard;
+            Storyboard storyboard;
+            if (side == "x")
+            {
+                SetValue(AnchorXProperty, _x);
+                storyboard = _xstoryboard;
+                _xstoryboard = null;
+            }
+            else
+            {
+                SetValue(AnchorYProperty, _y);
+                storyboard = _ystoryboard;
+                _ystoryboard = null;
+            }
             if (storyboard != null)
                 storyboard.Remove(_parent);
-            if (side == "x")
-                _xstoryboard = null;
-            else
-                _ystoryboard = null;
             if (!string.IsNullOrEmpty(GetParam(side + "param")))
                 SetValue(side + "param", GetParam(side + "param"), GetParam(side + "conv"));
         }
@@ -576,7 +583,7 @@ namespace IconCtrl
         private void ReverseSet(string param, string conv, double value)
         {
             if (conv != null && (conv.Contains("$") || conv.Contains("@")))
-                return;         // ConvertBack reverses a plain RPN conversion only
+                return;         // no reverse of a $ or @ conversion
             Calc converter = new Calc();
             double d = value;
             if (!string.IsNullOrEmpty(conv))        // as the binding: a converter only with a conversion
@@ -630,7 +637,6 @@ namespace IconCtrl
             // Disconnect from the port
             foreach (Port port in _ports.ToArray())
                 port.UntagAnchor(this);
-            _ports.Clear();         // a port tagged at load does not know its anchor to untag itself
         }
 
         //

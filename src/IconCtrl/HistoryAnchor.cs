@@ -126,8 +126,7 @@ namespace IconCtrl
 			Anchor	anchor = m_obj as Anchor;
 			if (subcode == HistorySubcode.Add)
 			{
-				// undo of an add or redo of a delete takes the tags off, as IconCtrl.Delete: before the
-				// anchor leaves the canvas and its binding with it
+				// the tags go off before the anchor leaves the canvas
 				anchor.Delete();
 				iconctrl.Anchors.Remove(anchor);
 				iconctrl.AnchorList.RemoveChild(anchor.DataNode);
@@ -139,7 +138,7 @@ namespace IconCtrl
 				iconctrl.Anchors.Add(anchor);
 				iconctrl.AnchorList.AppendChild(anchor.DataNode);
 				iconctrl.IconPanel.Children.Add(anchor);
-				anchor.RestoreTags();		// on the canvas, where its binding has put it back
+				anchor.RestoreTags();		// back on the canvas
 			}
 			else if (subcode == HistorySubcode.Move)
 			{

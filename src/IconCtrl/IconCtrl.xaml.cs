@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -19,8 +18,6 @@ namespace IconCtrl
     public partial class IconCtrl : UserControl
     {
         private const string WpfNs = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
-        // a gradient placeholder written by Element.GradientFill
-        private const string GradientPlaceholder = @"<(\w+)\.Fill>\s*<!--\s*Gradient \([^)]*\)\s*-->\s*</\1\.Fill>";
 
         private XmlNode _icon;
         private Layer _layer;
@@ -62,7 +59,6 @@ namespace IconCtrl
         private string _queryid;
         private Popup _querypopup;
         // drawing tools
-        private static readonly string[] _polygonal = { "Polygon", "Polyline", "Curve" };
         private string _tool = "Select";
         private System.Windows.Shapes.Polyline _jig;
         private Port _selectedport;
@@ -75,11 +71,10 @@ namespace IconCtrl
         {
             InitializeComponent();
             _fillselection.Fill = true;
-            foreach (ColorSelection selection in new[] { _strokeselection, _fillselection })
-            {
-                selection.ColorSelected += Color_Selected;
-                ColorPanel.Children.Add(selection);
-            }
+            _strokeselection.ColorSelected += Color_Selected;
+            ColorPanel.Children.Add(_strokeselection);
+            _fillselection.ColorSelected += Color_Selected;
+            ColorPanel.Children.Add(_fillselection);
             ColorBoxes(null);
         }
 
@@ -254,7 +249,7 @@ namespace IconCtrl
             range.SetAttribute("MinY", (-_maxy).ToString(CultureInfo.InvariantCulture));
             range.SetAttribute("MaxX", _maxx.ToString(CultureInfo.InvariantCulture));
             range.SetAttribute("MaxY", (-_miny).ToString(CultureInfo.InvariantCulture));
-            // the range above is y-up for both flavours: the field scan reads it as for KBase
+            // the range above is y-up, as the KBase flavour reads it
             IconField field = new IconField(true, _icon, _nsmgr);
             field.Load();
             field.CalcFields();
@@ -353,11 +348,10 @@ namespace IconCtrl
             _wholelist = new XmlDocument();
             XmlNode root = _wholelist.AppendChild(_wholelist.CreateElement("IconModel"));
             XmlNode attributes = AddItem(root, "Attributes", null);
-            foreach (string color in new[] { "None", "Default" })
-            {
-                AddItem(attributes, "Stroke", color);
-                AddItem(attributes, "Fill", color);
-            }
+            AddItem(attributes, "Stroke", "None");
+            AddItem(attributes, "Fill", "None");
+            AddItem(attributes, "Stroke", "Default");
+            AddItem(attributes, "Fill", "Default");
             foreach (XmlNode gradient in _gradientsnode.ChildNodes)
                 AddItem(attributes, "Fill", gradient.Attributes["name"].Value);
             AddItem(root, "Visibility", "----");
@@ -414,7 +408,16 @@ namespace IconCtrl
             string wrap = "<Canvas xmlns=\"" + WpfNs + "\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\"" +
                 " xmlns:local=\"clr-namespace:IconCtrl;assembly=IconCtrl\">" +
                 "<Canvas.Resources><local:Calc x:Key=\"Calc\"/><local:MCalc x:Key=\"MCalc\"/></Canvas.Resources>";
-            Canvas root = (Canvas)XamlReader.Parse(wrap + Regex.Replace(xaml, GradientPlaceholder, "") + "</Canvas>");
+            // the gradient placeholders (<X.Fill><!-- Gradient (name) --></X.Fill>) go: GetFill reads them
+            int ith = xaml.IndexOf("<!-- Gradient");
+            while (ith >= 0)
+            {
+                int start = xaml.LastIndexOf('<', ith - 1);
+                int end = xaml.IndexOf('>', xaml.IndexOf("</", ith)) + 1;
+                xaml = xaml.Substring(0, start) + xaml.Substring(end);
+                ith = xaml.IndexOf("<!-- Gradient");
+            }
+            Canvas root = (Canvas)XamlReader.Parse(wrap + xaml + "</Canvas>");
             LoadChildren(root, doc.DocumentElement, null);
         }
 
@@ -618,7 +621,9 @@ namespace IconCtrl
         public AnimatedBrush AnimatedBrush(string name)
         {
             AnimatedBrush brush;
-            return name != null && _animatedbrushes.TryGetValue(name, out brush) ? brush : null;
+            if (_animatedbrushes.TryGetValue(name, out brush))
+                return brush;
+            return null;
         }
 
         //
@@ -709,22 +714,17 @@ namespace IconCtrl
         public void AddLocalColor(string color)
         {
             XmlNode attributes = _wholelist.DocumentElement.SelectSingleNode("Attributes");
-            foreach (string list in new[] { "Stroke", "Fill" })
-            {
-                bool found = false;
-                foreach (XmlNode item in attributes.SelectNodes(list))
-                    if (item.InnerText == color)
-                        found = true;
-                if (!found)
-                    AddItem(attributes, list, color);
-            }
+            AddChoice(attributes, "Stroke", color);
+            AddChoice(attributes, "Fill", color);
         }
 
-        // A literal colour that arrives after loading joins the choice lists, so MatchProperty finds it
-        private void AddLiteralColor(string color)
+        // An item of a choice list, unless the list has it
+        private void AddChoice(XmlNode attributes, string list, string text)
         {
-            if (color != null && color.StartsWith("#"))
-                AddLocalColor(color);
+            foreach (XmlNode item in attributes.SelectNodes(list))
+                if (item.InnerText == text)
+                    return;
+            AddItem(attributes, list, text);
         }
 
         //
@@ -911,7 +911,7 @@ namespace IconCtrl
             set
             {
                 _dragport = null;
-                if (OnPfs || _tool != "Select" || value == null)
+                if (OnPfs || _tool != "Select")
                     return;
                 AddToHistory(HistoryCode.Port, HistorySubcode.Move, value, null);
                 _locator.Selected(value);
@@ -992,8 +992,10 @@ namespace IconCtrl
                     ClearSelection();
                     _band = new System.Windows.Shapes.Rectangle();
                     _band.Stroke = Brushes.Blue;
-                    _band.StrokeDashArray = new DoubleCollection(new double[] { 2, 2 });
-                    _band.Width = _band.Height = 0;      // not NaN: a click without a move selects nothing
+                    _band.StrokeDashArray = new DoubleCollection();
+                    _band.StrokeDashArray.Add(2);
+                    _band.StrokeDashArray.Add(2);
+                    _band.Width = _band.Height = 0;      // an empty band until the mouse moves
                     Canvas.SetLeft(_band, _start.X);
                     Canvas.SetTop(_band, _start.Y);
                     IconPanel.Children.Add(_band);
@@ -1007,7 +1009,7 @@ namespace IconCtrl
             double dx = p.X - _start.X;
             double dy = p.Y - _start.Y;
             if (p == _last)
-                return;         // the move WPF raises when the press captures the mouse: nothing moved
+                return;         // nothing moved
             if (_jig != null)
                 MoveJig(p);
             else if (!Viewport.IsMouseCaptured)
@@ -1054,12 +1056,17 @@ namespace IconCtrl
             double dy = p.Y - _start.Y;
             if (_jig != null)
             {
-                if (Array.IndexOf(_polygonal, _tool) >= 0)
+                if (PolygonalTool)
                 {
                     Viewport.ReleaseMouseCapture();     // clicked points go on until a double-click; the buttons stay reachable
                     return;
                 }
-                if (_jig.Points.Count == 2 ? dx != 0 || dy != 0 : dx != 0 && dy != 0)
+                bool drawn;
+                if (_jig.Points.Count == 2)
+                    drawn = dx != 0 || dy != 0;         // a line: a drag
+                else
+                    drawn = dx != 0 && dy != 0;         // a box: a drag on both axes
+                if (drawn)
                     EndDraw(_jig.Points);
                 else
                     Tool = _tool;           // a click without a drag draws nothing
@@ -1110,10 +1117,10 @@ namespace IconCtrl
                 IconPanel.Children.Remove(_band);
                 _band = null;
                 foreach (Element element in Elements)
-                    if ((rect.Width > 0 || rect.Height > 0) && element.Contained(rect))     // a click contains nothing, not even an emptied group
+                    if ((rect.Width > 0 || rect.Height > 0) && element.Contained(rect))     // a band with an extent
                         Select(element);
             }
-            // Move, EndResize and RecalcSize (a group's CalcSize) refresh handles, which hides them
+            // the selection's handles shown again
             foreach (Element element in _selection)
                 element.ShowHandles(true);
             Viewport.ReleaseMouseCapture();
@@ -1141,7 +1148,7 @@ namespace IconCtrl
         //
         private void Draw(Point p, int clicks)
         {
-            if (Array.IndexOf(_polygonal, _tool) >= 0)
+            if (PolygonalTool)
             {
                 if (_jig == null)
                     StartJig(p, 2);
@@ -1163,11 +1170,19 @@ namespace IconCtrl
                 AddAt(p);
         }
 
+        // The tools whose points are clicked
+        private bool PolygonalTool
+        {
+            get { return _tool == "Polygon" || _tool == "Polyline" || _tool == "Curve"; }
+        }
+
         private void StartJig(Point p, int count)
         {
             _jig = new System.Windows.Shapes.Polyline();
             _jig.Stroke = Brushes.Gray;
-            _jig.StrokeDashArray = new DoubleCollection(new double[] { 2, 2 });
+            _jig.StrokeDashArray = new DoubleCollection();
+            _jig.StrokeDashArray.Add(2);
+            _jig.StrokeDashArray.Add(2);
             for (int i = 0; i < count; i++)
                 _jig.Points.Add(p);
             _layer.Children.Add(_jig);
@@ -1176,7 +1191,7 @@ namespace IconCtrl
         private void MoveJig(Point p)
         {
             PointCollection points = _jig.Points;
-            if (points.Count == 5 && Array.IndexOf(_polygonal, _tool) < 0)
+            if (points.Count == 5 && !PolygonalTool)
             {
                 points[1] = new Point(p.X, points[0].Y);
                 points[2] = p;
@@ -1214,11 +1229,20 @@ namespace IconCtrl
             else if (_tool == "Arc")
                 element = new Path(_jig, false);
             else if (_tool == "Polygon")
-                element = new Polygon(new System.Windows.Shapes.Polygon { Points = points.Clone() }, true);
-            else if (_tool == "Polyline")
-                element = new Polyline(new System.Windows.Shapes.Polyline { Points = points.Clone() }, true);
-            else if (_tool == "Curve")
-                element = new PolyCurve(new System.Windows.Shapes.Polyline { Points = points.Clone() });
+            {
+                var polygon = new System.Windows.Shapes.Polygon();
+                polygon.Points = points.Clone();
+                element = new Polygon(polygon, true);
+            }
+            else if (_tool == "Polyline" || _tool == "Curve")
+            {
+                var polyline = new System.Windows.Shapes.Polyline();
+                polyline.Points = points.Clone();
+                if (_tool == "Polyline")
+                    element = new Polyline(polyline, true);
+                else
+                    element = new PolyCurve(polyline);
+            }
             Tool = "Select";
             AddNew(element);
             if (element is PolyCurve)
@@ -1282,7 +1306,8 @@ namespace IconCtrl
             element.Control = this;
             _layer.Children.Add(element);
             _layer.Elements.Add(element);
-            AddLiteralColor(element.Stroke);        // an Arrow's or a Cloud's #FF000000
+            if (element.Stroke != null && element.Stroke.StartsWith("#"))
+                AddLocalColor(element.Stroke);      // an Arrow's or a Cloud's #FF000000
             _elementlist.AppendChild(element.GetXml(_wholelist));
             AddToHistory(HistoryCode.Add, HistorySubcode.Add, element, null);
             RecalcSize();
@@ -1351,7 +1376,7 @@ namespace IconCtrl
             if (_selection.Count != 1)
                 return;
             Element element = _selection[0];
-            element.SetSelected(false);     // a moved selected node makes the tree select another
+            element.SetSelected(false);     // the tree selection leaves the node while it moves
             if (!MemberCommand(element, raise ? "Down" : "Up"))        // a member's later place is its upper one
                 MoveZ(element, raise);
             element.SetSelected(true);
@@ -1360,7 +1385,7 @@ namespace IconCtrl
         private void MoveZ(Element element, bool raise)
         {
             int index = Elements.IndexOf(element);
-            if (index < 0 || (raise ? index == Elements.Count - 1 : index == 0))
+            if (raise ? index == Elements.Count - 1 : index == 0)
                 return;
             AddToHistory(HistoryCode.ZIndex, raise ? HistorySubcode.Lower : HistorySubcode.Raise, element, null);
             Elements.RemoveAt(index);
@@ -1379,8 +1404,19 @@ namespace IconCtrl
         //
         public void RotateFlip(HistorySubcode subcode)
         {
-            string command = subcode == HistorySubcode.RotateRight ? "RotRight" :
-                subcode == HistorySubcode.FlipX ? "FlipX" : subcode == HistorySubcode.FlipY ? "FlipY" : "RotLeft";
+            string command = "RotLeft";
+            switch (subcode)
+            {
+                case HistorySubcode.RotateRight:
+                    command = "RotRight";
+                    break;
+                case HistorySubcode.FlipX:
+                    command = "FlipX";
+                    break;
+                case HistorySubcode.FlipY:
+                    command = "FlipY";
+                    break;
+            }
             int times = subcode == HistorySubcode.Rotate180 ? 2 : 1;
             double cx, cy;
             List<Element> elements = new List<Element>();
@@ -1395,7 +1431,7 @@ namespace IconCtrl
                 {
                     if (element is Group && command.StartsWith("Rot"))
                     {
-                        // a group flipped on one axis turns the other way: its transform rotates before it scales
+                        // a group flipped on one axis turns the other way
                         ScaleTransform scale = ((Group)element)._sform;
                         ((Group)element).Rotate((command == "RotLeft") == (scale.ScaleX * scale.ScaleY > 0));
                     }
@@ -1407,7 +1443,7 @@ namespace IconCtrl
             }
             EndHistoryGroup(elements.Count);
             foreach (Element element in _selection)
-                element.ShowHandles(true);      // Modify and Rotate refresh them, which hides them
+                element.ShowHandles(true);      // shown again
         }
 
         public void GroupSelection()
@@ -1537,13 +1573,31 @@ namespace IconCtrl
         private void EditElement(Element element, XmlNode node, string attr, string value, int index)
         {
             string message = "";
-            int property = Array.IndexOf(new[] { "stroke", "fill", "thickness", "dash" }, attr);
-            if (property >= 0)
+            string name = null;
+            HistorySubcode change = HistorySubcode.Stroke;
+            switch (attr)
             {
-                string name = new[] { "Stroke", "Fill", "StrokeThickness", "StrokeDash" }[property];
+                case "stroke":
+                    name = "Stroke";
+                    break;
+                case "fill":
+                    name = "Fill";
+                    change = HistorySubcode.Fill;
+                    break;
+                case "thickness":
+                    name = "StrokeThickness";
+                    change = HistorySubcode.Thickness;
+                    break;
+                case "dash":
+                    name = "StrokeDash";
+                    change = HistorySubcode.Dash;
+                    break;
+            }
+            if (name != null)
+            {
                 if (element.GetProperty(name) == value)
                     return;
-                AddToHistory(HistoryCode.Change, new[] { HistorySubcode.Stroke, HistorySubcode.Fill, HistorySubcode.Thickness, HistorySubcode.Dash }[property], element, null);
+                AddToHistory(HistoryCode.Change, change, element, null);
                 element.ChangeProperty(name, value, _gradientsnode, _nsmgr);
             }
             else if (attr == "atstart" || attr == "atend")
@@ -1576,17 +1630,35 @@ namespace IconCtrl
             else if (element is Text && attr != "visibility")
             {
                 Text text = (Text)element;
-                HistorySubcode subcode = attr == "text" ? HistorySubcode.TextContents : attr == "size" ? HistorySubcode.TextSize :
-                    attr == "alignment" ? HistorySubcode.Align : HistorySubcode.TextType;
+                HistorySubcode subcode = HistorySubcode.TextType;
+                string style = "UnderText";
+                switch (attr)
+                {
+                    case "text":
+                        subcode = HistorySubcode.TextContents;
+                        break;
+                    case "size":
+                        subcode = HistorySubcode.TextSize;
+                        break;
+                    case "alignment":
+                        subcode = HistorySubcode.Align;
+                        break;
+                    case "bold":
+                        style = "BoldText";
+                        break;
+                    case "italic":
+                        style = "ItalicText";
+                        break;
+                }
                 AddToHistory(HistoryCode.Change, subcode, text, null);
                 if (attr == "text")
                     text.TextContent(value);
                 else if (attr == "size")
-                    text.TextSize(value);
+                    message = text.TextSize(value);
                 else if (attr == "alignment")
                     text.ChangeProperty("Alignment", value, null, null);
                 else
-                    text.TextStyle(attr == "bold" ? "BoldText" : attr == "italic" ? "ItalicText" : "UnderText", value == "True");
+                    text.TextStyle(style, value == "True");
             }
             else if (attr == "visibility")
                 element.ChangeVisibility(index == 0 ? "----" : value);
@@ -1622,7 +1694,11 @@ namespace IconCtrl
             }
             else if (attr.EndsWith("port"))
             {
-                string type = attr == "inport" ? "0" : attr == "outport" ? "1" : "-1";
+                string type = "-1";
+                if (attr == "inport")
+                    type = "0";
+                else if (attr == "outport")
+                    type = "1";
                 if (type == "-1" && port.DataNode.Attributes["biport"] == null)
                 {
                     // bi ports are KBase's and ABE's (Port.GetXml): the radios go back to the port's type
@@ -1706,10 +1782,12 @@ namespace IconCtrl
         // A pick in a ColorSelection went through its own history call: the data node follows
         private void Color_Selected(object sender, EventArgs e)
         {
-            AddLiteralColor(((ColorSelection)sender).Color);
+            string color = ((ColorSelection)sender).Color;
+            if (color.StartsWith("#"))
+                AddLocalColor(color);           // a picked literal colour joins the choice lists
             foreach (Element element in new List<Element>(_selection))
             {
-                element.SetSelected(false);     // a replaced selected node makes the tree select another
+                element.SetSelected(false);     // the tree selection leaves the node while it is replaced
                 XmlNode old = element.DataNode;
                 old.ParentNode.ReplaceChild(element.GetXml(_wholelist), old);
                 element.SetSelected(true);
@@ -1721,7 +1799,7 @@ namespace IconCtrl
             element.Highlight(true, null);
             element.RefreshHandles();
             element.ShowHandles(true);
-            _selection.Add(element);        // before SetSelected: the tree handler it raises must find it
+            _selection.Add(element);        // in the selection before its tree node
             element.SetSelected(true);
             ColorBoxes(_selection[0] == element && !(element is Group) ? element : null);     // it alone is selected
         }

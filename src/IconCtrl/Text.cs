@@ -41,7 +41,9 @@ namespace IconCtrl
             if (double.IsNaN(_y)) _y = 0;
             _text = tb.Text;
             _size = tb.FontSize;
-            _alignment = tb.TextAlignment == TextAlignment.Center ? 1 : tb.TextAlignment == TextAlignment.Right ? 2 : 0;
+            _alignment = 0;
+            if (tb.TextAlignment == TextAlignment.Center) _alignment = 1;
+            else if (tb.TextAlignment == TextAlignment.Right) _alignment = 2;
             _bold = tb.FontWeight == FontWeights.Bold;
             _italic = tb.FontStyle == FontStyles.Italic;
             _underline = tb.TextDecorations != null && tb.TextDecorations.Count > 0;
@@ -97,7 +99,12 @@ namespace IconCtrl
             tb.FontWeight = _bold ? FontWeights.Bold : FontWeights.Normal;
             tb.FontStyle = _italic ? FontStyles.Italic : FontStyles.Normal;
             tb.TextDecorations = _underline ? TextDecorations.Underline : null;
-            tb.TextAlignment = _alignment == 1 ? TextAlignment.Center : _alignment == 2 ? TextAlignment.Right : TextAlignment.Left;
+            switch (_alignment)
+            {
+                case 1: tb.TextAlignment = TextAlignment.Center; break;
+                case 2: tb.TextAlignment = TextAlignment.Right; break;
+                default: tb.TextAlignment = TextAlignment.Left; break;
+            }
             tb.Width = double.NaN;
             tb.Height = double.NaN;
             tb.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
@@ -139,14 +146,19 @@ namespace IconCtrl
             Refresh();
         }
 
-        public void TextSize(string size)
+        public string TextSize(string size)
         {
             double d;
-            if (!double.TryParse(size, NumberStyles.Float, CultureInfo.InvariantCulture, out d) || d <= 0) return;
+            if (!double.TryParse(size, NumberStyles.Float, CultureInfo.InvariantCulture, out d) || d <= 0)
+            {
+                AddAttribute(_datanode, "size", _size.ToString(CultureInfo.InvariantCulture));     // the size it keeps
+                return "Size must be a positive number.";
+            }
             _size = d;
             _width = double.NaN;
             _height = double.NaN;
             Refresh();
+            return "";
         }
 
         public void TextStyle(string style, bool on)
@@ -200,7 +212,12 @@ namespace IconCtrl
             }
             else if (property == "Alignment")
             {
-                _alignment = value == "Center" ? 1 : value == "Right" ? 2 : 0;
+                switch (value)
+                {
+                    case "Center": _alignment = 1; break;
+                    case "Right": _alignment = 2; break;
+                    default: _alignment = 0; break;
+                }
                 Refresh();
             }
         }
@@ -309,8 +326,18 @@ namespace IconCtrl
 
         public override string GenSvg()
         {
-            string anchor = _alignment == 1 ? "middle" : _alignment == 2 ? "end" : "start";
-            double x = _alignment == 1 ? _x + _width / 2 : _alignment == 2 ? _x + _width : _x;
+            string anchor = "start";
+            double x = _x;
+            if (_alignment == 1)
+            {
+                anchor = "middle";
+                x = _x + _width / 2;
+            }
+            else if (_alignment == 2)
+            {
+                anchor = "end";
+                x = _x + _width;
+            }
             string svg = "<text x=\"" + x.ToString(CultureInfo.InvariantCulture) + "\" y=\"" +
                 (_y + _size).ToString(CultureInfo.InvariantCulture) + "\" font-size=\"" +
                 _size.ToString(CultureInfo.InvariantCulture) + "\" text-anchor=\"" + anchor + "\"";

@@ -163,7 +163,7 @@ namespace IconCtrl
         public virtual void XmlNode(XmlNode node)
         {
             _xmlnode = node;
-            _stroke = null;             // an arrow head added in the constructor took the stroke before the node came
+            _stroke = null;             // the stroke is read from the node
             // Backward compatibility - a shape without stroke or fill attribute gets the mapped default color
             if (_element is Shape)
             {
@@ -609,7 +609,7 @@ namespace IconCtrl
             if (this is PolyElement && !int.TryParse(_handles[i].ID, out k)) k = -1;
             return k;
         }
-        // Undo of a delete, or handles made anew: untagged handles whose tag marks stayed (Delete untags them only) are tagged again
+        // The handles whose tag marks stayed are tagged again (undo of a delete, handles made anew)
         public void RestoreTags()
         {
             for (int i = 0; i < _handles.Count; i++)

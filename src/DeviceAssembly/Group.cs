@@ -141,6 +141,7 @@ namespace IconCtrl
                 tform.Children.Insert(0, _rform);
                 tform.Children.Insert(1, _sform);
                 tform.Children.Add(_tform);
+                _tform = (TranslateTransform)tform.Children[2];     // the drag offset
             }
         }
         /// <summary>

@@ -63,7 +63,6 @@ namespace IconCtrl
         private System.Windows.Shapes.Polyline _jig;
         private Port _selectedport;
         private Anchor _selectedanchor;
-        private string _edittext;       // a tree box's text when it got focus or was applied
         private readonly ColorSelection _strokeselection = new ColorSelection();
         private readonly ColorSelection _fillselection = new ColorSelection();
 
@@ -1514,20 +1513,16 @@ namespace IconCtrl
             if (e.Key == Key.Return)
             {
                 Edit((FrameworkElement)sender, ((TextBox)sender).Text, -1);
-                _edittext = ((TextBox)sender).Text;
+                ((TextBox)sender).GetBindingExpression(TextBox.TextProperty).UpdateSource();     // the attribute holds the applied text
             }
         }
 
-        private void Edit_GotFocus(object sender, RoutedEventArgs e)
-        {
-            _edittext = ((TextBox)sender).Text;
-        }
-
-        // leaving a tree box applies a changed text as Enter does
-        private void Edit_LostFocus(object sender, RoutedEventArgs e)
+        // leaving a tree box for another control applies a text that its attribute does not hold, as Enter does
+        private void Edit_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
         {
             TextBox box = (TextBox)sender;
-            if (box.Text != _edittext && box.DataContext is XmlNode)
+            XmlElement node = box.DataContext as XmlElement;
+            if (node != null && e.NewFocus != null && box.Text != node.GetAttribute((string)box.Tag))
                 Edit(box, box.Text, -1);
         }
 

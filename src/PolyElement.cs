@@ -357,7 +357,7 @@ namespace IconCtrl
             _anchored.RemoveAt(ith);
             Delete();           // the old handles leave their anchors; the new ones take the tags
             ClearHandles();
-            Refresh();
+            Move(0, 0);         // also the arrow heads
             RefreshHandles();
             RestoreTags();
             return;

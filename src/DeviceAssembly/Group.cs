@@ -743,6 +743,8 @@ namespace IconCtrl
                 _tform.X = 0;
                 _tform.Y = 0;
             }
+            else
+                _scale = Math.Abs(_scalex);     // the next corner move scales from this size
         }
         public override void GenGeometry(GeometryGroup gg)
         {
@@ -763,7 +765,7 @@ namespace IconCtrl
         {
             if (!_basemoved)
             {
-                _scale = _scalex;
+                _scale = Math.Abs(_scalex);
             }
             else
             {
@@ -894,7 +896,7 @@ namespace IconCtrl
                     RefreshHandles();
                 _scalex = _sform.ScaleX;
                 _scaley = _sform.ScaleY;
-                _scale = _scalex;
+                _scale = Math.Abs(_scalex);
                 TranslateTransform t = (TranslateTransform)tform.Children[tform.Children.Count-1];
                 _bx = t.X;
                 _by = t.Y;

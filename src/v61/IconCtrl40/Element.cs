@@ -854,7 +854,7 @@ namespace IconCtrl
             if (_fill != null)
             {
                 // Fill can't be culled
-                if (_fill[0] == '@' || _fill[0] == '%' || _fill[0] == '#') {
+                if (_fill[0] == '@' || _fill[0] == '%' || _fill[0] == '#' || _fill == "Default") {
                     string fill = _fill;
                     if (_fill[0] == '%') fill = _fill.Substring(1);
                     xaml += " Fill=\"" + PropertyXaml(fill) + "\"";
@@ -886,7 +886,7 @@ namespace IconCtrl
         protected string GradientFill(string shape)
         {
             string xaml = "";
-            if (_fill != null && _fill != "----" && _fill != "None" && 
+            if (_fill != null && _fill != "----" && _fill != "None" && _fill != "Default" &&
                 _fill[0] != '@' && _fill[0] != '%' && _fill[0] != '#')
             {
                 xaml += "<" + shape + ".Fill>";

@@ -212,13 +212,17 @@ namespace IconCtrl
                         oper = e[i];
                         break;
                     #endregion
+                    #region case "@"
+                    case "@":   //the value itself: nothing to reverse
+                        break;
+                    #endregion
                     #region default
                     default:
                         double result = 0;
                         if (e[i].StartsWith("@"))
                         {
                             int j = Int32.Parse(e[i].Substring(1));
-                            if (j > 0 && j <= values.Length)
+                            if (values != null && j > 0 && j <= values.Length)
                             {
                                 string s = (string)values[j - 1];
                                 if (!String.IsNullOrEmpty(s))
@@ -313,7 +317,10 @@ namespace IconCtrl
                     case "/":
                     case "(":
                         //because the order is left to right, 
-                        //we don't need to worry about the comparison of operator precedence.
+                        //we don't need to worry about the comparison of operator precedence:
+                        //the operator waiting since the last '(' is applied first.
+                        if (e[i] != "(")
+                            Process(true);
                          _opstack[++_opsp] = e[i];
                         break;
                     #endregion
@@ -359,9 +366,9 @@ namespace IconCtrl
             return _stack[_sp];
         }
 
-        private void Process()
+        private void Process(bool keepparen = false)
         {
-            //pop a operator from _opstack until '(' is read.
+            //pop a operator from _opstack until '(' is read (and kept when keepparen).
             while (_opsp >= 0)
             {
                 string op = _opstack[_opsp--];
@@ -396,6 +403,8 @@ namespace IconCtrl
                     #region case "("
                     case "(":
                         //if '(' is read, return
+                        if (keepparen)
+                            _opsp++;
                         return;
                     #endregion
                 }

@@ -7,8 +7,11 @@ namespace IconCtrl.Tests
     public class CalculatorTests
     {
         [Theory]
-        [InlineData("$*3+1", 8)]        // operators from a stack, no precedence: 2*(3+1)
+        [InlineData("$*3+1", 7)]        // left to right, no precedence: (2*3)+1
+        [InlineData("$-1+2", 3)]        // (2-1)+2
+        [InlineData("$+1+2+3+4", 12)]   // five operands without parentheses
         [InlineData("($+1)*3", 9)]      // parentheses close first
+        [InlineData("2*($+1)+3", 9)]    // a closed group is an operand of the operator before it
         [InlineData("-1*$", -2)]        // a leading minus belongs to the number
         [InlineData("$-1", 1)]          // a minus after an operand is an operator
         [InlineData("$ / 4", 0.5)]      // blanks are skipped
@@ -56,6 +59,7 @@ namespace IconCtrl.Tests
             Assert.Equal(4, new RPNCalculator().ReverseCalculate(null, "8", "2 *"));
             Assert.Equal(2, new RPNCalculator().ReverseCalculate(null, "7", "5 +"));
             Assert.Equal(3.5, new RPNCalculator().ReverseCalculate(null, "9", "1 + 2 *"));
+            Assert.Equal(2, new RPNCalculator().ReverseCalculate(null, "6", "@ 4 +"));     // '@' is the value itself
         }
 
         [Fact]

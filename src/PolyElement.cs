@@ -310,7 +310,8 @@ namespace IconCtrl
         {
             string[] pair = name.Split('.');
             double d = 0;
-            double.TryParse(value, out d);
+            if (!double.TryParse(value, out d))
+                return value + " is not a number.";
             int ith = int.Parse(pair[1]);
 
             var pt = _points[ith];
@@ -380,6 +381,7 @@ namespace IconCtrl
 
         public void DeletePoint(Point p)
         {
+            _anchored.RemoveAt(_points.IndexOf(p));
             _points.Remove(p);
             XmlNode elemPt = _pointnodes[_pointnodes.Count - 1];
             _pointnodes.Remove(elemPt);

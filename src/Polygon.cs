@@ -286,7 +286,7 @@ namespace IconCtrl
                            " Points=\"" + GetWPoints() + "\"" +
                            SimpleProperty() +
                            ">" +
-                       "</Polygon>";
+                       "</" + this.GetType().Name + ">";
             return t;
         }
 

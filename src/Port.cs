@@ -258,11 +258,11 @@ namespace IconCtrl
             XmlNode node;
             if (_kbase)
             {
-                node = root.SelectSingleNode("y:Port[@name='" + _oldname + "']", nsmgr);
+                node = PortNode(root, _oldname, nsmgr);
             }
             else
             {
-                node = root.SelectSingleNode("y:Port[@name='" + _name + "']", nsmgr);
+                node = PortNode(root, _name, nsmgr);
             }
 
             if (node == null)
@@ -320,16 +320,27 @@ namespace IconCtrl
                 node.Attributes.Remove(node.Attributes["visibility"]);
         }
 
+        // The y:Port node of that name, or null
+        private XmlNode PortNode(XmlNode root, string name, XmlNamespaceManager nsmgr)
+        {
+            foreach (XmlElement node in root.SelectNodes("y:Port", nsmgr))
+            {
+                if (node.GetAttribute("name") == name)
+                    return node;
+            }
+            return null;
+        }
+
         public string GenSvg()
         {
             string str = "<port ";
-            str += "id=\"" + Name + "\" ";
+            str += "id=\"" + System.Security.SecurityElement.Escape(Name) + "\" ";
             str += "iotype=\"" + IOtype + "\" ";
             string def = GetAutoStreamDirection();
             if (def != "")
                 str += "def=\"" + def + "\" ";
             if (_group != null)
-                str += "group=\"" + _group + "\" ";
+                str += "group=\"" + System.Security.SecurityElement.Escape(_group) + "\" ";
             str += "x=\"" + (_x / 100).ToString(CultureInfo.InvariantCulture.NumberFormat) + "\" ";
             str += "y=\"" + (_y / 100).ToString(CultureInfo.InvariantCulture.NumberFormat) + "\" ";
             str += "angle=\"" + GetAngle().ToString() + "\"";

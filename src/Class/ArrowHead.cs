@@ -154,7 +154,7 @@ namespace IconCtrl
                     ((RotateTransform)tg.Children[0]).Angle = GetDouble( node, "Angle" );
                     break;
                 case "ScaleTransform":
-                    _scale = GetString( node, "ScaleX" );
+                    ChangeSize( GetString( node, "ScaleX" ) );
                     break;
                 case "TranslateTransform":
                     ((TranslateTransform)tg.Children[2]).X = GetDouble( node, "X" );

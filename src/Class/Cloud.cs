@@ -112,7 +112,7 @@ namespace IconCtrl
             PointsToPath( path );
             ChangeProperty("Stroke", _stroke, null, null);                                      //線色の設定 (a binding or a literal)
             path.StrokeThickness = double.Parse( _strokethickness, NumberFormatInfo.InvariantInfo );         //線の太さの設定
-            string[] strokes = _strokedash.Split( new char[]{ ' ' } );                          //点線距離
+            string[] strokes = _strokedash.Split( new char[]{ ' ', ',' } );                          //点線距離
             var dc = new DoubleCollection();                                                    //配列を定義
             foreach ( string s in strokes )
             {

@@ -230,6 +230,7 @@ namespace IconCtrl
             var node = (XmlNode)( (sender as Border).DataContext );
             Color = node.Attributes["color"].Value;
             if ( node.Attributes["tooltip"].Value == "None" ) Color = "None";
+            if ( node.Attributes["tooltip"].Value == "Default" ) Color = "Default";
             if ( _curcolor != null ) AddAttribute( _curcolor, "border", "Transparent" );
             _curcolor = node;
             AddAttribute( _curcolor, "border", "Red" );

@@ -101,10 +101,10 @@ namespace IconCtrl
                     tt2 = (TranslateTransform)tg.Children[1];
                     _bx = tt2.X;
                     _by = tt2.Y;
-                    tt2.X = 0;
-                    tt2.Y = 0;
                     _cx = _rform.CenterX - _bx;
                     _cy = _rform.CenterY - _by;
+                    _rform.CenterX = _cx;       // the same turn once the translate follows the rotate
+                    _rform.CenterY = _cy;
                 }
                 _angle = _rform.Angle;
                 tform.Children.Insert(0, _rform);
@@ -269,7 +269,7 @@ namespace IconCtrl
             if (_storyboard != null)
             {
                 _storyboard.Pause(Control);
-                ((DoubleAnimation)_storyboard.Children[0]).ClearValue(RotateTransform.AngleProperty);
+                _storyboard.Remove(Control);
                 _storyboard = null;
             }
             string converter = "";
@@ -304,7 +304,7 @@ namespace IconCtrl
                 }
                 return;
             }
-            _rform = new RotateTransform();
+            _rform = new RotateTransform(0, _rform.CenterX, _rform.CenterY);
             Binding binding = new Binding();
             binding.XPath = "/Attributes/" + varname;
             if (!string.IsNullOrEmpty(_angleconversion))
@@ -429,7 +429,7 @@ namespace IconCtrl
                 index = MatchItem(doc, "Visibility", _visibilitymap);
             }
             AddAttribute(node, "visibility", index.ToString());
-            if (_anglemap == null && _angle != 0)
+            if (String.IsNullOrEmpty(_anglemap) && _angle != 0)
             {
                 AddAttribute(node, "angle", _angle.ToString(CultureInfo.InvariantCulture.NumberFormat));
             }

@@ -228,7 +228,8 @@ namespace IconCtrl
     public override string ChangeValue(string name, string value)
     {
       double val = 0;
-      double.TryParse(value, out val);
+      if (!double.TryParse(value, out val))
+        return value + " is not a number.";
       if(name == "Value3" || name == "Value4")
       {
         if(val <= 0)

@@ -403,14 +403,14 @@ namespace IconCtrl
             if (_xstoryboard != null)
             {
                 _xstoryboard.Pause(_parent);
-                ((DoubleAnimation)_xstoryboard.Children[0]).ClearValue(AnchorXProperty);
+                _xstoryboard.Remove(_parent);
                 _xstoryboard = null;
                 _xparam = "";
             }
             if (_ystoryboard != null)
             {
                 _ystoryboard.Pause(_parent);
-                ((DoubleAnimation)_ystoryboard.Children[0]).ClearValue(AnchorYProperty);
+                _ystoryboard.Remove(_parent);
                 _ystoryboard = null;
                 _yparam = "";
             }

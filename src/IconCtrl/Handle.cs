@@ -143,7 +143,8 @@ namespace IconCtrl
 		//
 		private void Handle_MouseRightButtonDown(object sender, MouseButtonEventArgs e)
 		{
-			// insert, scale and rotate handles stand for no point: they are not offered for tagging
+			// insert, scale and rotate handles stand for no point: they are not offered for tagging;
+			// a deletable vertex keeps its right-click for its Delete menu
 			if (_deletable == false && _insert == false && _resize == false && _rotate == false)
 				_owner.HandleQuery(_id);
 		}

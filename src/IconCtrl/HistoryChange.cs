@@ -145,7 +145,7 @@ namespace IconCtrl
 			{
 				element.AddArrow(m_description, m_subcode == HistorySubcode.ArrowRemove);
 			}
-			if (m_subcode == HistorySubcode.ArrowSize)
+			else if (m_subcode == HistorySubcode.ArrowSize)
 			{
 				string	temp = element.GetArrowSize(
 						(m_description == "Start") ? true : false);

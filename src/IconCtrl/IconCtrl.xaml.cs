@@ -1053,6 +1053,8 @@ namespace IconCtrl
             Point p = e.GetPosition(IconPanel);
             double dx = p.X - _start.X;
             double dy = p.Y - _start.Y;
+            if ((_dragport != null || _draganchor != null || _draglabel != null) && dx == 0 && dy == 0)
+                _undo.RemoveAt(_undo.Count - 1);        // a press without a move leaves no Move entry
             if (_jig != null)
             {
                 if (PolygonalTool)

@@ -278,7 +278,8 @@ namespace IconCtrl
         public override string ChangeValue(string name, string value)
         {
             double d = 0;
-            double.TryParse(value, out d);
+            if (!double.TryParse(value, out d))
+                return value + " is not a number.";
             if (name == "Value3" || name == "Value4")
             {
                 if (d <= 0)
@@ -611,7 +612,7 @@ namespace IconCtrl
                 double right = _x + _width;
                 double newxoffset = x - _bx - right;
                 neww = _width + 2 * newxoffset;
-                _x = x - neww;
+                _x = x - _bx - neww;
                 newh = _height;
             }
             else if (handle[0] == 'N')

@@ -295,7 +295,8 @@ namespace IconCtrl
         public override string ChangeValue(string name, string value)
         {
             double d;
-            double.TryParse(value, out d);
+            if (!double.TryParse(value, out d))
+                return value + " is not a number.";
             if (name == "Value1") _x = d;
             else if (name == "Value2") _y = d;
             ResetPosition();

@@ -147,7 +147,7 @@ namespace IconCtrl
             {
                 angle = Math.Atan(yy / xx) / Math.PI * 180.0;
                 if (xx < 0.0)
-                    angle = 180.0 - angle;
+                    angle = 180.0 + angle;
             }
             else
             {
@@ -163,7 +163,7 @@ namespace IconCtrl
             {
                 angle = Math.Atan(yy / xx) / Math.PI * 180.0;
                 if (xx < 0.0)
-                    angle = 180.0 - angle;
+                    angle = 180.0 + angle;
             }
             else
             {
@@ -173,7 +173,8 @@ namespace IconCtrl
                     angle = 180.0 + angle;
             }
             _endangle = (int)(angle + 0.5);
-            _angle = Math.Abs(_endangle - _startangle);
+            _angle = _endangle - _startangle;
+            if (_angle < 0.0) _angle += 360.0;
         }
 
         protected override void AddBack()
@@ -347,6 +348,8 @@ namespace IconCtrl
             }
             if (!_nonstandard) ClearHandles();
             _nonstandard = true;
+            if (world)
+                return;         // the centre is found on the mapped ends (WcToDvc)
             CalcCenterPoint();
             AddShadow();
             GetAngle();
@@ -597,7 +600,8 @@ namespace IconCtrl
         public override string ChangeValue(string name, string value)
         {
             double dd = 0.0; 
-            double.TryParse(value, out dd);
+            if (!double.TryParse(value, out dd))
+                return value + " is not a number.";
             if (name == "Value3" || name == "Value4")
             {
                 if (dd <= 0.0) 
@@ -856,7 +860,7 @@ namespace IconCtrl
                 data += " 180 0 0 ";
             data += _points[1].X.ToString(CultureInfo.InvariantCulture.NumberFormat) + "," 
                 + _points[1].Y.ToString(CultureInfo.InvariantCulture.NumberFormat);
-            if (_data.EndsWith("Z") || _closed)
+            if (_data.EndsWith("z") || _closed)
                 data += " z";
 
             return data;
@@ -876,7 +880,7 @@ namespace IconCtrl
                 data += " 180 0 0 ";
             data += _wpoints[1].X.ToString(CultureInfo.InvariantCulture.NumberFormat) + "," 
                 + _wpoints[1].Y.ToString(CultureInfo.InvariantCulture.NumberFormat);
-            if (_data.EndsWith("Z") || _closed)
+            if (_data.EndsWith("z") || _closed)
                 data += " z";
 
             return data;
@@ -1053,16 +1057,16 @@ namespace IconCtrl
             RevConvCoord(ref x, ref y);
             if (handle == "0")
             {
-                _rx = x - _points[3].X;
+                _rx = Math.Abs(x - _points[3].X);
             }
             else if (handle == "1")
             {
-                _ry =  _points[3].Y - y;
+                _ry = Math.Abs(_points[3].Y - y);
             }
             else if (handle == "4")
             {
-                _rx = x - _points[3].X;
-                _ry = _points[3].Y - y;
+                _rx = Math.Abs(x - _points[3].X);
+                _ry = Math.Abs(_points[3].Y - y);
             }
             Canvas.SetLeft(_shadow, _points[3].X - _rx);
             Canvas.SetTop(_shadow, _points[3].Y - _ry);
@@ -1140,6 +1144,12 @@ namespace IconCtrl
             }
             coeff.WcToDvcDelta(_wrx, out _rx);
             coeff.WcToDvcDelta(_wry, out _ry);
+            if (_nonstandard)
+            {
+                CalcCenterPoint();
+                AddShadow();
+                GetAngle();
+            }
 
             Refresh();
             RefreshHandles();

@@ -106,9 +106,9 @@ namespace IconCtrl
     {
       // いったんフィールドノードを削除する。
       XmlNodeList nodelist = _rootnode.SelectNodes("y:Field", _nsmgr);
-      foreach (XmlNode node in nodelist)
+      for (int i = nodelist.Count - 1; i >= 0; i--)
       {
-        _rootnode.RemoveChild(node);
+        _rootnode.RemoveChild(nodelist[i]);
       }
 
       _rangenode.Attributes["MinX"].Value = _minx.ToString(CultureInfo.InvariantCulture.NumberFormat);

@@ -363,7 +363,7 @@ namespace IconCtrl
         coeff.WcToDvc(_wpoints[ic].X, _wpoints[ic].Y, out x1, out y1);
         _points.Add(new Point(x1, y1));
       }
-      PointsToPath(_path);
+      PointsToPath((System.Windows.Shapes.Path)_element);
     }
   }
 }

@@ -85,6 +85,7 @@ namespace IconCtrl
         public void SetElement(UIElement element)
         {
             _element = element;
+            MouseLeftButtonDown -= new MouseButtonEventHandler(_element_MouseDown);     // once, also after ReplaceElement
             MouseLeftButtonDown += new MouseButtonEventHandler(_element_MouseDown);
             Children.Add(element);
         }
@@ -437,12 +438,12 @@ namespace IconCtrl
                     sh.StrokeDashArray = null;
                 else
                 {
-                    string[] s = value.Split(' ');
+                    string[] s = value.Split(' ', ',');
                     DoubleCollection dc = new DoubleCollection();
                     for (int i = 0; i < s.Length; i++)
                     {
                         double d;
-                        if (s[i] != "" && Double.TryParse(s[i], out d)) dc.Add(d);
+                        if (s[i] != "" && Double.TryParse(s[i], NumberStyles.Float, CultureInfo.InvariantCulture, out d)) dc.Add(d);
                     }
                     sh.StrokeDashArray = dc;
                 }

@@ -296,7 +296,8 @@ namespace IconCtrl
         {
             string ret = "";
             double v = 0;
-            double.TryParse(value, out v);
+            if (!double.TryParse(value, out v))
+                return value + " is not a number.";
 
             if (name == "Value1")
             {

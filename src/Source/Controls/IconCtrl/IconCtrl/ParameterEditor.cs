@@ -24,6 +24,8 @@ namespace IconCtrl
             _context = attribdoc;
             _adsmap = adsmap;
             _parent = parent;
+            // Keeping track of variable maps
+            _adsmaps = new List<ComboBox>();
             if (_modelmap != null)
             {
                 _modelmap.SelectionChanged += new SelectionChangedEventHandler(_modelmap_SelectionChanged);
@@ -34,8 +36,6 @@ namespace IconCtrl
                     _modelmap,
                     System.Windows.Controls.ComboBox.ItemsSourceProperty,
                     b);
-                // Keeping track of variable maps
-                _adsmaps = new List<ComboBox>();    
             }
 
             if (attribdoc != null && field != null)
@@ -65,7 +65,9 @@ namespace IconCtrl
         {
             _field.Children.Clear();
             _field.RowDefinitions.Clear();
-            _modelmap.SelectedIndex = -1;
+            _adsmaps.Clear();
+            if (_modelmap != null)
+                _modelmap.SelectedIndex = -1;
             _count = 0;
             int k = 0;
             foreach (XmlNode node in doc.DocumentElement.ChildNodes)
@@ -96,7 +98,7 @@ namespace IconCtrl
             if (node.Attributes["adsmap"] != null)
             {
                 mv = node.Attributes["adsmap"].Value.Split('.');
-                if (_modelmap.SelectedIndex < 0)
+                if (_modelmap != null && _modelmap.SelectedIndex < 0)
                     _modelmap.SelectedValue = mv[0];
             }
 
@@ -171,10 +173,10 @@ namespace IconCtrl
             {
                 double min = 0.0;
                 if (node.Attributes["min"] != null)
-                    double.TryParse(node.Attributes["min"].Value, out min);
+                    double.TryParse(node.Attributes["min"].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out min);
                 double max = 1.0;
                 if (node.Attributes["max"] != null)
-                    double.TryParse(node.Attributes["max"].Value, out max);
+                    double.TryParse(node.Attributes["max"].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out max);
 
                 TextBlock minLbl = new TextBlock();
                 minLbl.Width = 30;
@@ -188,7 +190,7 @@ namespace IconCtrl
                 s.Minimum = min;
                 s.Maximum = max;
                 double val = 0.0;
-                double.TryParse(node.InnerText, out val);
+                double.TryParse(node.InnerText, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out val);
                 s.Value = val;
                 attrib.Children.Add(s);
                 s.Tag = node;
@@ -361,7 +363,8 @@ namespace IconCtrl
                 attr = _context.CreateAttribute("adsmap");
                 node.Attributes.Append(attr);
             }
-            attr.Value = (string)_modelmap.SelectedValue + "." + adsmap.SelectedValue;
+            string model = (_modelmap != null) ? (string)_modelmap.SelectedValue : attr.Value.Split('.')[0];
+            attr.Value = model + "." + adsmap.SelectedValue;
         }
 
         void ColorAnim_Click(object sender, System.Windows.RoutedEventArgs e)

@@ -22,7 +22,7 @@ namespace IconCtrl
             else
             {
                 RPNCalculator calc = new RPNCalculator();
-                a1 = calc.Calculate(null, (string)value, (string)parameter);
+                a1 = calc.Calculate(null, (string)value, parm);
             }
             
             return a1.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
@@ -49,12 +49,12 @@ namespace IconCtrl
             if (parm.Contains("$"))
             {
                 Calculator calc = new Calculator();
-                return calc.Calculate(values, "", parm); ;
+                return calc.Calculate(values, "", parm);
             }
             else
             {
                 RPNCalculator calc = new RPNCalculator();
-                return calc.Calculate(values, "", (string)parameter);
+                return calc.Calculate(values, "", parm);
             }
         }
 
@@ -115,8 +115,8 @@ namespace IconCtrl
                     #endregion
                     #region case "+"
                     case "+":   //pop _stack, add and push the result back into stack
-                        double p_ = _stack[_sp--];
-                        _stack[_sp] += p_;
+                        double p = _stack[_sp--];
+                        _stack[_sp] += p;
                         break;
                     #endregion
                     #region case "-"
@@ -148,11 +148,11 @@ namespace IconCtrl
                             if (j > 0 && j <= values.Length)
                             {
                                 string s = (string)values[j - 1];
-                                double d_ = 0d;
+                                double v = 0d;
                                 if (!String.IsNullOrEmpty(s))
-                                    d_ = Double.Parse(s, CultureInfo.InvariantCulture.NumberFormat);
+                                    v = Double.Parse(s, CultureInfo.InvariantCulture.NumberFormat);
                                 //push binding value on to the _stack
-                                _stack[++_sp] = d_;
+                                _stack[++_sp] = v;
                             }
                         }
                         else

@@ -24,7 +24,6 @@ namespace IconCtrl
       ColorList.ItemsSource = colorarray;
       foreach (var cc in colorarray)
       {
-        Color color = (Color)cc.GetValue(null, null);
         _colornames.Add(cc.Name);
       }
     }

@@ -63,7 +63,7 @@ namespace IconCtrl
       }
       else
       {
-        ellipse.Stroke = (Brush) MappedBrush("Color");
+        ellipse.Stroke = MappedBrush("Color");
       }
       SetElement(ellipse);
       AddBack();

@@ -7,14 +7,11 @@ namespace IconCtrl
   public class HistoryMove : HistoryItem
     {
     private HistorySubcode m_subcode;
-    private float m_x;
-    private float m_y;
     private string m_description;
 
     public HistoryMove( BaseObj obj, HistorySubcode subcode, string description ) : base(obj)
       {
       m_subcode = subcode;
-      m_x = m_y = 0;
       m_description = description;
       }
 

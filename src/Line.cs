@@ -24,7 +24,7 @@ namespace IconCtrl
             _y2 = e.Y2;
             if (created)
             {
-                e.Stroke = (Brush)MappedBrush("Color");
+                e.Stroke = MappedBrush("Color");
             }
             if (((string)(e.Tag) == "BothArrows") || ((string)(e.Tag) == "StartArrow"))
             {

@@ -29,7 +29,7 @@ namespace IconCtrl
             }
             if (created)
             {
-                it.Stroke = (Brush)MappedBrush("Color");
+                it.Stroke = MappedBrush("Color");
             }
             InitializeAnchored(_points.Count);
             AddBack();
@@ -45,7 +45,7 @@ namespace IconCtrl
             }
             if (created)
             {
-                it.Stroke = (Brush)MappedBrush("Color");
+                it.Stroke = MappedBrush("Color");
             }
             if ((string)it.Tag == "BothArrows" || (string)it.Tag == "StartArrow")
                 AddArrow("ArrowAtStart", true);
@@ -247,7 +247,6 @@ namespace IconCtrl
 
         public override string GenSvg()
         {
-            string color = "";
             string userSpace = "";
             if (_fill != "----" && _fill != "None" && _fill[0] != '@' && _fill[0] != '#')
             {
@@ -258,8 +257,7 @@ namespace IconCtrl
                 else if (_fill.Contains("Left")) userSpace = "leftradial";
                 else if (_fill.Contains("Right")) userSpace = "rightradial";
             }
-            string t = "";
-            t = "<polygon ";
+            string t = "<polygon ";
             t += "points=\"" + GetPoints() + "\" ";
             if (_stroke != null && _stroke != "----" && _stroke != "None")
             {

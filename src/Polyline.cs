@@ -60,8 +60,7 @@ namespace IconCtrl
         }
         public override string GenSvg()
         {
-            string t = "";
-            t = "<polyline ";
+            string t = "<polyline ";
             t += "points=\"" + GetPoints() + "\" ";
             if (_stroke != null && _stroke != "----" && _stroke != "None" && !_stroke.Contains("{Binding"))
             {

@@ -39,8 +39,8 @@ namespace IconCtrl
             if ( !string.IsNullOrEmpty(conversion) )
             {
                 Calc calc = new Calc();
-                from = (string)calc.Convert((string)from, null, conversion, null);
-                to = (string)calc.Convert((string)to, null, conversion, null);
+                from = (string)calc.Convert(from, null, conversion, null);
+                to = (string)calc.Convert(to, null, conversion, null);
             }
             animation.From = double.Parse(from, NumberFormatInfo.InvariantInfo);
             animation.To = double.Parse(to, NumberFormatInfo.InvariantInfo);

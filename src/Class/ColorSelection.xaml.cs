@@ -270,7 +270,7 @@ namespace IconCtrl
         {
             var content = (Border)( GradientDef.Children[0] );
             UserControl src1 = new UserControl();
-            var node = (XmlNode)_doc.ImportNode( _curcolor, true );
+            var node = _doc.ImportNode( _curcolor, true );
             node.Attributes["border"].Value = "Transparent";
             src1.DataContext = node;
             string style = _curcolor.Attributes["style"].Value;

@@ -250,7 +250,7 @@ namespace IconCtrl
 
         public static readonly DependencyProperty AnchorXProperty =
             DependencyProperty.Register("AnchorX", typeof(double), typeof(Anchor),
-                new FrameworkPropertyMetadata((double)0.0, new PropertyChangedCallback(OnAnchorXChanged)));
+                new FrameworkPropertyMetadata(0.0, new PropertyChangedCallback(OnAnchorXChanged)));
 
         public double AnchorY
         {
@@ -260,7 +260,7 @@ namespace IconCtrl
 
         public static readonly DependencyProperty AnchorYProperty =
             DependencyProperty.Register("AnchorY", typeof(double), typeof(Anchor),
-                new FrameworkPropertyMetadata((double)0.0, new PropertyChangedCallback(OnAnchorYChanged)));
+                new FrameworkPropertyMetadata(0.0, new PropertyChangedCallback(OnAnchorYChanged)));
 
         private static void OnAnchorXChanged(DependencyObject source, DependencyPropertyChangedEventArgs e)
         {

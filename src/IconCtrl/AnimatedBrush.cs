@@ -38,7 +38,7 @@ namespace IconCtrl
             ColorAnimation animation = new ColorAnimation();
             animation.From = (Color)ColorConverter.ConvertFromString(_color1);
             animation.To = (Color)ColorConverter.ConvertFromString(_color2);
-            animation.Duration = new Duration(TimeSpan.FromMilliseconds((double)Int32.Parse(_duration)));
+            animation.Duration = new Duration(TimeSpan.FromMilliseconds(Int32.Parse(_duration)));
             animation.AutoReverse = Boolean.Parse(node.Attributes["autoreverse"].Value);
             animation.RepeatBehavior = RepeatBehavior.Forever;
             Storyboard.SetTargetName(animation, id);
@@ -74,7 +74,7 @@ namespace IconCtrl
                     ColorAnimation animation = new ColorAnimation();
                     animation.From = (Color)ColorConverter.ConvertFromString(animbrushes[i]._color1);
                     animation.To = (Color)ColorConverter.ConvertFromString(animbrushes[i]._color2);
-                    animation.Duration = new Duration(TimeSpan.FromMilliseconds((double)Int32.Parse(animbrushes[i]._duration)));
+                    animation.Duration = new Duration(TimeSpan.FromMilliseconds(Int32.Parse(animbrushes[i]._duration)));
                     animation.AutoReverse = true;
                     animation.RepeatBehavior = RepeatBehavior.Forever;
                     Storyboard.SetTargetName(animation, id);
@@ -125,7 +125,7 @@ namespace IconCtrl
             ColorAnimation animation = new ColorAnimation();
             animation.From = (Color)ColorConverter.ConvertFromString(_color1);
             animation.To = (Color)ColorConverter.ConvertFromString(_color2);
-            animation.Duration = new Duration(TimeSpan.FromMilliseconds((double)Int32.Parse(_duration)));
+            animation.Duration = new Duration(TimeSpan.FromMilliseconds(Int32.Parse(_duration)));
             animation.AutoReverse = Boolean.Parse(node.Attributes["autoreverse"].Value);
             animation.RepeatBehavior = RepeatBehavior.Forever;
             Storyboard.SetTargetName(animation, id);
@@ -156,7 +156,7 @@ namespace IconCtrl
                     ColorAnimation animation = new ColorAnimation();
                     animation.From = (Color)ColorConverter.ConvertFromString(_animbrushes[i]._color1);
                     animation.To = (Color)ColorConverter.ConvertFromString(_animbrushes[i]._color2);
-                    animation.Duration = new Duration(TimeSpan.FromMilliseconds((double)Int32.Parse(_animbrushes[i]._duration)));
+                    animation.Duration = new Duration(TimeSpan.FromMilliseconds(Int32.Parse(_animbrushes[i]._duration)));
                     animation.AutoReverse = true;
                     animation.RepeatBehavior = RepeatBehavior.Forever;
                     Storyboard.SetTargetName(animation, id);

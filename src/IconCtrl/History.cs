@@ -8,7 +8,6 @@ namespace IconCtrl
 	public class History
 	{
 		private HistoryCode	m_type;
-		private bool	m_bHidden;
 		private HistoryItem	m_item;
 
 		//

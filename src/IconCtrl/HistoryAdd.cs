@@ -13,8 +13,6 @@ namespace IconCtrl
 	{
 		private HistorySubcode	m_subcode;
 		private string m_description;
-		private HistoryObj m_supplement2;
-		private BaseObj	m_obj2;
 		private int		m_childindex;
 		private int		m_elementindex;
 		private int	m_elementlistindex;

@@ -311,7 +311,7 @@ namespace IconCtrl
         }
         public override string GenXaml(bool bCurrent, bool ResolveAnchor)
         {
-            string xaml = "<Rectangle";
+            string xaml;
 
             string width = "";
             string height = "";

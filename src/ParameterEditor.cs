@@ -205,130 +205,130 @@ namespace IconCtrl
             }
             else if (type == "Gradient")
             {
-                TextBlock label2 = new TextBlock();
-                label2.FontWeight = System.Windows.FontWeights.Bold;
-                label2.Width = 50;
-                label2.Text = node.Attributes["base"].Value;
-                attrib.Children.Add(label2);
-                TextBlock label3 = new TextBlock();
-                label3.Text = "Color1";
-                attrib.Children.Add(label3);
+                TextBlock baseLbl = new TextBlock();
+                baseLbl.FontWeight = System.Windows.FontWeights.Bold;
+                baseLbl.Width = 50;
+                baseLbl.Text = node.Attributes["base"].Value;
+                attrib.Children.Add(baseLbl);
+                TextBlock color1Lbl = new TextBlock();
+                color1Lbl.Text = "Color1";
+                attrib.Children.Add(color1Lbl);
 
                 XmlAttribute attribute;
                 attribute = node.Attributes["color1"];
 
-                TextBox tb = new TextBox();
-                tb.Width = 100;
-                tb.Text = attribute.InnerText;
-                tb.Tag = attribute;
-                tb.KeyUp += new System.Windows.Input.KeyEventHandler(Gradient_KeyUp);
-                attrib.Children.Add(tb);
+                TextBox color1Tb = new TextBox();
+                color1Tb.Width = 100;
+                color1Tb.Text = attribute.InnerText;
+                color1Tb.Tag = attribute;
+                color1Tb.KeyUp += new System.Windows.Input.KeyEventHandler(Gradient_KeyUp);
+                attrib.Children.Add(color1Tb);
 
-                TextBlock label4 = new TextBlock();
-                label4.Text = "Color2";
-                attrib.Children.Add(label4);
+                TextBlock color2Lbl = new TextBlock();
+                color2Lbl.Text = "Color2";
+                attrib.Children.Add(color2Lbl);
 
                 attribute = node.Attributes["color2"];
-                TextBox tb1 = new TextBox();
-                tb1.Width = 100;
-                tb1.Text = attribute.InnerText;
+                TextBox color2Tb = new TextBox();
+                color2Tb.Width = 100;
+                color2Tb.Text = attribute.InnerText;
 
-                tb1.Tag = attribute;
-                tb1.KeyUp += new System.Windows.Input.KeyEventHandler(Gradient_KeyUp);
-                attrib.Children.Add(tb1);
+                color2Tb.Tag = attribute;
+                color2Tb.KeyUp += new System.Windows.Input.KeyEventHandler(Gradient_KeyUp);
+                attrib.Children.Add(color2Tb);
             }
             else if (type == "ColorAnimation" || type == "DoubleAnimation")
             {
-                TextBlock label1 = new TextBlock();
-                attrib.Children.Add(label1);
+                TextBlock fromLbl = new TextBlock();
+                attrib.Children.Add(fromLbl);
 
                 XmlAttribute attribute;
                 attribute = node.Attributes["from"];
 
-                TextBox tb = new TextBox();
-                tb.Width = 60;
-                tb.Text = attribute.InnerText;
-                tb.Tag = attribute;
-                attrib.Children.Add(tb);
+                TextBox fromTb = new TextBox();
+                fromTb.Width = 60;
+                fromTb.Text = attribute.InnerText;
+                fromTb.Tag = attribute;
+                attrib.Children.Add(fromTb);
 
-                TextBlock label2 = new TextBlock();
-                attrib.Children.Add(label2);
+                TextBlock toLbl = new TextBlock();
+                attrib.Children.Add(toLbl);
 
                 attribute = node.Attributes["to"];
-                TextBox tb1 = new TextBox();
-                tb1.Width = 60;
-                tb1.Text = attribute.InnerText;
-                tb1.Tag = attribute;
-                attrib.Children.Add(tb1);
+                TextBox toTb = new TextBox();
+                toTb.Width = 60;
+                toTb.Text = attribute.InnerText;
+                toTb.Tag = attribute;
+                attrib.Children.Add(toTb);
 
-                TextBlock label3 = new TextBlock();
-                label3.Text = "Duration\n(msec)";
-                attrib.Children.Add(label3);
+                TextBlock durationLbl = new TextBlock();
+                durationLbl.Text = "Duration\n(msec)";
+                attrib.Children.Add(durationLbl);
 
                 attribute = node.Attributes["duration"];
-                TextBox tb2 = new TextBox();
-                tb2.Width = 40;
-                tb2.Text = attribute.InnerText;
-                tb2.Tag = attribute;
-                attrib.Children.Add(tb2);
+                TextBox durationTb = new TextBox();
+                durationTb.Width = 40;
+                durationTb.Text = attribute.InnerText;
+                durationTb.Tag = attribute;
+                attrib.Children.Add(durationTb);
 
                 attribute = node.Attributes["autoreverse"];
-                CheckBox cb3 = new CheckBox();
-                cb3.Content = "Auto\nReverse";
-                cb3.IsChecked = bool.Parse(attribute.Value);
-                cb3.Tag = attribute;
-                attrib.Children.Add(cb3);
+                CheckBox reverseCb = new CheckBox();
+                reverseCb.Content = "Auto\nReverse";
+                reverseCb.IsChecked = bool.Parse(attribute.Value);
+                reverseCb.Tag = attribute;
+                attrib.Children.Add(reverseCb);
 
-                CheckBox cb2 = new CheckBox();
-                cb2.Content = "Run";
-                cb2.Tag = node;
-                attrib.Children.Add(cb2);
+                CheckBox runCb = new CheckBox();
+                runCb.Content = "Run";
+                runCb.Tag = node;
+                attrib.Children.Add(runCb);
 
                 if (type == "ColorAnimation")
                 {
-                    label1.Text = "Color1";
-                    label2.Text = "Color2";
-                    tb.KeyUp += new System.Windows.Input.KeyEventHandler(ColorAnim_KeyUp);
-                    tb1.KeyUp += new System.Windows.Input.KeyEventHandler(ColorAnim_KeyUp);
-                    tb2.KeyUp += new System.Windows.Input.KeyEventHandler(ColorAnim_KeyUp);
-                    cb2.Click += new System.Windows.RoutedEventHandler(ColorAnim_Click);
-                    cb3.Click += new System.Windows.RoutedEventHandler(ColorAnim_Click2);
+                    fromLbl.Text = "Color1";
+                    toLbl.Text = "Color2";
+                    fromTb.KeyUp += new System.Windows.Input.KeyEventHandler(ColorAnim_KeyUp);
+                    toTb.KeyUp += new System.Windows.Input.KeyEventHandler(ColorAnim_KeyUp);
+                    durationTb.KeyUp += new System.Windows.Input.KeyEventHandler(ColorAnim_KeyUp);
+                    runCb.Click += new System.Windows.RoutedEventHandler(ColorAnim_Click);
+                    reverseCb.Click += new System.Windows.RoutedEventHandler(ColorAnimReverse_Click);
                 }
                 else
                 {
-                    label1.Text = "From";
-                    label2.Text = "To";
-                    tb.KeyUp += new System.Windows.Input.KeyEventHandler(DoubleAnim_KeyUp);
-                    tb1.KeyUp += new System.Windows.Input.KeyEventHandler(DoubleAnim_KeyUp);
-                    tb2.KeyUp += new System.Windows.Input.KeyEventHandler(DoubleAnim_KeyUp);
-                    cb2.Click += new System.Windows.RoutedEventHandler(DoubleAnim_Click);
-                    cb3.Click += new System.Windows.RoutedEventHandler(DoubleAnim_Click2);
+                    fromLbl.Text = "From";
+                    toLbl.Text = "To";
+                    fromTb.KeyUp += new System.Windows.Input.KeyEventHandler(DoubleAnim_KeyUp);
+                    toTb.KeyUp += new System.Windows.Input.KeyEventHandler(DoubleAnim_KeyUp);
+                    durationTb.KeyUp += new System.Windows.Input.KeyEventHandler(DoubleAnim_KeyUp);
+                    runCb.Click += new System.Windows.RoutedEventHandler(DoubleAnim_Click);
+                    reverseCb.Click += new System.Windows.RoutedEventHandler(DoubleAnimReverse_Click);
                 }
             }
 
             if (!global && run_mode)
             {
-                ComboBox tmp = new ComboBox();
-                tmp.Width = 75;
-                tmp.Height = 25;
-                tmp.DataContext = _adsmap;
+                ComboBox varmap = new ComboBox();
+                varmap.Width = 75;
+                varmap.Height = 25;
+                varmap.DataContext = _adsmap;
                 if (mv != null)
                 {
                     System.Windows.Data.Binding b = new System.Windows.Data.Binding();
                     b.XPath = string.Format("/ADSMap/Model[@name='{0}']/Variable/@id", mv[0]);
                     System.Windows.Data.BindingOperations.SetBinding(
-                        tmp,
+                        varmap,
                         System.Windows.Controls.ComboBox.ItemsSourceProperty,
                         b);
-                    tmp.SelectedValue = mv[1];
+                    varmap.SelectedValue = mv[1];
                 }
-                tmp.ToolTip = "ADS vaiable map";
-                Grid.SetColumn(tmp, 2);
-                Grid.SetRow(tmp, ith);
-                _field.Children.Add(tmp);
-                _adsmaps.Add(tmp); // Keeping track of variable maps
-                tmp.Tag = node;
-                tmp.SelectionChanged += new SelectionChangedEventHandler(adsmap_SelectionChanged);
+                varmap.ToolTip = "ADS vaiable map";
+                Grid.SetColumn(varmap, 2);
+                Grid.SetRow(varmap, ith);
+                _field.Children.Add(varmap);
+                _adsmaps.Add(varmap); // Keeping track of variable maps
+                varmap.Tag = node;
+                varmap.SelectionChanged += new SelectionChangedEventHandler(adsmap_SelectionChanged);
             }
             else
             {
@@ -375,7 +375,7 @@ namespace IconCtrl
             ab.Run(tmp.IsChecked.Value);
             _parent.UpdateAnimatedGradient(ab,true);
         }
-        void ColorAnim_Click2(object sender, System.Windows.RoutedEventArgs e)
+        void ColorAnimReverse_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             CheckBox tmp = (CheckBox)sender;
             XmlAttribute attr = (XmlAttribute)tmp.Tag;
@@ -402,7 +402,7 @@ namespace IconCtrl
             XmlNode node = (XmlNode)tmp.Tag;
             _parent.ToggleAnimation(tmp.IsChecked.Value, node.Name);
         }
-        void DoubleAnim_Click2(object sender, System.Windows.RoutedEventArgs e)
+        void DoubleAnimReverse_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             CheckBox tmp = (CheckBox)sender;
             XmlAttribute attr = (XmlAttribute)tmp.Tag;

@@ -8,7 +8,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Xml;
-using Path = System.Windows.Shapes.Path;
 
 namespace IconCtrl
 {
@@ -171,13 +170,13 @@ namespace IconCtrl
       GenPathGeometry(_xaml);
 
       double minx = 1.0E+20;
-      double mainy = 1.0E+20;
+      double lowy = 1.0E+20;
       double maxx = -1.0E+20;
-      double maiay = -1.0E+20;
+      double highy = -1.0E+20;
 
       double xmin = 0, xmax = 0;
-      int wac = 0;
-      int pwc = 0;
+      int row = 0;
+      int fromrow = 0;
       double yfrom = 0;
       double yto = 0;
       double xmin1 = 0, xmax1 = 0;
@@ -201,30 +200,30 @@ namespace IconCtrl
           {
             maxx = xmax1;
           }
-          if (y < mainy)
+          if (y < lowy)
           {
-            mainy = y;
+            lowy = y;
           }
-          if (y > maiay)
+          if (y > highy)
           {
-            maiay = y;
+            highy = y;
           }
-          if (wac == 0)
+          if (row == 0)
           {
             xmin = xmin1;
             xmax = xmax1;
             yfrom = y;
-            pwc = wac;
+            fromrow = row;
           }
           else if (xmin != xmin1 || xmax != xmax1)
           {
-            if (Math.Abs((xmax - xmin) - (xmax1 - xmin1)) > yb * 10 || wac - pwc >= NUM_ROW)
+            if (Math.Abs((xmax - xmin) - (xmax1 - xmin1)) > yb * 10 || row - fromrow >= NUM_ROW)
             {
               Rect rect;
               if ((xmax1 - xmin1) > (xmax - xmin))
               {
                 // 一つ前の行までの領域を矩形とする。
-                if (wac - pwc > NUM_ROW)
+                if (row - fromrow > NUM_ROW)
                 {
                   y -= yb;
                   rect = new Rect(xmin, yfrom, xmax - xmin, y - yfrom);
@@ -242,19 +241,19 @@ namespace IconCtrl
               xmin = xmin1;
               xmax = xmax1;
               yfrom = y;
-              pwc = wac;
+              fromrow = row;
             }
           }
           yto = y;
-          wac++;
+          row++;
         }
       }
-      if (wac > 0)
+      if (row > 0)
       {
         _minx = minx;
         _maxx = maxx;
-        _miny = mainy;
-        _maxy = maiay;
+        _miny = lowy;
+        _maxy = highy;
       }
 
       // Bottom
@@ -387,8 +386,8 @@ namespace IconCtrl
 
       char[] delip = { ',' };
       double x1, y1;
-      double xmin = 0; double ymin = 0;
-      int pwc = 0;
+      double prevx = 0; double prevy = 0;
+      int count = 0;
       foreach (string pxy in strpoints)
       {
         if (!string.IsNullOrEmpty(pxy))
@@ -396,15 +395,15 @@ namespace IconCtrl
           string[] token = pxy.Split(delip);
           x1 = Double.Parse(token[0], CultureInfo.InvariantCulture.NumberFormat);
           y1 = Double.Parse(token[1], CultureInfo.InvariantCulture.NumberFormat);
-          if (pwc++ > 0)
+          if (count++ > 0)
           {
             LineGeometry geom = new LineGeometry();
-            geom.StartPoint = new Point(xmin, ymin);
+            geom.StartPoint = new Point(prevx, prevy);
             geom.EndPoint = new Point(x1, y1);
             gg.Children.Add(geom);
           }
-          xmin = x1;
-          ymin = y1;
+          prevx = x1;
+          prevy = y1;
         }
       }
     }

@@ -721,9 +721,9 @@ namespace IconCtrl
             handle.GetPosition(out hx, out hy);
             double scaleX = Math.Abs((x - bx) / (hx - bx));
             double scaleY = Math.Abs((y - by) / (hy - by));
-            double scaleZ = scaleX > scaleY ? scaleX : scaleY;
-            _scalex = _sform.ScaleX = _sform.ScaleX < 0 ? -_scale * scaleZ : _scale * scaleZ;
-            _scaley = _sform.ScaleY = _sform.ScaleY < 0 ? -_scale * scaleZ : _scale * scaleZ;
+            double scaleMax = scaleX > scaleY ? scaleX : scaleY;
+            _scalex = _sform.ScaleX = _sform.ScaleX < 0 ? -_scale * scaleMax : _scale * scaleMax;
+            _scaley = _sform.ScaleY = _sform.ScaleY < 0 ? -_scale * scaleMax : _scale * scaleMax;
         }
         public override void HandleMove(string handle, double x, double y)
         {

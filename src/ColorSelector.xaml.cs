@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 namespace IconCtrl
 {
   public partial class ColorSelector : Window

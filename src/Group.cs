@@ -821,7 +821,6 @@ namespace IconCtrl
                 }
                 ctr++;
             }
-            id = "";
             if (Parent != null)
             {
                 id = Parent.ElementID(this);

@@ -214,8 +214,7 @@ namespace IconCtrl
                 color1Lbl.Text = "Color1";
                 attrib.Children.Add(color1Lbl);
 
-                XmlAttribute attribute;
-                attribute = node.Attributes["color1"];
+                XmlAttribute attribute = node.Attributes["color1"];
 
                 TextBox color1Tb = new TextBox();
                 color1Tb.Width = 100;
@@ -242,8 +241,7 @@ namespace IconCtrl
                 TextBlock fromLbl = new TextBlock();
                 attrib.Children.Add(fromLbl);
 
-                XmlAttribute attribute;
-                attribute = node.Attributes["from"];
+                XmlAttribute attribute = node.Attributes["from"];
 
                 TextBox fromTb = new TextBox();
                 fromTb.Width = 60;
